@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using Nancy;
+using Nancy.Authentication.Forms;
+using System.Security.Claims;
+using System.Linq;
+using System.Text;
+using System.Security.Cryptography;
+using System.Configuration;
+using System.IO;
+
+namespace OBNELIN.ScanfieldCalibrator.WebInterface
+{
+    public class UserDatabase : IUserMapper
+    {
+        public const string UserDatabaseName = "/home/webuser/user.config";
+
+        private const string _fallbackConfig = "/opt/OBNELIN/Webinterface/user.config";
+
+        private static byte[] _salt = null;
+        
+        /// <summary>
+        /// Each entry is user name, hash text and a login Guid; the Guids are new on every reload,
+        /// so a reload invalidates existing sessions.
+        /// </summary>
+        private static readonly List<Tuple<string, string, Guid>> _users = new List<Tuple<string, string, Guid>>();
+
+        static UserDatabase()
+        {
+            Init();
+        }
+
+        private static void ReadUsers()
+        {
+            try
+            {
+                // Only reads when the list is empty; callers must clear it first to force a
+                // reload.
+                if (_users.Count == 0)
+                {
+                    bool foundSalt = false;
+
+                    var appConfig = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = UserDatabaseName }, ConfigurationUserLevel.None);
+
+                    // With no salt the loop retries at most three times; GenerateSalt should make
+                    // the salt present on the next pass.
+                    int nAttempts = 0;
+                    while (true)
+                    {
+                        var config = appConfig.AppSettings.Settings;
+                        foreach (KeyValueConfigurationElement el in config)
+                        {
+                            if (el.Key == "salt")
+                            {
+                                _salt = Convert.FromBase64String(el.Value);
+                                foundSalt = true;
+                                break;
+                            }
+                        }
+
+                        foreach (KeyValueConfigurationElement el in config)
+                        {
+                            if (el.Key != "salt")
+                            {
+                                // With a salt present the stored value is Base64 of the hash, and
+                                // it is kept as the UTF-8 string of those bytes to match
+                                // ValidateUser.
+                                if (foundSalt) _users.Add(new Tuple<string, string, Guid>(el.Key, Encoding.UTF8.GetString(Convert.FromBase64String(el.Value)), Guid.NewGuid()));
+                                else _users.Add(new Tuple<string, string, Guid>(el.Key, el.Value, Guid.NewGuid()));
+                            }
+                        }
+
+                        // Without a salt the stored values are treated as plain passwords and
+                        // hashed in place, and the list built from them is left in memory.
+                        if (!foundSalt && _users.Count > 0)
+                        {
+                            GenerateSalt(appConfig);
+                        }
+
+                        if (foundSalt) break;
+
+                        nAttempts++;
+                        if (nAttempts > 2) break;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e);
+
+            }
+        }
+
+        private static void Init()
+        {
+            ReadUsers();
+
+            if (_users.Count == 0)
+            {
+	            Console.Error.WriteLine("Could not read user configuration. Trying to fall back to default one!");
+
+                // The user file is deleted before the copy, so a failed copy leaves no user file
+                // at all.
+                File.Delete(UserDatabaseName);
+
+                try
+                {
+	                File.Copy(_fallbackConfig, UserDatabaseName);
+                }
+                catch (Exception e)
+                {
+	                Console.Error.WriteLine(e);
+                }
+
+                // Clearing the salt keeps ValidateUser refusing logins unless the reread finds
+                // one.
+                _salt = null;
+
+                ReadUsers();
+
+                if (_users.Count == 0)
+                {
+                    Console.Error.WriteLine("Unable to read anything from user.config. Webinterface will not work!");
+                }
+            }
+        }
+
+        /// <summary>
+        /// The new salt is saved first so that the file always has a salt before its values become
+        /// hashes; a crash in between leaves plain passwords under a salt.
+        /// </summary>
+        private static void GenerateSalt(Configuration config)
+        {
+            try
+            {
+
+                var rngCSP = new RNGCryptoServiceProvider();
+                var saltbytes = new byte[40];
+                rngCSP.GetBytes(saltbytes);
+
+                var appSettings = config.AppSettings.Settings;
+                config.AppSettings.Settings.Add(new KeyValueConfigurationElement("salt", Convert.ToBase64String(saltbytes)));
+                config.Save(ConfigurationSaveMode.Minimal);
+                ConfigurationManager.RefreshSection("appSettings");
+
+                foreach (KeyValueConfigurationElement el in appSettings)
+                {
+                    // Hash password with new salt
+                    if (el.Key != "salt")
+                    {
+                        var pwbytes = Encoding.UTF8.GetBytes(el.Value);
+
+                        // Hash input is password bytes then salt bytes, e.g. a 4-byte password and
+                        // the 40-byte salt give 44 bytes to SHA-512.
+                        var mixedbytes = new byte[pwbytes.Length + saltbytes.Length];
+                        for (int n = 0; n < pwbytes.Length; n++)
+                        {
+                            mixedbytes[n] = pwbytes[n];
+                        }
+                        for (int n = 0; n < saltbytes.Length; n++)
+                        {
+                            mixedbytes[pwbytes.Length + n] = saltbytes[n];
+                        }
+
+                        byte[] hash = null;
+                        using (var sha512 = new SHA512Managed())
+                        {
+                            hash = sha512.ComputeHash(mixedbytes);
+                        }
+                        if (hash != null)
+                            config.AppSettings.Settings[el.Key].Value = Convert.ToBase64String(hash);
+                    }
+                }
+
+                config.Save(ConfigurationSaveMode.Minimal);
+                ConfigurationManager.RefreshSection("appSettings");
+
+            }
+            catch(Exception e)
+            {
+                Console.WriteLine(e.ToString());
+                throw;
+            }
+        }
+
+        public ClaimsPrincipal GetUserFromIdentifier(Guid identifier, NancyContext context)
+        {
+            var n = _users.FirstOrDefault((Tuple<string, string, Guid> u) => u.Item3 == identifier);
+
+            if (n != null)
+            {
+                return new ClaimsPrincipal(new System.Security.Principal.GenericIdentity(n.Item1));
+            }
+
+            return null;
+        }
+
+        public static Guid? ValidateUser(string username, string password)
+        {
+            // With no salt no login can succeed, including when the user file could not be read.
+            if (_salt == null) return null;
+
+            var pwbytes = Encoding.UTF8.GetBytes(password);
+
+            var mixedbytes = new byte[pwbytes.Length + _salt.Length];
+            for(int n = 0; n < pwbytes.Length; n++)
+            {
+                mixedbytes[n] = pwbytes[n];
+            }
+            for(int n = 0; n < _salt.Length; n++)
+            {
+                mixedbytes[pwbytes.Length + n] = _salt[n];
+            }
+
+            byte[] hash = null;
+            using (var sha512 = new SHA512Managed())
+            {
+                hash = sha512.ComputeHash(mixedbytes);
+            }
+
+            Tuple<string, string, Guid> us = null;
+            // Compares against the hash decoded as UTF-8 text, the same form ReadUsers keeps, so
+            // the two sides must be built the same way.
+            us = _users.Where((Tuple<string, string, Guid> u) => u.Item1 == username && u.Item2 == Encoding.UTF8.GetString(hash)).FirstOrDefault();
+            if (us == null) return null;
+            Console.WriteLine($"ValidateUser: {username} -> {us.Item3}");
+            return us.Item3;
+        }
+
+        public static bool ChangePassword(string username, string password)
+        {
+            if (_salt == null) return false;
+
+            try
+            {
+                var pwbytes = Encoding.UTF8.GetBytes(password);
+
+                var mixedbytes = new byte[pwbytes.Length + _salt.Length];
+                for (int n = 0; n < pwbytes.Length; n++)
+                {
+                    mixedbytes[n] = pwbytes[n];
+                }
+                for (int n = 0; n < _salt.Length; n++)
+                {
+                    mixedbytes[pwbytes.Length + n] = _salt[n];
+                }
+
+                byte[] hash = null;
+                using (var sha512 = new SHA512Managed())
+                {
+                    hash = sha512.ComputeHash(mixedbytes);
+                }
+
+                var appConfig = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = UserDatabaseName }, ConfigurationUserLevel.None);
+                var config = appConfig.AppSettings.Settings;
+                // Throws for a user name not in the file, and the catch then returns false.
+                if (hash != null)
+                    config[username].Value = Convert.ToBase64String(hash);
+
+                appConfig.Save(ConfigurationSaveMode.Minimal);
+                ConfigurationManager.RefreshSection("appSettings");
+
+                // Clearing forces Init to reload, which gives every user a new Guid and logs out
+                // all sessions.
+                _users.Clear();
+
+                Init();
+
+                return true;
+
+            } catch(Exception )
+            {
+                Console.WriteLine("Could not change password!");
+            }
+
+            return false;
+        }
+    }
+}
