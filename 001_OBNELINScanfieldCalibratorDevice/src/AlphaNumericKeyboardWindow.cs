@@ -27,7 +27,7 @@ internal class AlphaNumericKeyboardWindow : WindowsBase
         _editText = CreateEditText("", 220, 40, vkWindow, true, _windowID, 130, 220);
     }
 
-    public override void OnPanelTouched(object sender, WindowsBase.ReceivedMsg rcvMsg)
+    public override void OnPanelTouched(object sender, ReceivedMsg rcvMsg)
     {
         if (rcvMsg.ID == _btnCancel)
         {

@@ -109,6 +109,11 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             Shutdown();
         }
 
+        public void Abort()
+        {
+            _logger.Info("Aborting Emulated Controller");
+        }
+
         /// <summary>
         /// The emulated trigger can hit any pitch, so the requested pitch comes back unchanged.
         /// </summary>

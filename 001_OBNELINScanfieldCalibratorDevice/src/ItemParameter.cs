@@ -1,4 +1,3 @@
-using OBNELIN.ScanfieldCalibrator.Utilities;
 using OBNELIN.ScanfieldCalibrator.Device.EAuniTFT;
 using System;
 using System.Net.Sockets;

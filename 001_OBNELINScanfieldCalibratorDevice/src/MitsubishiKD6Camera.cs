@@ -81,8 +81,8 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             int serialIndex = 0;
             _logger.Info($"Initializing camera's serial port @ index={serialIndex}");
 
-            _clSerial.Baudrate = CLBaudrate.CL_BAUDRATE_19200;
-            _clSerial.Parity = Parity.None;
+            _clSerial.Baudrate = CLBaudrate.BR_19200;
+            _clSerial.Parity = 0;
             _clSerial.Open(serialIndex);
 
             ActivateExternalSync();

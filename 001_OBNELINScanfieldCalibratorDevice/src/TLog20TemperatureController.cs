@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using OBNELIN.ScanfieldCalibrator.Configuration;
 using NLog;
 

@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using CommandLine;
 
 namespace OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer
 {

@@ -11,7 +11,8 @@ namespace ZendeNia.CsInterface.FrameGrabber
         ACQ_STANDARD = 0x1,
         ACQ_BLOCK = 0x2,
         ACQ_MODE_MASK = 0xFFFF,
-        ACQ_NO_AUTOSTOP = 0x00010000
+        ACQ_NO_AUTOSTOP = 0x00010000,
+        ContinuousStream = ACQ_STANDARD
     }
 
     /// <summary>
@@ -42,7 +43,8 @@ namespace ZendeNia.CsInterface.FrameGrabber
         FG_ONE = 1,
         FG_ZERO = 0,
         IS_BUSY = 1,
-        IS_NOT_BUSY = 0
+        IS_NOT_BUSY = 0,
+        Abort = TS_ASYNC_STOP
     }
 
     public enum CamPort
@@ -54,7 +56,8 @@ namespace ZendeNia.CsInterface.FrameGrabber
         /// <summary>
         /// PORT_AB is the index after the four single ports.
         /// </summary>
-        PORT_AB = 4
+        PORT_AB = 4,
+        A = PORT_A
     }
 
     /// <summary>
@@ -256,6 +259,10 @@ namespace ZendeNia.CsInterface.FrameGrabber
         SEL_LAST_IMAGE = 210,
         SEL_NEXT_IMAGE = 220,
         SEL_NUMBER = 230,
-        SEL_NEW_IMAGE = 240
+        SEL_NEW_IMAGE = 240,
+        /// <summary>
+        /// The image of the first (grey or red) plane, selected as the current image.
+        /// </summary>
+        GrayOrRed = SEL_ACT_IMAGE
     }
 }

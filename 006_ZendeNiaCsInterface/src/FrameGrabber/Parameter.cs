@@ -628,5 +628,15 @@ namespace ZendeNia.CsInterface.FrameGrabber
         CUSTOM_SIGNAL_EVENT_0_POLARITY = 200441, 
         CUSTOM_SIGNAL_EVENT_1_SOURCE = 200442,
         CUSTOM_SIGNAL_EVENT_1_POLARITY = 200443,
+
+        // Names used by the device's frame grabber code
+        ROI_OFFSET_X = XOFFSET,
+        ROI_OFFSET_Y = YOFFSET,
+        ROI_WIDTH = WIDTH,
+        ROI_HEIGHT = HEIGHT,
+        TRIGGER_MODE = TRIGGERMODE,
+        CPF_BASIC_DIN = DIGIO_INPUT,
+        CPF_BASIC_DOUTSET = DIGIO_OUTPUT,
+        CPF_FLAG = 300200, /*<? trigger flags of the camera port */
     };
 }
