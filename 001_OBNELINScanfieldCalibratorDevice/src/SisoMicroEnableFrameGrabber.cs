@@ -280,9 +280,9 @@ public sealed class SisoMicroEnableFrameGrabber : IFrameGrabber
             for( var y = 0; y < FrameGrabberConfig.Height; ++y ) 
             {
                 Marshal.Copy( sourcePointer, sourceLine, 0, bytesPerSourceLine );
-                // Destination row stride is written as 2 * camWidth, so each port's tile sits
-                // beside the previous one by column offset camIndex * camWidth.
-                var destinationIndex = ( camIndex * camWidth ) + ( y * 2 * camWidth );
+                // Destination row stride is the image width, and port B's tile sits beside port A's
+                // by column offset camIndex * (width of port A).
+                var destinationIndex = ( camIndex * _acqItems[ 0 ].Width ) + ( y * image.Width );
                 
                 for( var x = 0; x < bytesPerSourceLine; x += 3 )
                 {
@@ -325,9 +325,8 @@ public sealed class SisoMicroEnableFrameGrabber : IFrameGrabber
             for( var y = 0; y < FrameGrabberConfig.Height; ++y )
             {
                 Marshal.Copy( sourcePointer, sourceLine, 0, bytesPerSourceLine );
-                // Same tiling as the grey path, measured in bytes: column offset camIndex *
-                // bytesPerSourceLine, row stride twice that.
-                var destinationIndex = ( camIndex * bytesPerSourceLine ) + ( y * 2 * bytesPerSourceLine );
+                // Same tiling as the grey path, measured in bytes.
+                var destinationIndex = ( ( camIndex * _acqItems[ 0 ].Width ) + ( y * image.Width ) ) * image.BytesPerPixel;
 
                 for( var x = 0; x < bytesPerSourceLine; x += 3 )
                 {

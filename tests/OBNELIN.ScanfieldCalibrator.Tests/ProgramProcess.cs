@@ -69,7 +69,10 @@ public sealed class ProgramProcess : IDisposable
             if (Output.Contains(text))
                 return true;
             if (_process.HasExited)
+            {
+                _process.WaitForExit(); // waits until the output is read, too
                 return Output.Contains(text);
+            }
             Thread.Sleep(50);
         }
         return false;
