@@ -3,6 +3,7 @@
 #   ./start.sh device        the device service (gRPC on 49184)
 #   ./start.sh discovery ARGS the discovery server
 #   ./start.sh assign        AssignDS1820
+#   ./start.sh web -p PORT   the web interface
 set -e
 top="$(cd "$(dirname "$0")" && pwd)"
 cfg=Release
@@ -23,5 +24,8 @@ case "$what" in
     assign)
         dotnet build "$top/007_AssignDS1820" -c $cfg -v q -nologo >&2
         exec dotnet "$top/007_AssignDS1820/bin/$cfg/net10.0/AssignDS1820.dll" "$@" ;;
-    *) echo "usage: $0 device|discovery|assign [ARGS]" >&2; exit 2 ;;
+    web)
+        dotnet build "$top/003_OBNELIN" -c $cfg -v q -nologo >&2
+        exec dotnet "$top/003_OBNELIN/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.WebInterface.dll" "$@" ;;
+    *) echo "usage: $0 device|discovery|assign|web [ARGS]" >&2; exit 2 ;;
 esac

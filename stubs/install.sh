@@ -3,6 +3,7 @@
 # creates the device's folders. Used by start.sh and .ci/run.
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
-mkdir -p /home/sfc/Configs /home/sfc/Calibration /home/sfc/Logs /opt/OBNELIN/scripts
+mkdir -p /home/sfc/Configs /home/sfc/Calibration /home/sfc/Logs /opt/OBNELIN/scripts /opt/OBNELIN/Webinterface /home/webuser
 cp "$here"/os/*.sh /opt/OBNELIN/scripts/
+cp "$here/../003_OBNELIN/user.config" /opt/OBNELIN/Webinterface/
 chmod +x /opt/OBNELIN/scripts/*.sh "$here"/bin/*
