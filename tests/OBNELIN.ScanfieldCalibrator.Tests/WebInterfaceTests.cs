@@ -1,0 +1,115 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace OBNELIN.ScanfieldCalibrator.Tests;
+
+/// <summary>Jobs 14 to 22: the web interface started as a process on a free port, driven over HTTP.</summary>
+public sealed class WebInterfaceTests : IDisposable
+{
+    private const string UserFile = "/home/webuser/user.config";
+    private readonly ProgramProcess _web;
+    private readonly HttpClient _http;
+    private string _cookie;
+
+    public WebInterfaceTests()
+    {
+        File.Delete(UserFile); // falls back to the default user of the install step
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        _web = new ProgramProcess("003_OBNELIN", "OBNELIN.ScanfieldCalibrator.WebInterface", $"-p {port}");
+        Assert.True(_web.WaitForOutput("Listening on port"), _web.Output);
+        _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = new Uri($"http://localhost:{port}") };
+    }
+
+    public void Dispose()
+    {
+        _http.Dispose();
+        _web.Stop();
+        _web.Dispose();
+        File.Delete(UserFile);
+    }
+
+    private async Task<HttpResponseMessage> Send(HttpMethod method, string path, HttpContent content = null)
+    {
+        var request = new HttpRequestMessage(method, path) { Content = content };
+        if (_cookie != null)
+            request.Headers.Add("Cookie", _cookie);
+        for (int i = 0; ; i++)
+            try { return await _http.SendAsync(request); }
+            catch (HttpRequestException) when (i < 20) { await Task.Delay(250); request = new HttpRequestMessage(method, path) { Content = content }; if (_cookie != null) request.Headers.Add("Cookie", _cookie); }
+    }
+
+    private Task<HttpResponseMessage> Get(string path) => Send(HttpMethod.Get, path);
+    private Task<HttpResponseMessage> Post(string path, params (string, string)[] fields)
+        => Send(HttpMethod.Post, path, new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))));
+    private static Task<string> Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync();
+
+    private async Task<HttpResponseMessage> LogIn(string password = "sfc600")
+    {
+        var response = await Post("/login", ("Username", "admin"), ("Password", password));
+        var setCookie = response.Headers.TryGetValues("Set-Cookie", out var values) ? values.Single() : null;
+        if (setCookie != null)
+            _cookie = setCookie.Split(';')[0];
+        return response;
+    }
+
+    [Fact]
+    public async Task LoginShowsTheStatusTabAndLogoutEndsTheSession()
+    {
+        Directory.CreateDirectory("/home/sfc/Logs");
+        File.WriteAllText("/home/sfc/Logs/sfc.error.log", "first error\nlast error seen\n");
+
+        var anonymous = await Get("/secure/status");
+        Assert.Equal(HttpStatusCode.SeeOther, anonymous.StatusCode);
+        Assert.Equal("/login?returnUrl=%2Fsecure%2Fstatus", anonymous.Headers.Location!.OriginalString);
+
+        var wrong = await LogIn("wrong");
+        Assert.Equal(HttpStatusCode.OK, wrong.StatusCode);
+        Assert.Contains("Invalid Username or Password", await Text(wrong));
+        Assert.Null(_cookie);
+
+        var login = await LogIn();
+        Assert.Equal("/secure/status", login.Headers.Location!.OriginalString);
+        Assert.Contains("Secure", login.Headers.GetValues("Set-Cookie").Single());
+        var status = await Text(await Get("/secure/status"));
+        foreach (var text in new[] { "You are logged in as admin", "SFC firmware version", "OS Version", "BootedImage", "Uptime", "MemTotal", "Load",
+                     "Ethernet Interfaces:", "<td class=\"name\">lo</td>", "127.0.0.1", "Drive info:", "<td class=\"name\">/</td>", "Boot info:", "last error seen" })
+            Assert.Contains(text, status);
+
+        var logout = await Get("/logout");
+        Assert.Contains("_ncfa=;", logout.Headers.GetValues("Set-Cookie").Single());
+        _cookie = logout.Headers.GetValues("Set-Cookie").Single().Split(';')[0];
+        Assert.Equal(HttpStatusCode.SeeOther, (await Get("/secure/status")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ATamperedCookieIsRefused()
+    {
+        await LogIn();
+        Assert.Equal(HttpStatusCode.OK, (await Get("/secure/settings")).StatusCode);
+        var value = Uri.UnescapeDataString(_cookie["_ncfa=".Length..]);
+        var flipped = value[..^6] + (value[^6] == 'A' ? 'B' : 'A') + value[^5..];
+        _cookie = "_ncfa=" + Uri.EscapeDataString(flipped);
+        var response = await Get("/secure/settings");
+        Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);
+        Assert.StartsWith("/login", response.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public async Task UnknownPagesShowTheNotFoundPageAndTheFaviconIsServed()
+    {
+        var mistyped = await Get("/statsu");
+        Assert.Equal(HttpStatusCode.NotFound, mistyped.StatusCode);
+        Assert.Contains("Page not found", await Text(mistyped));
+        await LogIn();
+        Assert.Equal(HttpStatusCode.NotFound, (await Get("/secure/nosuchtab")).StatusCode);
+
+        var icon = await Get("/favicon.ico");
+        Assert.Equal(HttpStatusCode.OK, icon.StatusCode);
+        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (await icon.Content.ReadAsByteArrayAsync())[..4]);
+    }
+}
