@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
 using Xunit;
 
@@ -111,5 +112,90 @@ public sealed class WebInterfaceTests : IDisposable
         var icon = await Get("/favicon.ico");
         Assert.Equal(HttpStatusCode.OK, icon.StatusCode);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, (await icon.Content.ReadAsByteArrayAsync())[..4]);
+    }
+
+    private static MultipartFormDataContent Upload(string fileName, byte[] data)
+    {
+        var file = new ByteArrayContent(data);
+        file.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"upload\"", FileName = $"\"{fileName}\"" };
+        return new MultipartFormDataContent { file };
+    }
+
+    private async Task<string> WaitForProgress(Func<string, bool> done)
+    {
+        string progress = "";
+        for (int i = 0; i < 100 && !done(progress); i++, await Task.Delay(100))
+            progress = (await Text(await Get("/Content/update.txt"))).Trim();
+        return progress;
+    }
+
+    [Fact]
+    public async Task SettingsSetStaticAddressOrDhcpAndTheTimeZone()
+    {
+        await LogIn();
+        var page = await Text(await Post("/secure/settings", ("ip", "10.1.2.3"), ("nm", "255.255.0.0"), ("gw", "10.1.0.1"), ("tz", "Europe/Berlin")));
+        Assert.Contains("<input type=\"text\" name=\"ip\" value=\"10.1.2.3\"", page);
+        Assert.Contains("<input type=\"checkbox\" name=\"dhcp\" value=\"on\" >", page);
+        Assert.Equal("sfc600-0001|static|10.1.2.3|255.255.0.0|10.1.0.1", File.ReadAllText(Path.Combine(_web.StubState, "netinfo")).Trim());
+        Assert.Equal("Europe/Berlin", File.ReadAllText(Path.Combine(_web.StubState, "timezone")).Trim());
+
+        page = await Text(await Post("/secure/settings", ("dhcp", "on"), ("ip", "10.1.2.3"), ("nm", "255.255.0.0"), ("gw", "10.1.0.1"), ("tz", "UTC")));
+        Assert.Contains("<input type=\"checkbox\" name=\"dhcp\" value=\"on\" checked>", page);
+        Assert.StartsWith("sfc600-0001|dhcp|", File.ReadAllText(Path.Combine(_web.StubState, "netinfo")));
+    }
+
+    [Fact]
+    public async Task UpdateRunsThePackageAndReportsProgressOrTheError()
+    {
+        await LogIn();
+        Assert.Contains("Unable to start update!", await Text(await Send(HttpMethod.Post, "/secure/update", Upload("", Array.Empty<byte>()))));
+
+        var package = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sfc-update");
+        File.WriteAllText(package, "new firmware");
+        ProgramProcess.Run("bzip2", package);
+        File.Delete(Path.Combine(ProgramProcess.RepoRoot, "003_OBNELIN", "bin", ProgramProcess.Configuration, "net10.0", "Content", "update.txt"));
+        var active = await Text(await Send(HttpMethod.Post, "/secure/update", Upload("sfc-update.bz2", File.ReadAllBytes(package + ".bz2"))));
+        Assert.Contains("Update is now being processed", active);
+        Assert.Contains("onload=\"progress()\"", active);
+        Assert.True(File.Exists("/tmp/updateOngoing"));
+        Assert.Equal("100", await WaitForProgress(p => p == "100"));
+        Assert.Contains("Update with sfc-update.bz2 (12 bytes) installed", File.ReadAllLines("/home/sfc/Logs/sfc.update.log")[^1]);
+        Assert.Contains("/sbin/shutdown -r now", File.ReadAllText(Path.Combine(_web.StubState, "reboot-requests")));
+
+        await Send(HttpMethod.Post, "/secure/update", Upload("broken.bz2", "not bzip2"u8.ToArray()));
+        Assert.StartsWith("-1 broken.bz2 is not a valid update package", await WaitForProgress(p => p.StartsWith('-')));
+    }
+
+    [Fact]
+    public async Task RebootRequestsTheRestart()
+    {
+        await LogIn();
+        Assert.Contains("Please stop all running jobs before rebooting.", await Text(await Post("/secure/reboot")));
+        Assert.Contains("/sbin/shutdown -r now", File.ReadAllText(Path.Combine(_web.StubState, "reboot-requests")));
+    }
+
+    [Fact]
+    public async Task ChangePasswordNeedsTheOldOneAndReplacesIt()
+    {
+        await LogIn();
+        Assert.Contains("Wrong old password", await Text(await Post("/secure/changePwd", ("OldPwd", "wrong"), ("NewPwd", "secret2"))));
+        var changed = await Post("/secure/changePwd", ("OldPwd", "sfc600"), ("NewPwd", "secret2"));
+        Assert.Equal("/login", changed.Headers.Location!.OriginalString);
+
+        Assert.Equal(HttpStatusCode.OK, (await LogIn("sfc600")).StatusCode);
+        Assert.Equal(HttpStatusCode.SeeOther, (await LogIn("secret2")).StatusCode);
+    }
+
+    [Fact]
+    public async Task LogDownloadArchivesAllLogs()
+    {
+        Directory.CreateDirectory("/home/sfc/Logs");
+        File.WriteAllText("/home/sfc/Logs/sfc.log", "a log line\n");
+        await LogIn();
+        var response = await Get("/secure/logdownload");
+        Assert.StartsWith("attachment", response.Content.Headers.ContentDisposition!.ToString());
+        using var zip = new ZipArchive(await response.Content.ReadAsStreamAsync());
+        Assert.Equal(Directory.GetFiles("/home/sfc/Logs").Select(Path.GetFileName).Order(), zip.Entries.Select(e => e.FullName).Order());
+        Assert.Equal("a log line\n", new StreamReader(zip.GetEntry("sfc.log")!.Open()).ReadToEnd());
     }
 }
