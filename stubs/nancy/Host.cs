@@ -44,8 +44,6 @@ namespace Nancy.Hosting.Self
             });
         }
 
-        public void Stop() => _listener.Stop();
-
         public void Dispose() => _listener.Close();
 
         private void Serve(HttpListenerContext http)
@@ -125,7 +123,6 @@ namespace Nancy.Hosting.Self
                     {
                         Key = name,
                         Name = file.Groups[1].Value,
-                        ContentType = Regex.Match(head, "Content-Type: *(\\S+)", RegexOptions.IgnoreCase).Groups[1].Value,
                         Value = new MemoryStream(data, dataStart, next - dataStart),
                     });
                 pos = next;

@@ -21,7 +21,6 @@ namespace Nancy
 
     public class HttpFile
     {
-        public string ContentType { get; init; }
         public string Name { get; init; }
         public string Key { get; init; }
         public Stream Value { get; init; }
@@ -63,7 +62,6 @@ namespace Nancy
 
         public static implicit operator Response(HttpStatusCode statusCode) => new() { StatusCode = statusCode };
         public static implicit operator Response(string text) => FromBytes(System.Text.Encoding.UTF8.GetBytes(text), "text/html; charset=utf-8");
-        public static implicit operator Response(byte[] bytes) => FromBytes(bytes, "application/octet-stream");
 
         public static Response FromBytes(byte[] bytes, string contentType) => new() { ContentType = contentType, Contents = s => s.Write(bytes) };
 
