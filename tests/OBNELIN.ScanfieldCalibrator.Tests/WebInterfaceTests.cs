@@ -23,6 +23,9 @@ public sealed class WebInterfaceTests : IDisposable
         listener.Stop();
         _web = new ProgramProcess("003_OBNELIN", "OBNELIN.ScanfieldCalibrator.WebInterface", $"-p {port}");
         Assert.True(_web.WaitForOutput("Listening on port"), _web.Output);
+        for (int i = 0; i < 50; i++, Thread.Sleep(100))
+            try { using var client = new TcpClient("127.0.0.1", port); break; }
+            catch (SocketException) { }
         _http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }) { BaseAddress = new Uri($"http://localhost:{port}") };
     }
 
@@ -39,9 +42,7 @@ public sealed class WebInterfaceTests : IDisposable
         var request = new HttpRequestMessage(method, path) { Content = content };
         if (_cookie != null)
             request.Headers.Add("Cookie", _cookie);
-        for (int i = 0; ; i++)
-            try { return await _http.SendAsync(request); }
-            catch (HttpRequestException) when (i < 20) { await Task.Delay(250); request = new HttpRequestMessage(method, path) { Content = content }; if (_cookie != null) request.Headers.Add("Cookie", _cookie); }
+        return await _http.SendAsync(request);
     }
 
     private Task<HttpResponseMessage> Get(string path) => Send(HttpMethod.Get, path);
