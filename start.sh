@@ -26,6 +26,6 @@ case "$what" in
         exec dotnet "$top/007_AssignDS1820/bin/$cfg/net10.0/AssignDS1820.dll" "$@" ;;
     web)
         dotnet build "$top/003_OBNELIN" -c $cfg -v q -nologo >&2
-        exec dotnet "$top/003_OBNELIN/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.WebInterface.dll" "$@" ;;
+        exec with-cmdline dotnet "$top/003_OBNELIN/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.WebInterface.dll" "$@" ;;
     *) echo "usage: $0 device|discovery|assign|web [ARGS]" >&2; exit 2 ;;
 esac

@@ -26,11 +26,11 @@ public sealed class ProgramProcess : IDisposable
         Run("sh", Path.Combine(RepoRoot, "stubs", "install.sh"));
     }
 
-    public ProgramProcess(string projectFolder, string assemblyName, string arguments = "", Dictionary<string, string>? environment = null)
+    public ProgramProcess(string projectFolder, string assemblyName, string arguments = "", Dictionary<string, string>? environment = null, string? launcher = null)
     {
         StubState = environment?.GetValueOrDefault("SFC_STUB_STATE") ?? NewStubState();
         var folder = Path.Combine(RepoRoot, projectFolder, "bin", Configuration, "net10.0");
-        var info = new ProcessStartInfo("dotnet", $"{assemblyName}.dll {arguments}")
+        var info = new ProcessStartInfo(launcher ?? "dotnet", $"{(launcher == null ? "" : "dotnet ")}{assemblyName}.dll {arguments}")
         {
             WorkingDirectory = folder,
             RedirectStandardOutput = true,

@@ -21,7 +21,7 @@ public sealed class WebInterfaceTests : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _web = new ProgramProcess("003_OBNELIN", "OBNELIN.ScanfieldCalibrator.WebInterface", $"-p {port}");
+        _web = new ProgramProcess("003_OBNELIN", "OBNELIN.ScanfieldCalibrator.WebInterface", $"-p {port}", launcher: Path.Combine(ProgramProcess.RepoRoot, "stubs", "bin", "with-cmdline"));
         Assert.True(_web.WaitForOutput("Listening on port"), _web.Output);
         for (int i = 0; i < 50; i++, Thread.Sleep(100))
             try { using var client = new TcpClient("127.0.0.1", port); break; }
@@ -78,7 +78,7 @@ public sealed class WebInterfaceTests : IDisposable
         Assert.Equal("/secure/status", login.Headers.Location!.OriginalString);
         Assert.Contains("Secure", login.Headers.GetValues("Set-Cookie").Single());
         var status = await Text(await Get("/secure/status"));
-        foreach (var text in new[] { "You are logged in as admin", "SFC firmware version", "OS Version", "BootedImage", "Uptime", "MemTotal", "Load",
+        foreach (var text in new[] { "You are logged in as admin", "SFC firmware version", "OS Version", "BootedImage", "image0", "Uptime", "MemTotal", "Load",
                      "Ethernet Interfaces:", "<td class=\"name\">lo</td>", "127.0.0.1", "Drive info:", "<td class=\"name\">/</td>", "Boot info:", "last error seen" })
             Assert.Contains(text, status);
 

@@ -66,7 +66,7 @@ namespace ZendeNia.CsInterface.Linux.Framegrabber
 
         // Error handling function
         [DllImport("libclsersis", SetLastError = true)]
-        public static extern int clGetErrorText(int errorCode, char[] errorText, ref uint errorTextSize);
+        public static extern int clGetErrorText(int errorCode, [Out] char[] errorText, ref uint errorTextSize);
 
     }
 }

@@ -142,11 +142,11 @@ internal class StatusPage
     {
         List<string> statusInfo = new List<string> { name };
         // Takes the first token of the kernel command line and returns the second dash-separated
-        // part. For example, "x-img1-y" yields "img1", a token without a dash "unknown". This method
-        // does not catch exceptions, so a missing file throws to the caller.
+        // part. For example, "x-img1-y" yields "img1". This method does not catch exceptions, so a
+        // missing file or a token without a dash throws to the caller.
         string[] kernelArgs = File.ReadAllLines(path: args)[0].Split();
         string[] imageName = kernelArgs[0].Split(separator: '-');
-        statusInfo.Add(item: imageName.Length > 1 ? imageName[1] : "unknown");
+        statusInfo.Add(item: imageName[1]);
 
         return statusInfo;
     }
