@@ -60,6 +60,10 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             // GetAssembly receives null.
             var assembly = System.Reflection.Assembly.GetAssembly(Type.GetType(motorControllerStr));
             _motorController = (IMotorController)assembly.CreateInstance(motorControllerStr);
+            if (_motorController is AerotechMotorController aerotech)
+                aerotech.Config = SFCConfig.ReadConfig<AerotechConfig>("AerotechConfig.json");
+            if (_motorController is TechnosoftMotorController technosoft)
+                technosoft.Config = SFCConfig.ReadConfig<TechnosoftConfig>("TechnosoftConfig.json");
             _motorController.Init();
 
             _logger.Info("Initializing imager with camera type: '{0}'", cameraStr);

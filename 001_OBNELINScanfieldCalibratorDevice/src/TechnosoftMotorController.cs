@@ -812,7 +812,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                         data = (int) Math.Round((double) parameter); // 32 bit
                         // The two 16-bit halves are swapped, so 0x00010002 becomes 0x00020001 and
                         // the low word goes first.
-                        data = (data << 16) | (data >> 16); // Used if the register holds only the 16 high bits
+                        data = (data << 16) | (int) ((uint) data >> 16); // Used if the register holds only the 16 high bits
                         break;
                     case TechnosoftConfig.DataType.Decimal:
                         int intPart = (int) (double) parameter;
@@ -1149,10 +1149,11 @@ namespace OBNELIN.ScanfieldCalibrator.Device
         {
             while (_serialPort.IsOpen)
             {
-                // Woken by DataReceived; complete frames are drained in a loop because one event
-                // may cover several messages.
-                _receivedData.WaitOne();
-                while (_serialPort.BytesToRead > 0) ReadMessages();
+                // Woken by DataReceived or after 10 ms, as on Linux DataReceived stays silent for
+                // as many bytes as DiscardInBuffer dropped; complete frames are drained in a loop
+                // because one event may cover several messages.
+                _receivedData.WaitOne(10);
+                while (_serialPort.IsOpen && _serialPort.BytesToRead > 0) ReadMessages();
             }
         }
         /// <summary>

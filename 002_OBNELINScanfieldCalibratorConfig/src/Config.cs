@@ -99,6 +99,22 @@ namespace OBNELIN.ScanfieldCalibrator.Configuration
         {
             File.WriteAllText(_imagerConfig, JsonConvert.SerializeObject(ImagerConfig));
         }
+
+        /// <summary>
+        /// Reads a settings file of /home/sfc/Configs, or writes it with T's defaults when absent.
+        /// </summary>
+        public static T ReadConfig<T>(string fileName) where T : new()
+        {
+            var path = _pathName + fileName;
+            if (File.Exists(path))
+            {
+                _logger.Info($"DeserializeObject() {path}");
+                return JsonConvert.DeserializeObject<T>(File.ReadAllText(path));
+            }
+            var config = new T();
+            File.WriteAllText(path, JsonConvert.SerializeObject(config));
+            return config;
+        }
     }
 
     public class TemperatureControllerConfig
