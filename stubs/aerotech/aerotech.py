@@ -30,7 +30,7 @@ def move(target, speed):
         axis["fault"] = True
         return "#"
     time.sleep(abs(target - axis["position"]) / speed if speed > 0 else 0)
-    axis["position"] = target - lag[0]
+    axis["position"] = round(target - lag[0], 6)
     return "%"
 
 

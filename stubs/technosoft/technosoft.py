@@ -61,7 +61,10 @@ def handle(message):
             0x24A0: "CSPD", 0x2792: "HOMEPOS", 0xB004: "?SR", 0xB005: "?APOS"}.get(opcode, f"0x{opcode:04X}")
     if opcode >> 8 == 0xEA:
         name = f"HOMING {opcode & 0xFF}"
-    print(name, data.hex(), flush=True)
+    shown = value(data) / 65536 if name == "CSPD" else value(data) if len(data) in (2, 4) and name[0] != "?" else data.hex()
+    if opcode == 0x9005:
+        name, shown = "WRITE", f"{data[0] << 8 | data[1]} {value(data[2:])}"
+    print(name, shown, flush=True)
     if name in ("AXISON", "AXISOFF"):
         state["srl"] = state["srl"] | AXIS_ON if name == "AXISON" else state["srl"] & ~AXIS_ON
         status(ident)
