@@ -50,7 +50,7 @@ public sealed class MotorStandIn : IDisposable
 
     public void Dispose()
     {
-        _process.Kill();
+        _process.Kill(true);
         _process.WaitForExit();
         _process.Dispose();
     }
