@@ -61,13 +61,15 @@ public class MotorControllerTests
 {
     private static readonly AcqRequest Window = new() { Dpi = 600, StartX = 25400, StartY = 2540, SizeX = 25400, SizeY = 25400, Illumination = 0.5 };
 
-    private static DeviceService Start(string controller, string settings, string imager = "")
+    private static DeviceService Start(string controller, string? settings, string imager = "")
     {
-        return new DeviceService(new()
+        var configs = new Dictionary<string, string>
         {
             ["ImagerConfig.json"] = $"{{\"MotorController\":\"OBNELIN.ScanfieldCalibrator.Device.{controller}MotorController\",\"Camera\":\"OBNELIN.ScanfieldCalibrator.Device.EmulatedCamera\",\"FrameGrabber\":\"OBNELIN.ScanfieldCalibrator.Device.EmulatedFrameGrabber\"{imager}}}",
-            [$"{controller}Config.json"] = settings,
-        }, rootPartition: 4);
+        };
+        if (settings != null)
+            configs[$"{controller}Config.json"] = settings;
+        return new DeviceService(configs, rootPartition: 4);
     }
 
     private static DeviceService StartAerotech(MotorStandIn controller) => Start("Aerotech", $"{{\"Hostname\":\"127.0.0.1\",\"Port\":{controller.Address}}}");
@@ -140,6 +142,17 @@ public class MotorControllerTests
         var error = Assert.Throws<RpcException>(() => device.Client.AcquireImage(Window));
         Assert.Equal(StatusCode.Internal, error.StatusCode);
         Assert.Contains("Velocity 0.1 m/s is too high!", error.Status.Detail);
+    }
+
+    [Fact]
+    public void AMissingSettingsFileIsWrittenWithTheDefaultsAndUsed()
+    {
+        // Technosoft's default port COM1 does not exist here, so the start ends after writing the file.
+        var error = Assert.Throws<Exception>(() => Start("Technosoft", null).Dispose());
+        Assert.Contains("COM1", error.Message);
+        var written = File.ReadAllText(DeviceService.ConfigFolder + "TechnosoftConfig.json");
+        Assert.Contains("\"Port\":\"COM1\"", written);
+        Assert.Contains("\"MaximumSpeed\":0.5", written);
     }
 
     [Fact]
