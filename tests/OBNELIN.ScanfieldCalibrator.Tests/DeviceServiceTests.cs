@@ -101,7 +101,7 @@ public class DeviceServiceTests : IClassFixture<DeviceServiceTests.Recover>
     [Fact]
     public async Task GreyImageIsAcquiredAndFetchedLineByLine()
     {
-        var reply = Client.AcquireImage(new AcqRequest { Dpi = 600, StartX = 25400, StartY = 2540, SizeX = 25400, SizeY = 25400, Illumination = 0.5 });
+        var reply = Client.AcquireImage(new AcqRequest { Dpi = 600, StartX = 25400, StartY = 2540, SizeX = 76200, SizeY = 25400, Illumination = 0.5 });
         var metadata = reply.Metadata;
         Assert.Equal(600, metadata.DpiX);
         Assert.Equal(600, metadata.DpiY);
