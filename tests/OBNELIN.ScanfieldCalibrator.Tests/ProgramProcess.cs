@@ -75,6 +75,8 @@ public sealed class ProgramProcess : IDisposable
         return false;
     }
 
+    public bool WaitForExit(int timeoutMs) => _process.WaitForExit(timeoutMs);
+
     public void Signal(string signal) => Run("kill", $"-{signal} {_process.Id}");
 
     /// <summary>Sends SIGTERM and returns the exit code.</summary>
