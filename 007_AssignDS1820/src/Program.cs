@@ -43,8 +43,8 @@ namespace AssignDS1820
             while (!input.Equals("q"))
             {
                 // The first unassigned sensor found in the listing becomes the one a location
-                // number assigns; if every listed sensor is assigned, a number entry stores null
-                // into that location.
+                // number assigns; if every listed sensor is assigned, a number entry leaves that
+                // location unassigned.
                 _serialNumber = null;
 
                 System.Console.WriteLine();
@@ -123,7 +123,7 @@ namespace AssignDS1820
                 else if (n > 0 && n <= TemperatureSensorConfig.SerialNumbers.Length)
                 {
                     TemperatureSensorConfig.SerialNumbers[n - 1] =
-                        _serialNumber;
+                        _serialNumber ?? "";
                 }
             }
         }

@@ -83,7 +83,7 @@ def main():
             if items:
                 turn = (turn + 1) % len(items)
                 try:
-                    os.write(master, telegram(*items[turn]))
+                    os.write(master, telegram(*items[turn - 1]))
                 except BlockingIOError:
                     pass  # the reader does not read; drop the telegram
             time.sleep(0.1)

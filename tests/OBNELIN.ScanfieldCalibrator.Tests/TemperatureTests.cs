@@ -103,6 +103,8 @@ public class TemperatureTests
             var second = tool.Marked();
             Assert.Equal(screen, tool.Send("x"));
             tool.Send("1");
+            Assert.DoesNotContain(" *", tool.Send("2"));
+            tool.Send("2"); // none marked: the location is left unassigned
             tool.Send("s");
             Assert.True(tool.Exited);
             Assert.Equal(
