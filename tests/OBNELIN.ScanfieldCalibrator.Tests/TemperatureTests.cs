@@ -12,12 +12,13 @@ public class TemperatureTests
     private const string ConfigFile = DeviceService.ConfigFolder + "TemperatureSensorConfig.json";
 
     /// <summary>The TLog20 stand-in, sensors as SERIAL=TEMP; standard input changes them while it runs.</summary>
-    private sealed class Logger : IDisposable
+    private sealed class Tlog20 : IDisposable
     {
         private readonly Process _process;
 
-        public Logger(params string[] sensors)
+        public Tlog20(params string[] sensors)
         {
+            File.Delete("/dev/ttyUSB0"); // a link left by a killed run
             _process = Process.Start(new ProcessStartInfo("python3", $"{ProgramProcess.RepoRoot}/stubs/tlog20/tlog20.py {string.Join(' ', sensors)}") { RedirectStandardInput = true })!;
             for (int i = 0; i < 100 && !File.Exists("/dev/ttyUSB0"); i++)
                 Thread.Sleep(50);
@@ -33,9 +34,9 @@ public class TemperatureTests
     }
 
     [Fact]
-    public async Task DeviceServiceReadsEachLocationsSensorIntoTheImageMetadataAndLogsThemEveryMinute()
+    public async Task DeviceServiceReadsEachLocationsSensorIntoTheImageMetadataUnassignedAsZeroAndLogsEveryMinute()
     {
-        using var logger = new Logger($"{Front}=21.5", $"{Top}=19", $"{Other}=30.25");
+        using var logger = new Tlog20($"{Front}=21.5", $"{Top}=19", $"{Other}=30.25");
         // As AssignDS1820 writes it; Axis Rear is unassigned, the sensor Other is in no location.
         var config = $"{{\"TemperatureController\":\"OBNELIN.ScanfieldCalibrator.Device.TLog20TemperatureController\",\"TemperatureControllerPort\":\"/dev/ttyUSB0\",\"Locations\":[\"Axis Front\",\"Axis Rear\",\"Box Top\"],\"SerialNumbers\":[\"{Front}\",\"\",\"{Top}\"]}}";
         File.Delete("/home/sfc/Logs/sfc.temperature.log");
@@ -79,7 +80,7 @@ public class TemperatureTests
     [Fact]
     public void AssignDS1820AssignsTheMarkedSensorsClearsSavesAndQuits()
     {
-        using var logger = new Logger($"{Front}=21.5", $"{Rear}=22", $"{Top}=19");
+        using var logger = new Tlog20($"{Front}=21.5", $"{Rear}=22", $"{Top}=19");
         File.Delete(ConfigFile);
 
         using (var tool = new Tool())
