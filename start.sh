@@ -12,9 +12,15 @@ what="$1"; shift || true
 case "$what" in
     device)
         dotnet build "$top/001_OBNELINScanfieldCalibratorDevice" -c $cfg -v q -nologo >&2
-        # No panel and no logger stand-in yet: "null" leaves them out, as SFC.Init allows.
+        # No logger stand-in yet: "null" leaves it out, as SFC.Init allows. The panel stand-in
+        # runs with SFC_PANEL=1 (it ends with the service), else the panel is left out too.
         [ -f /home/sfc/Configs/TemperatureSensorConfig.json ] || echo '{"TemperatureController":null,"SerialNumbers":["","",""]}' > /home/sfc/Configs/TemperatureSensorConfig.json
         [ -f /home/sfc/Configs/TouchDisplayConfig.json ] || echo '{"TouchDisplay":null,"TouchDisplayPort":"/dev/ttyACM0"}' > /home/sfc/Configs/TouchDisplayConfig.json
+        if [ -n "$SFC_PANEL" ]; then
+            echo '{"TouchDisplay":"OBNELIN.ScanfieldCalibrator.Device.EAuniTFTTouchDisplay","TouchDisplayPort":"/dev/ttyACM0"}' > /home/sfc/Configs/TouchDisplayConfig.json
+            python3 "$top/stubs/panel/panel.py" --port /dev/ttyACM0 --dir /tmp/sfc-panel &
+            while [ ! -e /dev/ttyACM0 ]; do sleep 0.1; done
+        fi
         cd "$top/001_OBNELINScanfieldCalibratorDevice/bin/$cfg/net10.0"
         exec dotnet OBNELIN.ScanfieldCalibrator.Device.dll "$@" ;;
     discovery)

@@ -1,8 +1,9 @@
 #!/bin/sh
 # Install step for running here: puts the stand-ins of the device's OS scripts in place and
-# creates the device's folders. Used by start.sh and .ci/run.
+# creates the device's folders and the touch panel's files. Used by start.sh and .ci/run.
 set -e
 here="$(cd "$(dirname "$0")" && pwd)"
 mkdir -p /home/sfc/Configs /home/sfc/Calibration /home/sfc/Logs /opt/OBNELIN/scripts
 cp "$here"/os/*.sh /opt/OBNELIN/scripts/
+cp -r "$here"/../001_OBNELINScanfieldCalibratorDevice/touchdisplay /opt/OBNELIN/
 chmod +x /opt/OBNELIN/scripts/*.sh "$here"/bin/*

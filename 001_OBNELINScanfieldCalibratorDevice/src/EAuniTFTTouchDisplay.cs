@@ -59,7 +59,8 @@ public class EAuniTFTTouchDisplay : ITouchDisplay
         _usbProtocol.SendAndAck($"#WTD {time.Hour},{time.Minute},{time.Second},{time.Day},{time.Month},{time.Year}\n", true);
         _logger.Info($"set touch display time {time.Hour:00}:{time.Minute:00}:{time.Second:00} {time.Day:00}.{time.Month:00}.{time.Year:0000}");
 
-        // Open runs again on reconnect and adds another handler to the same protocol each time.
+        // Open runs again on reconnect, so the handler is taken off before it is added once more.
+        _usbProtocol.PanelTouched -= OnPanelTouched;
         _usbProtocol.PanelTouched += OnPanelTouched;
     }
 
