@@ -3,9 +3,9 @@
 /dev/ttyACM0): a pseudo terminal linked at the port that speaks the framing of UsbProtocol
 (001.../src/Program.cs), keeps the files, windows and items it is told to draw, and sends the
 touches and typed texts it is given through the control pipe DIR/control. DIR/screen shows what the
-panel shows. Control lines: touch ID | type ID TEXT | unplug | plug | garble N (next N frames
-arrive damaged)."""
-import argparse, datetime, os, pty, re, select, signal, struct, sys, tty
+panel shows. Control lines: touch ID | type ID TEXT | unplug | plug | garble N (the next N
+frames of file data arrive damaged)."""
+import argparse, contextlib, datetime, os, pty, re, select, signal, struct, sys, time, tty
 
 DC3, DC4, ACK, NAK = 0x13, 0x14, 0x06, 0x15
 
@@ -64,6 +64,7 @@ class Panel:
             os.close(self.master)
             os.close(self.slave)
         self.master, self.rx = None, bytearray()
+        self.clear()
 
     def received(self, data):
         self.rx += data
@@ -75,7 +76,7 @@ class Panel:
                 return
             n = self.rx[1] | self.rx[2] << 8
             frame, self.rx = bytearray(self.rx[:5 + n]), self.rx[5 + n:]
-            if self.garble > 0:
+            if self.garble > 0 and frame[3:8] == b'#FWD ':
                 self.garble -= 1
                 frame[-1] ^= 0xFF
             if crc(frame[:3 + n]) != frame[3 + n] | frame[4 + n] << 8:
@@ -273,13 +274,15 @@ def main():
     if not os.path.exists(control):
         os.mkfifo(control)
     ctl = os.open(control, os.O_RDWR | os.O_NONBLOCK)
-    panel, parent, buf = Panel(args.port, args.dir), os.getppid(), b''
+    panel, parent, buf, dirty = Panel(args.port, args.dir), os.getppid(), b'', 0
     signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
+    with contextlib.suppress(PermissionError):
+        os.nice(-10)  # a panel answers within the 100 ms the service waits, whatever this machine's load
     panel.plug()
     try:
         while os.getppid() == parent:
             fds = [ctl] + ([panel.master] if panel.master is not None else [])
-            ready = select.select(fds, [], [], 1.0)[0]
+            ready = select.select(fds, [], [], 0.05 if dirty else 1.0)[0]
             if panel.master is not None and panel.master in ready:
                 try:
                     panel.received(os.read(panel.master, 4096))
@@ -290,7 +293,10 @@ def main():
                 while b'\n' in buf:
                     line, buf = buf.split(b'\n', 1)
                     panel.control(line.decode().strip())
-            panel.write_screen()
+            dirty = dirty or (time.monotonic() if ready else 0)
+            if not ready or time.monotonic() - dirty > 0.5:  # the screen is written when the talk pauses
+                panel.write_screen()
+                dirty = 0
     finally:
         panel.unplug()
 
