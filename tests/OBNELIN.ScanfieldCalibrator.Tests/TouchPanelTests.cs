@@ -110,7 +110,7 @@ public class TouchPanelTests : IClassFixture<TouchPanelTests.Recover>
     {
         _panel = started.Panel;
         _device = started.Device;
-        Assert.True(_panel.WaitFor("button \"Config\""), _panel.Screen + _panel.Errors + _device.Process.Output);
+        Assert.True(_panel.WaitFor("button \"Config\""), _panel.Screen);
     }
 
     public static string NetInfo(DeviceService device) => File.ReadAllText(device.Process.StubState + "/netinfo").Trim();
