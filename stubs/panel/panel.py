@@ -104,10 +104,10 @@ class Panel:
             return
         for line in p.decode('utf-16-le').split('\n'):
             if line.startswith('#'):
-                handler = getattr(self, 'cmd_' + line[1:4], None)
+                handler = getattr(self, 'cmd_' + line[1:4], self.unknown)
                 try:
                     handler(line[4:].strip())
-                except (TypeError, KeyError, ValueError, IndexError) as e:
+                except (KeyError, ValueError, IndexError) as e:
                     print(f'panel: {line.strip()}: {e!r}', file=sys.stderr)
 
     def item(self, id, kind, text=''):
@@ -115,6 +115,9 @@ class Panel:
 
     def ignore(self, args):
         pass
+
+    def unknown(self, args):
+        raise ValueError('unknown command')
 
     cmd_YCB = cmd_CBS = cmd_MRN = cmd_KDB = cmd_KDS = cmd_TID = cmd_VSO = ignore
 

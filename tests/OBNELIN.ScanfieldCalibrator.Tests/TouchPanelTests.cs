@@ -81,15 +81,16 @@ public class TouchPanelTests : IClassFixture<TouchPanelTests.Recover>
 {
     public const string Dhcp = "sfc600-0042|dhcp|192.168.100.10|255.255.255.0|192.168.100.1";
 
-    /// <summary>The panel stand-in, then the device service; the first frame of file data arrives damaged.</summary>
+    /// <summary>The panel stand-in, then the device service; with garble the first frame of file data arrives damaged.</summary>
     public class Started : IDisposable
     {
         public PanelStandIn Panel { get; } = new();
         public DeviceService Device { get; }
 
-        public Started(string netinfo, int rootPartition = 3, string imager = "{\"SerialNumber\":\"0000\",\"SizeX\":254000,\"SizeY\":619760}")
+        public Started(string netinfo, int rootPartition = 3, string imager = "{\"SerialNumber\":\"0000\",\"SizeX\":254000,\"SizeY\":619760}", bool garble = false)
         {
-            Panel.Send("garble 1");
+            if (garble)
+                Panel.Send("garble 1");
             Device = new(new() { ["TouchDisplayConfig.json"] = PanelStandIn.Config, ["ImagerConfig.json"] = imager }, rootPartition,
                 new() { ["SFC_STUB_STATE"] = ProgramProcess.NewStubState(netinfo) });
         }
@@ -104,7 +105,7 @@ public class TouchPanelTests : IClassFixture<TouchPanelTests.Recover>
     private readonly PanelStandIn _panel;
     private readonly DeviceService _device;
 
-    public sealed class Recover() : Started(Dhcp);
+    public sealed class Recover() : Started(Dhcp, garble: true);
 
     public TouchPanelTests(Recover started)
     {
