@@ -14,11 +14,16 @@ what="$1"; shift || true
 case "$what" in
     device)
         dotnet build "$top/001_OBNELINScanfieldCalibratorDevice" -c $cfg -v q -nologo >&2
-        # No panel stand-in yet: "null" leaves it out, as SFC.Init allows. The temperature
-        # config, when absent, is written with the TLog20 type: start the tlog20 stand-in first.
-        [ -f /home/sfc/Configs/TouchDisplayConfig.json ] || echo '{"TouchDisplay":null,"TouchDisplayPort":"/dev/ttyACM0"}' > /home/sfc/Configs/TouchDisplayConfig.json
+        # The stand-ins of the temperature logger and the touch panel, unless their ports exist;
+        # they end with the service (this shell's PID once exec has made it the service).
+        if [ ! -e /dev/ttyUSB0 ]; then
+            python3 "$top/stubs/tlog20/tlog20.py" ${SFC_SENSORS:-28FF641E8A16=21.5 28FF0A2B3C4D=23.75 28FF99887766=19} </dev/null &
+            tlog20=$!; (while kill -0 $$ 2>/dev/null; do sleep 1; done; kill $tlog20) &
+        fi
+        [ -e /dev/ttyACM0 ] || python3 "$top/stubs/panel/panel.py" --port /dev/ttyACM0 --dir /tmp/sfc-panel &
+        while [ ! -e /dev/ttyUSB0 ] || [ ! -e /dev/ttyACM0 ]; do sleep 0.1; done
         cd "$top/001_OBNELINScanfieldCalibratorDevice/bin/$cfg/net10.0"
-        exec dotnet OBNELIN.ScanfieldCalibrator.Device.dll "$@" ;;
+        exec with-cmdline dotnet OBNELIN.ScanfieldCalibrator.Device.dll "$@" ;;
     discovery)
         dotnet build "$top/004_OBNELINScanfieldCalibratorDevice" -c $cfg -v q -nologo >&2
         exec dotnet "$top/004_OBNELINScanfieldCalibratorDevice/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer.dll" "$@" ;;
