@@ -20,7 +20,9 @@ case "$what" in
             python3 "$top/stubs/tlog20/tlog20.py" ${SFC_SENSORS:-28FF641E8A16=21.5 28FF0A2B3C4D=23.75 28FF99887766=19} </dev/null &
             tlog20=$!; (while kill -0 $$ 2>/dev/null; do sleep 1; done; kill $tlog20) &
         fi
-        [ -e /dev/ttyACM0 ] || python3 "$top/stubs/panel/panel.py" --port /dev/ttyACM0 --dir /tmp/sfc-panel &
+        if [ ! -e /dev/ttyACM0 ]; then
+            python3 "$top/stubs/panel/panel.py" --port /dev/ttyACM0 --dir /tmp/sfc-panel &
+        fi
         while [ ! -e /dev/ttyUSB0 ] || [ ! -e /dev/ttyACM0 ]; do sleep 0.1; done
         cd "$top/001_OBNELINScanfieldCalibratorDevice/bin/$cfg/net10.0"
         exec with-cmdline dotnet OBNELIN.ScanfieldCalibrator.Device.dll "$@" ;;

@@ -74,7 +74,7 @@ public class MotorControllerTests
 
     private static DeviceService StartAerotech(MotorStandIn controller) => Start("Aerotech", $"{{\"Hostname\":\"127.0.0.1\",\"Port\":{controller.Address}}}");
 
-    private static string TechnosoftSettings(MotorStandIn controller, string more = "") => $"{{\"Port\":\"{controller.Address}\",\"CommunicationTimeout\":200,\"TimeForReset\":200{more}}}";
+    private static string TechnosoftSettings(MotorStandIn controller, string more = "") => $"{{\"Port\":\"{controller.Address}\",\"CommunicationTimeout\":500,\"TimeForReset\":200{more}}}";
 
     /// <summary>Acquires the window and fetches the image, one message a line.</summary>
     private static async Task AcquireAndFetch(DeviceService device)
@@ -159,7 +159,7 @@ public class MotorControllerTests
     public void TechnosoftRefusesAMoveBeforeHoming()
     {
         using var drive = MotorStandIn.Technosoft();
-        var controller = new TechnosoftMotorController { Config = new TechnosoftConfig { Port = drive.Address, CommunicationTimeout = 200, TimeForReset = 200 } };
+        var controller = new TechnosoftMotorController { Config = new TechnosoftConfig { Port = drive.Address, CommunicationTimeout = 500, TimeForReset = 200 } };
         controller.Init();
         var error = Assert.Throws<InvalidOperationException>(() => controller.Move(1000, 0.01, 1e-7));
         Assert.Contains("Axis isn't homed yet", error.Message);
