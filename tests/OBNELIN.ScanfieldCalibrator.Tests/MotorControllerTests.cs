@@ -25,8 +25,7 @@ public sealed class MotorStandIn : IDisposable
         _process = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(ProgramProcess.RepoRoot, "stubs", script)} {arguments}") { RedirectStandardOutput = true, UseShellExecute = false })!;
         _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
         _process.BeginOutputReadLine();
-        while (!Output.StartsWith("listening on ") || !Output.Contains('\n'))
-            Thread.Sleep(20);
+        ProgramProcess.WaitUntil(() => Output.StartsWith("listening on ") && Output.Contains('\n'), 30000);
         Address = Output.Split('\n')[0].Replace("listening on ", "");
     }
 

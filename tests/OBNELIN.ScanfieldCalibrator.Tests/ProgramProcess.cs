@@ -63,19 +63,18 @@ public sealed class ProgramProcess : IDisposable
 
     public bool WaitForOutput(string text, int timeoutMs = 30000)
     {
+        if (WaitUntil(() => Output.Contains(text) || _process.HasExited, timeoutMs) && _process.HasExited)
+            _process.WaitForExit(); // waits until the output is read, too
+        return Output.Contains(text);
+    }
+
+    /// <summary>Polls the condition until it holds or the time is up; returns whether it holds.</summary>
+    public static bool WaitUntil(Func<bool> condition, int timeoutMs)
+    {
         var watch = Stopwatch.StartNew();
-        while (watch.ElapsedMilliseconds < timeoutMs)
-        {
-            if (Output.Contains(text))
-                return true;
-            if (_process.HasExited)
-            {
-                _process.WaitForExit(); // waits until the output is read, too
-                return Output.Contains(text);
-            }
+        while (!condition() && watch.ElapsedMilliseconds < timeoutMs)
             Thread.Sleep(50);
-        }
-        return false;
+        return condition();
     }
 
     public bool WaitForExit(int timeoutMs) => _process.WaitForExit(timeoutMs);

@@ -20,8 +20,7 @@ public class TemperatureTests
         {
             File.Delete("/dev/ttyUSB0"); // a link left by a killed run
             _process = Process.Start(new ProcessStartInfo("python3", $"{ProgramProcess.RepoRoot}/stubs/tlog20/tlog20.py {string.Join(' ', sensors)}") { RedirectStandardInput = true })!;
-            for (int i = 0; i < 100 && !File.Exists("/dev/ttyUSB0"); i++)
-                Thread.Sleep(50);
+            ProgramProcess.WaitUntil(() => File.Exists("/dev/ttyUSB0"), 5000);
         }
 
         public void Set(string sensor) => _process.StandardInput.WriteLine(sensor);
@@ -63,9 +62,7 @@ public class TemperatureTests
             Thread.Sleep(1000);
             Assert.Equal(new[] { 21.5, 0, 23.75 }, (await Acquire()).Temperatures);
 
-            var watch = Stopwatch.StartNew();
-            while (!TemperatureLog().EndsWith(" 21.50 0.00 23.75") && watch.ElapsedMilliseconds < 65000)
-                Thread.Sleep(500);
+            ProgramProcess.WaitUntil(() => TemperatureLog().EndsWith(" 21.50 0.00 23.75"), 65000);
             Assert.EndsWith(" 21.50 0.00 23.75", TemperatureLog());
         }
         finally
@@ -140,14 +137,8 @@ public class TemperatureTests
         private void Wait()
         {
             _screens++;
-            var watch = Stopwatch.StartNew();
-            string[] parts;
-            while ((parts = _process.Output.Split(Prompt)).Length <= _screens)
-            {
-                Assert.True(watch.ElapsedMilliseconds < 20000, _process.Output);
-                Thread.Sleep(50);
-            }
-            Screen = parts[_screens - 1];
+            Assert.True(ProgramProcess.WaitUntil(() => _process.Output.Split(Prompt).Length > _screens, 20000), _process.Output);
+            Screen = _process.Output.Split(Prompt)[_screens - 1];
         }
 
         public void Dispose() => _process.Dispose();

@@ -35,19 +35,13 @@ public sealed class PanelStandIn : IDisposable
         pipe.Write(Encoding.UTF8.GetBytes(line + "\n"));
     }
 
-    public bool WaitFor(string text, int timeoutMs = 10000)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!Screen.Contains(text) && watch.ElapsedMilliseconds < timeoutMs)
-            Thread.Sleep(50);
-        return Screen.Contains(text);
-    }
+    public bool WaitFor(string text, int timeoutMs = 10000) => ProgramProcess.WaitUntil(() => Screen.Contains(text), timeoutMs);
 
     /// <summary>The ID of the shown item of that kind and text that takes input (enabled button, edit field with focus).</summary>
     public int Id(string kind, string text)
     {
         var pattern = new Regex($"^(\\d+) {kind} \"{Regex.Escape(text)}\"{(kind == "edit" ? " focus" : "")}$", RegexOptions.Multiline);
-        Assert.True(WaitFor(() => pattern.IsMatch(Screen)), $"no {kind} \"{text}\" on\n{Screen}");
+        Assert.True(ProgramProcess.WaitUntil(() => pattern.IsMatch(Screen), 10000), $"no {kind} \"{text}\" on\n{Screen}");
         return int.Parse(pattern.Match(Screen).Groups[1].Value);
     }
 
@@ -57,14 +51,6 @@ public sealed class PanelStandIn : IDisposable
 
     /// <summary>Lets Save finish reading the fields back: a touch queued meanwhile would be taken as the answer.</summary>
     public static void Settle() => Thread.Sleep(1000);
-
-    private static bool WaitFor(Func<bool> condition)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition() && watch.ElapsedMilliseconds < 10000)
-            Thread.Sleep(50);
-        return condition();
-    }
 
     public void Dispose()
     {
