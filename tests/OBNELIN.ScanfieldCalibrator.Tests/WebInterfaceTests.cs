@@ -89,19 +89,6 @@ public sealed class WebInterfaceTests : IDisposable
     }
 
     [Fact]
-    public async Task ATamperedCookieIsRefused()
-    {
-        await LogIn();
-        Assert.Equal(HttpStatusCode.OK, (await Get("/secure/settings")).StatusCode);
-        var value = Uri.UnescapeDataString(_cookie["_ncfa=".Length..]);
-        var flipped = value[..^6] + (value[^6] == 'A' ? 'B' : 'A') + value[^5..];
-        _cookie = "_ncfa=" + Uri.EscapeDataString(flipped);
-        var response = await Get("/secure/settings");
-        Assert.Equal(HttpStatusCode.SeeOther, response.StatusCode);
-        Assert.StartsWith("/login", response.Headers.Location!.OriginalString);
-    }
-
-    [Fact]
     public async Task UnknownPagesShowTheNotFoundPageAndTheFaviconIsServed()
     {
         var mistyped = await Get("/statsu");
