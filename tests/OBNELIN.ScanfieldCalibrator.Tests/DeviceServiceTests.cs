@@ -124,12 +124,12 @@ public class DeviceServiceTests : IClassFixture<DeviceServiceTests.Recover>
 public class DeviceServiceStartTests
 {
     [Fact]
-    public void ServesAfterHomingAndEndsOnSigterm()
+    public async Task ServesAfterHomingAndEndsOnSigterm()
     {
         var device = new DeviceService();
         Assert.Contains("RPC server started", device.Process.Output);
         Assert.Equal("Welcome Mr./Mrs. X", device.Client.SayHello(new HelloRequest { Name = "X" }).Message);
-        device.Channel.ShutdownAsync().Wait();
+        await device.Channel.ShutdownAsync();
         Assert.Equal(0, device.Process.Stop());
         Assert.Contains("Imager has shut down gracefully", device.Process.Output);
         Assert.Contains("Terminating SFC. Bye", device.Process.Output);
