@@ -135,12 +135,13 @@ namespace OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer
             IPAddress multicastAddress = (af == AddressFamily.InterNetworkV6 ?
                                     _multicastV6AddrLinkLocal : _multicastV4Addr);
 
+            UdpClient uc = null;
             try
             {
                 var nicAddr = GetLocalAddress(nic, af);
                 if (nicAddr != null)
                 {
-                    var uc = new UdpClient(af);
+                    uc = new UdpClient(af);
                     uc.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
                     // Every interface binds the same wildcard address and port 1900, so several
                     // sockets per family must be allowed to share it.
@@ -199,6 +200,7 @@ namespace OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer
             {
                 Console.WriteLine("makeUdpServerInfo() caught ...");
                 Console.WriteLine(e);
+                uc?.Close();
             }
             return null;
         }
@@ -371,6 +373,7 @@ namespace OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer
             {
                 Console.WriteLine("[{0}] Responder.Run() caught ...", Task.CurrentId);
                 Console.WriteLine("{0}", e);
+                udpClient.Close();
             }
             
             // Any exception, including a socket error, ends only this one listener; the other
