@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml.Linq;
 using Xunit;
 
 namespace OBNELIN.ScanfieldCalibrator.Tests;
@@ -162,16 +165,25 @@ public sealed class WebInterfaceTests : IDisposable
         Assert.Contains("/sbin/shutdown -r now", File.ReadAllText(Path.Combine(_web.StubState, "reboot-requests")));
     }
 
+    private static string Stored(string key)
+        => XDocument.Load(UserFile).Descendants("add").Single(e => (string)e.Attribute("key") == key).Attribute("value")!.Value;
+
+    /// <summary>The weak form: Base64 of one SHA-512 pass over the password and the file's salt.</summary>
+    private static string SingleSha512(string password)
+        => Convert.ToBase64String(SHA512.HashData([.. Encoding.UTF8.GetBytes(password), .. Convert.FromBase64String(Stored("salt"))]));
+
     [Fact]
     public async Task ChangePasswordNeedsTheOldOneAndReplacesIt()
     {
         await LogIn();
+        Assert.NotEqual(SingleSha512("sfc600"), Stored("admin"));
         Assert.Contains("Wrong old password", await Text(await Post("/secure/changePwd", ("OldPwd", "wrong"), ("NewPwd", "secret2"))));
         var changed = await Post("/secure/changePwd", ("OldPwd", "sfc600"), ("NewPwd", "secret2"));
         Assert.Equal("/login", changed.Headers.Location!.OriginalString);
 
         Assert.Equal(HttpStatusCode.OK, (await LogIn("sfc600")).StatusCode);
         Assert.Equal(HttpStatusCode.SeeOther, (await LogIn("secret2")).StatusCode);
+        Assert.NotEqual(SingleSha512("secret2"), Stored("admin"));
     }
 
     [Fact]

@@ -31,7 +31,8 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
                 {
                     // The image is loaded from disk on every read of this property, so a missing
                     // Content/favicon.png throws at that point rather than at start-up.
-                    Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "favicon.png")).Save(stream, ImageFormat.Png);
+                    using (var image = Image.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Content", "favicon.png")))
+                        image.Save(stream, ImageFormat.Png);
                     return stream.ToArray();
                 }
             }

@@ -54,7 +54,7 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
         
         private static string ExecuteShellCmd(string cmd)
         {
-            Process proc = new Process
+            using Process proc = new Process
             {
                 StartInfo =
                 {

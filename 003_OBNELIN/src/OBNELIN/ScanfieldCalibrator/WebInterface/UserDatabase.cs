@@ -18,6 +18,8 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
         private const string _fallbackConfig = "/opt/OBNELIN/Webinterface/user.config";
 
         private static byte[] _salt = null;
+
+        private const int _iterations = 210000;
         
         /// <summary>
         /// Each entry is user name, hash text and a login Guid; the Guids are new on every reload,
@@ -62,19 +64,21 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
                         {
                             if (el.Key != "salt")
                             {
-                                // With a salt present the stored value is Base64 of the hash, and
-                                // it is kept as the UTF-8 string of those bytes to match
-                                // ValidateUser.
-                                if (foundSalt) _users.Add(new Tuple<string, string, Guid>(el.Key, Encoding.UTF8.GetString(Convert.FromBase64String(el.Value)), Guid.NewGuid()));
+                                // With a salt present the stored value is a PBKDF2 text, kept as
+                                // it is, or (older files) Base64 of a single SHA-512 hash, kept as
+                                // the UTF-8 string of those bytes to match ValidateUser.
+                                if (foundSalt && !el.Value.StartsWith("PBKDF2$")) _users.Add(new Tuple<string, string, Guid>(el.Key, Encoding.UTF8.GetString(Convert.FromBase64String(el.Value)), Guid.NewGuid()));
                                 else _users.Add(new Tuple<string, string, Guid>(el.Key, el.Value, Guid.NewGuid()));
                             }
                         }
 
                         // Without a salt the stored values are treated as plain passwords and
-                        // hashed in place, and the list built from them is left in memory.
+                        // hashed in place; the list built from them is dropped, so the next pass
+                        // reads the hashes.
                         if (!foundSalt && _users.Count > 0)
                         {
                             GenerateSalt(appConfig);
+                            _users.Clear();
                         }
 
                         if (foundSalt) break;
@@ -127,7 +131,8 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
 
         /// <summary>
         /// The new salt is saved first so that the file always has a salt before its values become
-        /// hashes; a crash in between leaves plain passwords under a salt.
+        /// hashes; a crash in between leaves plain passwords under a salt. The salt marks the values
+        /// as hashed and checks the older single SHA-512 hashes; each new hash has a salt of its own.
         /// </summary>
         private static void GenerateSalt(Configuration config)
         {
@@ -145,30 +150,10 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
 
                 foreach (KeyValueConfigurationElement el in appSettings)
                 {
-                    // Hash password with new salt
+                    // Hash password with a salt of its own
                     if (el.Key != "salt")
                     {
-                        var pwbytes = Encoding.UTF8.GetBytes(el.Value);
-
-                        // Hash input is password bytes then salt bytes, e.g. a 4-byte password and
-                        // the 40-byte salt give 44 bytes to SHA-512.
-                        var mixedbytes = new byte[pwbytes.Length + saltbytes.Length];
-                        for (int n = 0; n < pwbytes.Length; n++)
-                        {
-                            mixedbytes[n] = pwbytes[n];
-                        }
-                        for (int n = 0; n < saltbytes.Length; n++)
-                        {
-                            mixedbytes[pwbytes.Length + n] = saltbytes[n];
-                        }
-
-                        byte[] hash = null;
-                        using (var sha512 = new SHA512Managed())
-                        {
-                            hash = sha512.ComputeHash(mixedbytes);
-                        }
-                        if (hash != null)
-                            config.AppSettings.Settings[el.Key].Value = Convert.ToBase64String(hash);
+                        config.AppSettings.Settings[el.Key].Value = HashPassword(el.Value);
                     }
                 }
 
@@ -183,9 +168,32 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
             }
         }
 
+        /// <summary>
+        /// Salted PBKDF2 (HMAC-SHA512) of a password, stored as "PBKDF2$iterations$salt$hash" with
+        /// salt and hash in Base64.
+        /// </summary>
+        private static string HashPassword(string password)
+        {
+            var saltbytes = RandomNumberGenerator.GetBytes(16);
+            var hash = Rfc2898DeriveBytes.Pbkdf2(password, saltbytes, _iterations, HashAlgorithmName.SHA512, 64);
+            return $"PBKDF2${_iterations}${Convert.ToBase64String(saltbytes)}${Convert.ToBase64String(hash)}";
+        }
+
+        /// <summary>
+        /// True when the stored text is a PBKDF2 text of HashPassword and the password gives its hash.
+        /// </summary>
+        private static bool MatchesPbkdf2(string stored, string password)
+        {
+            var parts = stored.Split('$');
+            if (parts.Length != 4 || parts[0] != "PBKDF2") return false;
+            var hash = Convert.FromBase64String(parts[3]);
+            return CryptographicOperations.FixedTimeEquals(hash, Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[2]), int.Parse(parts[1]), HashAlgorithmName.SHA512, hash.Length));
+        }
+
         public ClaimsPrincipal GetUserFromIdentifier(Guid identifier, NancyContext context)
         {
-            var n = _users.FirstOrDefault((Tuple<string, string, Guid> u) => u.Item3 == identifier);
+            Tuple<string, string, Guid> n;
+            lock (_users) n = _users.FirstOrDefault((Tuple<string, string, Guid> u) => u.Item3 == identifier);
 
             if (n != null)
             {
@@ -219,10 +227,12 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
             }
 
             Tuple<string, string, Guid> us = null;
-            // Compares against the hash decoded as UTF-8 text, the same form ReadUsers keeps, so
-            // the two sides must be built the same way.
-            us = _users.Where((Tuple<string, string, Guid> u) => u.Item1 == username && u.Item2 == Encoding.UTF8.GetString(hash)).FirstOrDefault();
+            // An older single SHA-512 hash compares against the hash decoded as UTF-8 text, the same
+            // form ReadUsers keeps, so the two sides must be built the same way.
+            lock (_users) us = _users.Where((Tuple<string, string, Guid> u) => u.Item1 == username && (u.Item2 == Encoding.UTF8.GetString(hash) || MatchesPbkdf2(u.Item2, password))).FirstOrDefault();
             if (us == null) return null;
+            // An older hash is rewritten as PBKDF2; that reloads the users, so look the user up again.
+            if (!us.Item2.StartsWith("PBKDF2$") && ChangePassword(username, password)) return ValidateUser(username, password);
             Console.WriteLine($"ValidateUser: {username} -> {us.Item3}");
             return us.Item3;
         }
@@ -233,38 +243,22 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
 
             try
             {
-                var pwbytes = Encoding.UTF8.GetBytes(password);
-
-                var mixedbytes = new byte[pwbytes.Length + _salt.Length];
-                for (int n = 0; n < pwbytes.Length; n++)
-                {
-                    mixedbytes[n] = pwbytes[n];
-                }
-                for (int n = 0; n < _salt.Length; n++)
-                {
-                    mixedbytes[pwbytes.Length + n] = _salt[n];
-                }
-
-                byte[] hash = null;
-                using (var sha512 = new SHA512Managed())
-                {
-                    hash = sha512.ComputeHash(mixedbytes);
-                }
-
                 var appConfig = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = UserDatabaseName }, ConfigurationUserLevel.None);
                 var config = appConfig.AppSettings.Settings;
                 // Throws for a user name not in the file, and the catch then returns false.
-                if (hash != null)
-                    config[username].Value = Convert.ToBase64String(hash);
+                config[username].Value = HashPassword(password);
 
                 appConfig.Save(ConfigurationSaveMode.Minimal);
                 ConfigurationManager.RefreshSection("appSettings");
 
                 // Clearing forces Init to reload, which gives every user a new Guid and logs out
                 // all sessions.
-                _users.Clear();
+                lock (_users)
+                {
+                    _users.Clear();
 
-                Init();
+                    Init();
+                }
 
                 return true;
 

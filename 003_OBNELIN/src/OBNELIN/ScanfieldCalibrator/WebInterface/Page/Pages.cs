@@ -35,7 +35,7 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 			{
 				try
 				{
-					System.Diagnostics.Process process = new System.Diagnostics.Process()
+					using System.Diagnostics.Process process = new System.Diagnostics.Process()
 					{
 						StartInfo = new System.Diagnostics.ProcessStartInfo
 						{
@@ -98,7 +98,7 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 			{
 				// The active tab gets class "active" and an href of "#", so clicking it does not
 				// reload the page; the match ignores case.
-				nav.AppendFormat( "<li {0}><a href=\"/secure/{1}\" title=\"{2}\">{2}</a></li>", pageName.Equals( item, StringComparison.OrdinalIgnoreCase ) ? "class=\"active\"" : "", pageName.Equals( item, StringComparison.OrdinalIgnoreCase ) ? "#" : item, item.ToUpper() );
+				nav.AppendFormat( "<li {0}><a href=\"{1}\" title=\"{2}\">{2}</a></li>", pageName.Equals( item, StringComparison.OrdinalIgnoreCase ) ? "class=\"active\"" : "", pageName.Equals( item, StringComparison.OrdinalIgnoreCase ) ? "#" : "/secure/" + item, item.ToUpper() );
 				nav.AppendLine();
 			}
 

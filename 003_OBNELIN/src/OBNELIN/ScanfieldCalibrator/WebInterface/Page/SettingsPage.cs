@@ -55,9 +55,8 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 			{
 				zones.Add( z.Id );
 			}
-			// UTC is added explicitly; a system list that already holds it ends up with a
-			// duplicate option.
-			zones.Add( TimeZoneInfo.Utc.Id );
+			// UTC is added explicitly unless the system list already holds it.
+			if ( !zones.Contains( TimeZoneInfo.Utc.Id ) ) zones.Add( TimeZoneInfo.Utc.Id );
 			zones.Sort();
 
 			string timezone = SystemSettings.GetTimeZone();

@@ -83,9 +83,9 @@ internal class StatusPage
                     i < ifName.Count;
                     i++)
                 {
-                    // This is a prefix match with no break. When several names prefix the line,
-                    // the last matching index in ifName wins.
-                    if (nicLine.StartsWith(value: ifName[index: i]))
+                    // The name must be followed by ':' or a space, so "eth0" does not take the
+                    // header of "eth0.100"; an alias header such as "eth0:1" stays with "eth0".
+                    if (nicLine.StartsWith(value: ifName[index: i] + ":") || nicLine.StartsWith(value: ifName[index: i] + " "))
                     {
                         currentIndex = i;
                     }
@@ -352,7 +352,7 @@ internal class StatusPage
 
     private static string GetCommandOutput(string command, string args = null)
     {
-        Process p = new Process();
+        using Process p = new Process();
         p.StartInfo.UseShellExecute = false;
         p.StartInfo.RedirectStandardOutput = true;
 
