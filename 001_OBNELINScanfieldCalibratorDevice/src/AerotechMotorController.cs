@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 
@@ -28,7 +29,7 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
     /// characters cannot fit together with its newline and will overflow.
     /// </summary>
     private readonly byte[] _buffer = new byte[100];
-    private readonly CancellationTokenSource _cancellation = new();
+    private CancellationTokenSource _cancellation = new();
     /// <summary>
     /// Serialises whole request/response exchanges on the socket; it is recursive so that a group
     /// of commands can be held together under one outer lock.
@@ -45,7 +46,8 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
     private readonly AutoResetEvent _startMotion = new(false);
 
     /// <summary>
-    /// Manual-reset, so every waiter sees completion until the next request resets it.
+    /// Manual-reset, so every waiter sees completion until the next request or the wait that
+    /// reports it resets it.
     /// </summary>
     private readonly ManualResetEvent _motionDone = new(false);
     private TcpClient? _client;
@@ -571,6 +573,8 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
         // completes.
         CurrentPosition = 0;
 
+        // A fresh cancellation source per Init, since Shutdown leaves the last one cancelled.
+        _cancellation = new();
         _motionThread = new Thread(ExecuteMotion)
         {
             Name = $"Aerotech Motion Thread"
@@ -590,7 +594,7 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
         // cancellation.
         if (_motionThread != null && !_motionThread.Join(5 * 10000))
         {
-            _motionThread.Abort();
+            _motionThread.Interrupt();
             _motionThread.Join(5 * 10000);
 
             _motionThread = null;
@@ -744,10 +748,10 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
                     {
                         // Scales the mm-based acceleration by 1e9 for the controller's ramp units.
                         // Example: 0.5 gives RAMP RATE 500000000.
-                        SendCommand($"RAMP RATE {1_000_000_000 * acceleration}");
+                        SendCommand(string.Create(CultureInfo.InvariantCulture, $"RAMP RATE {1_000_000_000 * acceleration}"));
                         // Position is converted from µm to mm and velocity is multiplied by 1000.
                         // Example: position 25000 and velocity 10 give D 25 F 10000.
-                        SendCommand($"MOVEABS D {0.001 * position} F {1000 * velocity}");       // [mm]    -> [m]
+                        SendCommand(string.Create(CultureInfo.InvariantCulture, $"MOVEABS D {0.001 * position} F {1000 * velocity}"));       // [mm]    -> [m]
                     }
                     // The target is recorded as reached only after the controller acknowledges the
                     // move; a failed move leaves the previous value.
@@ -835,7 +839,7 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
     public double GetRealPitch(double pitch)
     {
         // CountsPerUnit is read as counts per mm, and pitch is taken in µm.
-        var countsPerUnitParameter = double.Parse(SendCommand($"GETPARM({(int) Parameter.CountsPerUnit})"));       // Ticks per mm
+        var countsPerUnitParameter = double.Parse(SendCommand($"GETPARM({(int) Parameter.CountsPerUnit})"), CultureInfo.InvariantCulture);       // Ticks per mm
         var pitchInTicks = 0.001 * pitch * countsPerUnitParameter;
         _logger.Debug("Pitch={0} Ticks={1} Ticks (Rounded)={2} Ticks/mm={3}", pitch, pitchInTicks, Math.Round(pitchInTicks), countsPerUnitParameter);
         // Snaps the pitch to a whole number of encoder counts. Example: 10 µm at 1000 counts/mm
@@ -850,14 +854,14 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
         // pulse setup.
         using (new ControllerWriteLock(this))
         {
-            var countsPerUnitParameter = double.Parse(SendCommand($"GETPARM({(int) Parameter.CountsPerUnit})"));       // Ticks per mm
+            var countsPerUnitParameter = double.Parse(SendCommand($"GETPARM({(int) Parameter.CountsPerUnit})"), CultureInfo.InvariantCulture);       // Ticks per mm
             var pitchInTicks = 0.001 * pitch * countsPerUnitParameter;
 
             SendCommand("PSOCONTROL RESET");
             SendCommand("PSOTRACK INPUT 1");
-            // The distance is sent unrounded, so it can differ from the value GetRealPitch
-            // reports.
-            SendCommand($"PSODISTANCE FIXED {pitchInTicks}");
+            // The distance is rounded to whole counts as in GetRealPitch, so the pulses match the
+            // pitch it reports.
+            SendCommand($"PSODISTANCE FIXED {Math.Round(pitchInTicks)}");
             // Pulse of 100 µs total time and 50 µs on-time.
             SendCommand($"PSOPULSE TIME {/* μs */100}, {/* μs */50}");
             SendCommand("PSOOUTPUT PULSE");
@@ -882,9 +886,9 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
     public void WaitUntilDone(int timeout)
     {
         _logger.Debug("Wait Until Done: Timeout={0}", timeout);
-        // Returns at once when nothing is queued, so an error from an earlier, already finished
-        // request is not rethrown here.
-        if (!IsBusy) return;
+        // Returns at once when nothing is queued and no finished request is left to report, so an
+        // error from an earlier, already reported request is not rethrown here.
+        if (!IsBusy && !_motionDone.WaitOne(0)) return;
 
         var result = WaitHandle.WaitAny(new WaitHandle[] {_motionDone}, timeout);
         if (result == WaitHandle.WaitTimeout)
@@ -896,6 +900,8 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
 
         using (new DeviceWriteLock(this))
         {
+            // The request is reported once; a later wait without a new request returns at once.
+            _motionDone.Reset();
             if (_exception != null)
             {
                 // Rethrows the failure from the motion thread on the caller's thread; the stored
@@ -904,7 +910,7 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
             }
 
             // PFBKPROG is read in mm and scaled to µm, so the tolerance of 10 is in µm.
-            var actualPosition = Convert.ToDouble(SendCommand("PFBKPROG")) * 1000;
+            var actualPosition = Convert.ToDouble(SendCommand("PFBKPROG"), CultureInfo.InvariantCulture) * 1000;
             if (Math.Abs(actualPosition - CurrentPosition) > 10)
             {
                 var message = $"Required position {CurrentPosition} not reached, actual position {actualPosition}!";

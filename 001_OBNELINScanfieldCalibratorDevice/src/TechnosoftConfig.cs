@@ -19,10 +19,19 @@ public class TechnosoftConfig
     public int CommunicationTimeout { get; set; } = 1000;
     public int TimeForReset { get; set; } = 3000;
     /// <summary>
-    /// Axis ID is read in the constructor to build the query op codes, so changing it later leaves
-    /// the dictionary unchanged.
+    /// Axis ID is read in the constructor to build the query op codes, and setting it later (as an
+    /// initializer or the settings file does) puts the new ID into them.
     /// </summary>
-    public byte AxisID { get; set; } = 0xFF;
+    public byte AxisID
+    {
+        get;
+        set
+        {
+            field = value;
+            foreach (var name in new[] { "?APOS", "?SRL", "?SRH" })
+                operationDictionary[name] = operationDictionary[name] with { OpCodeWide = operationDictionary[name].OpCodeWide & ~0xFF00000L | (uint)(value << 20) };
+        }
+    } = 0xFF;
 
     /// <summary>
     /// Default stage parameters; the shown code gives no units beyond their names.
@@ -77,8 +86,8 @@ public class TechnosoftConfig
     }
 
     /// <summary>
-    /// Static but rebuilt by every constructor call, so the last TechnosoftConfig created decides
-    /// the axis ID baked into the query codes for all users.
+    /// Static but rebuilt by every constructor call, so the last TechnosoftConfig created or given
+    /// an axis ID decides the axis ID in the query codes for all users.
     /// </summary>
     public static Dictionary<string, Operation> operationDictionary;
 

@@ -200,6 +200,11 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             WaitForEvent(_receivedStatus, "Couldn't receive the low bytes of the status register");
             Send("?SRH");
             WaitForEvent(_receivedStatus, "Couldn't receive the high bytes of the status register");
+
+            // A fault triggers recovery here, not on the receiver thread, since recovery sends
+            // commands and waits for the acknowledgements that only the receiver thread reads.
+            if (IsBitSet(_statusRegisterHigh[0], (int) HighRegisterBits.Fault))
+                RecoverFromFault();
         }
 
         /// <summary>
@@ -296,6 +301,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     // It doesn't matter if this fails at this point
                 }
 
+            if (_serialPort == null) return;
             // Closing the port ends the receiver loop, which polls IsOpen.
             if (_serialPort.IsOpen) _serialPort.Close();
             _serialPort.DataReceived -= DataReceivedHandler;
@@ -663,7 +669,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                                        Config.EncoderResolution;
                     break;
                 case TechnosoftConfig.UnitType.Acceleration:
-                    // Get the acceleration in um/sec2 and transform it into encoder units
+                    // Get the acceleration, given in um/us2 (as the Aerotech ramp takes it), in m/sec2 and transform it into encoder units
                     value *= 1.0e+6;
                     conversionFactor = value * Math.Pow(Config.SlowLoopSamplingPeriod, 2) *
                                        Config.EncoderInterpolationLevel / Config.EncoderResolution;
@@ -815,19 +821,18 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                         data = (data << 16) | (int) ((uint) data >> 16); // Used if the register holds only the 16 high bits
                         break;
                     case TechnosoftConfig.DataType.Decimal:
-                        int intPart = (int) (double) parameter;
-                        // parameter % 1 extracts the fractional part of the double, which is multiplied with 2^16
-                        // to obtain the 16 bits integer which is the decimal part in fixed-point notation (the decimal point is "fixed" before the last 16 bits)
-                        // finally, the decimal part is moved to the first 16 bits, and the integer part is added to the last 16 bits
-                        data = (int) Math.Round((double) parameter % 1 * 65535) << 16 | intPart;
+                        int fixedPoint = (int) Math.Round((double) parameter * 65536);
+                        // the parameter is multiplied with 2^16 to obtain it in fixed-point notation (the decimal point is "fixed" before the last 16 bits)
+                        // finally, the decimal part is moved to the first 16 bits, and the integer part to the last 16 bits, as in the swap above
+                        data = fixedPoint << 16 | (int) ((uint) fixedPoint >> 16);
                         break;
                     default:
                         throw new ArgumentException($"Unknown parameter type {op.DataType}");
                 }
 
                 // IntegerU sends only the top 16 bits, which after the swap hold the low word of
-                // the value.
-                AddData(data, 0, op.DataType == TechnosoftConfig.DataType.IntegerU);
+                // the value. The data follows the opcode, which a wide opcode makes 4 bytes longer.
+                AddData(data, op.OpCodeWide == 0 ? 0 : _sizeOfOpCodeWide - _sizeOfOpCode, op.DataType == TechnosoftConfig.DataType.IntegerU);
             }
 
             AppendChecksum();
@@ -908,9 +913,10 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             // Resync with the remote
             while (!_isSynchronized)
             {
-                // Resync only sends; _isSynchronized is set by the receiver thread when the
-                // controller echoes the byte. All 16 bytes may be sent before a reply arrives.
+                // _isSynchronized is set by the receiver thread when the controller echoes the
+                // byte, so each byte gets a moment for the reply as in SynchronizeBaudrates.
                 SendByte(_resyncMessage);
+                Thread.Sleep(10);
                 attempt++;
                 if (attempt <= 15) continue;
 
@@ -918,6 +924,10 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                 return false;
             }
 
+            // The receiver drops what it holds one communication timeout after the echo; a message
+            // sent before then would lose its confirmation.
+            Thread.Sleep(Config.CommunicationTimeout);
+            WaitForEvent(_clearedBuffer, "Couldn't delete the received messages in time");
             return true;
         }
 
@@ -1021,11 +1031,6 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             {
                 _statusRegisterHigh[0] = _messageReceived[9];
                 _statusRegisterHigh[1] = _messageReceived[10];
-
-                // A fault triggers recovery from the receiver thread, which sends commands and
-                // waits for their acknowledgements.
-                if (IsBitSet(_statusRegisterHigh[0], (int) HighRegisterBits.Fault))
-                    RecoverFromFault();
             }
 
             _receivedStatus.Set();

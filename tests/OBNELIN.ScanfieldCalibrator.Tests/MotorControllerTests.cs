@@ -1,10 +1,13 @@
 extern alias device;
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using OBNELIN.ScanfieldCalibrator.Rpc;
 using Xunit;
+using AerotechConfig = device::OBNELIN.ScanfieldCalibrator.Device.AerotechConfig;
+using AerotechMotorController = device::OBNELIN.ScanfieldCalibrator.Device.AerotechMotorController;
 using TechnosoftConfig = device::OBNELIN.ScanfieldCalibrator.Device.TechnosoftConfig;
 using TechnosoftMotorController = device::OBNELIN.ScanfieldCalibrator.Device.TechnosoftMotorController;
 
@@ -117,6 +120,56 @@ public class MotorControllerTests
         Assert.Contains("Required position 22900 not reached, actual position 2285", error.Status.Detail);
     }
 
+    private static AerotechMotorController Aerotech(MotorStandIn controller) => new() { Config = new AerotechConfig { Hostname = "127.0.0.1", Port = int.Parse(controller.Address) } };
+
+    [Fact]
+    public void AerotechMovesUnderADecimalCommaCultureAfterASecondInit()
+    {
+        // 1000.5 counts per mm: a pitch of 42.33 µm is 42.35 counts, 42 whole ones.
+        using var stage = new MotorStandIn("aerotech/aerotech.py", "--port 0 --counts-per-unit 1000.5");
+        var controller = Aerotech(stage);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            controller.Init();
+            controller.Shutdown();
+            controller.Init();
+            controller.Home(0.01);
+            controller.WaitUntilDone(5000);
+            controller.Move(1500, 0.1, 1e-7);
+            controller.WaitUntilDone(5000);
+            Assert.Equal(42 / 1000.5 * 1000, controller.GetRealPitch(42.33));
+            controller.ConfigureTrigger(42.33);
+        }
+        finally
+        {
+            controller.Shutdown();
+            CultureInfo.CurrentCulture = culture;
+        }
+        stage.AssertSaw("MOVEABS D 1.5 F 100 -> %", "PFBKPROG -> %1.5", "PSODISTANCE FIXED 42 -> %");
+    }
+
+    [Fact]
+    public void AerotechReportsAMoveThatFailedBeforeTheWait()
+    {
+        using var stage = MotorStandIn.Aerotech();
+        var controller = Aerotech(stage);
+        controller.Init();
+        try
+        {
+            // The reset leaves the axis disabled, so the move fails at once, long before the wait.
+            controller.Reset();
+            controller.Move(1000, 0.1, 1e-7);
+            Thread.Sleep(500);
+            Assert.Contains("received FAULT", Assert.Throws<Exception>(() => controller.WaitUntilDone(1000)).Message);
+        }
+        finally
+        {
+            controller.Shutdown();
+        }
+    }
+
     [Fact]
     public async Task TechnosoftHomesScansAndTurnsTheAxisOffOnShutdown()
     {
@@ -158,8 +211,10 @@ public class MotorControllerTests
     public void TechnosoftRefusesAMoveBeforeHoming()
     {
         using var drive = MotorStandIn.Technosoft();
-        var controller = new TechnosoftMotorController { Config = new TechnosoftConfig { Port = drive.Address, CommunicationTimeout = 500, TimeForReset = 200 } };
+        var controller = new TechnosoftMotorController { Config = new TechnosoftConfig { Port = drive.Address, CommunicationTimeout = 500, TimeForReset = 200, AxisID = 1 } };
         controller.Init();
+        // The status queries name the axis that answers: 1 << 4 | 1.
+        Assert.Contains("?SR 0011090e", drive.Output);
         var error = Assert.Throws<InvalidOperationException>(() => controller.Move(1000, 0.01, 1e-7));
         Assert.Contains("Axis isn't homed yet", error.Message);
         controller.Shutdown();
