@@ -74,6 +74,8 @@ public class EAuniTFTTouchDisplay : ITouchDisplay
     /// </summary>
     public void Shutdown()
     {
+        // stop the connection check, so no later tick opens the port again
+        _checkConnectionTimer?.Dispose();
         _mainWindow!.Shutdown();
         // close the serial port
         _usbProtocol.Close();

@@ -55,6 +55,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             // start screen.
             if (SFC.Instance.BootedImageID == 0)
             {
+                RecoverMode = true;
                 _windowID = CreateWindow(0xFFFFFF, "RecoverMode", 0, 70);
             }
             else

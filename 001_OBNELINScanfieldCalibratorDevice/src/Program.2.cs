@@ -100,15 +100,17 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     if (IsRunningOnTarget)
                     {
                         var running = true;
+                        // Registered once for the whole loop, so no signal is lost between waits.
+                        var signals = new[] {
+                            new UnixSignal(Signum.SIGUSR1),
+                            new UnixSignal(Signum.SIGINT),
+                            new UnixSignal(Signum.SIGTERM),
+                            new UnixSignal(Signum.SIGQUIT),
+                            new UnixSignal(Signum.SIGHUP),
+                        };
                         while (running)
                         {
-                            int signalIndex = UnixSignal.WaitAny(new[] {
-                                new UnixSignal(Signum.SIGUSR1),
-                                new UnixSignal(Signum.SIGINT),
-                                new UnixSignal(Signum.SIGTERM),
-                                new UnixSignal(Signum.SIGQUIT),
-                                new UnixSignal(Signum.SIGHUP),
-                            });
+                            int signalIndex = UnixSignal.WaitAny(signals);
 
                             switch (signalIndex)
                             {

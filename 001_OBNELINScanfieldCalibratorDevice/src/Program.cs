@@ -68,16 +68,27 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                           var receivedMsg = new ReceivedMsg();
                           while (!_forceClose)
                           {
-                              if (Read(receivedMsg))
+                              try
                               {
-                                  if (receivedMsg.Cmd.StartsWith("TQ") || receivedMsg.Cmd.StartsWith("VS"))
+                                  if (Read(receivedMsg))
                                   {
-                                      PanelTouched?.Invoke(this, receivedMsg);
+                                      if (receivedMsg.Cmd.StartsWith("TQ") || receivedMsg.Cmd.StartsWith("VS"))
+                                      {
+                                          PanelTouched?.Invoke(this, receivedMsg);
+                                      }
+                                      else
+                                      {
+                                          _logger.Warn($"#{receivedMsg.Cmd} unexpected message received {receivedMsg.Value1} {receivedMsg.Value2}");
+                                      }
                                   }
-                                  else
-                                  {
-                                      _logger.Warn($"#{receivedMsg.Cmd} unexpected message received {receivedMsg.Value1} {receivedMsg.Value2}");
-                                  }
+                              }
+                              // A timeout or a protocol or CRC error spoils this exchange only: what is
+                              // left of it is dropped and polling goes on. A lost port still ends the
+                              // loop; the connection timer then opens the port again.
+                              catch (Exception e) when (e is TimeoutException || e.GetType() == typeof(Exception))
+                              {
+                                  _logger.Warn($"touch display exchange failed: {e.Message}");
+                                  _serialPort.DiscardInBuffer();
                               }
                               System.Threading.Thread.Sleep(100);
                           }
@@ -277,6 +288,9 @@ namespace OBNELIN.ScanfieldCalibrator.Device
 
                     // Little-endian length, e.g. bytes 0x10 0x00 give 16.
                     bufferSize = (buffer[2] << 8) | buffer[1];
+                    // Room for the header and the whole payload, which reaches the maximum packet
+                    // size when more frames follow.
+                    Array.Resize(ref buffer, bufferLength + bufferSize);
                     for (int i = 0; i < bufferSize; i++)
                     {
                         buffer[bufferLength] = (byte)_serialPort.ReadByte();  // data

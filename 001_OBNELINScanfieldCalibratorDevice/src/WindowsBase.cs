@@ -292,6 +292,10 @@ public class WindowsBase
                 else if (item.Type == ItemType.Bar)
                 {
                     _usbProtocol.SendAndAck($"#IBR {item.Id},{item.DrawStyleNr},{item.BackgroundStyleNr};{item.PosX},{item.PosY},7,{item.SizeX},{item.SizeY}\n", true);
+                    if (item.Label != null)
+                    {
+                        _usbProtocol.SendAndAck($"#IVS {item.Id},{item.Label}\n", true);
+                    }
                 }
                 else if (item.Type == ItemType.EditText)
                 {
@@ -556,9 +560,13 @@ public class WindowsBase
 
         if (item.WindowID == _activeWindowID)
         {
-            if (item.Type == ItemType.ComboBox || item.Type == ItemType.SpinBox)
+            if (item.Type == ItemType.ComboBox)
             {
-                _usbProtocol.SendAndAck($"#ECD {item.Id},{item.Label}\n", true);
+                _usbProtocol.SendAndAck($"#ECD {item.Id},\"{item.Label}\";\n", true);
+            }
+            else if (item.Type == ItemType.SpinBox)
+            {
+                _usbProtocol.SendAndAck($"#ESD {item.Id},1,\"{item.Label}\";\n", true);
             }
         }
     }
@@ -566,6 +574,9 @@ public class WindowsBase
     protected void SetBarValue(int id, int value)
     {
         var item = _itemList[id - 1];
+
+        // Kept as the label, so a window shown later draws the bar with this value.
+        item.Label = value.ToString();
 
         if (item.WindowID == _activeWindowID && item.Type == ItemType.Bar)
         {
