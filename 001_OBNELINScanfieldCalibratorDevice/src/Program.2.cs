@@ -100,7 +100,8 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     if (IsRunningOnTarget)
                     {
                         var running = true;
-                        // Registered once for the whole loop, so no signal is lost between waits.
+                        // Registered once for the whole loop: a signal that comes while the loop is
+                        // not waiting is counted and taken at the next turn without waiting.
                         var signals = new[] {
                             new UnixSignal(Signum.SIGUSR1),
                             new UnixSignal(Signum.SIGINT),
@@ -110,7 +111,12 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                         };
                         while (running)
                         {
-                            int signalIndex = UnixSignal.WaitAny(signals);
+                            int signalIndex = Array.FindIndex(signals, signal => signal.Reset());
+                            if (signalIndex < 0)
+                            {
+                                signalIndex = UnixSignal.WaitAny(signals);
+                                signals[signalIndex].Reset();
+                            }
 
                             switch (signalIndex)
                             {

@@ -82,13 +82,12 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                                       }
                                   }
                               }
-                              // A timeout or a protocol or CRC error spoils this exchange only: what is
-                              // left of it is dropped and polling goes on. A lost port still ends the
-                              // loop; the connection timer then opens the port again.
+                              // A timeout or a protocol or CRC error spoils this exchange only and polling
+                              // goes on. A lost port still ends the loop; the connection timer then opens
+                              // the port again.
                               catch (Exception e) when (e is TimeoutException || e.GetType() == typeof(Exception))
                               {
                                   _logger.Warn($"touch display exchange failed: {e.Message}");
-                                  _serialPort.DiscardInBuffer();
                               }
                               System.Threading.Thread.Sleep(100);
                           }
@@ -269,6 +268,9 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     _sendBuffer.WriteByte(0x30); // '0'
                     _sendBuffer.WriteByte(0x08);
 
+                    // The panel speaks only when asked, so bytes still waiting here are what is left
+                    // of an exchange that failed or timed out.
+                    _serialPort.DiscardInBuffer();
                     _serialPort.Write(_sendBuffer.GetBuffer(), 0, (int)_sendBuffer.Length);
                     if (_serialPort.ReadByte() != 0x06) // ACK
                     {

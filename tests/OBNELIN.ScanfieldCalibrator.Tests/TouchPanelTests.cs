@@ -49,6 +49,14 @@ public sealed class PanelStandIn : IDisposable
 
     public void Type(string text) => Send($"type {Id("edit", "")} {text}");
 
+    /// <summary>The panel answers nothing for that long, then goes on.</summary>
+    public void Pause(int ms)
+    {
+        ProgramProcess.Run("kill", $"-STOP {_process.Id}");
+        Thread.Sleep(ms);
+        ProgramProcess.Run("kill", $"-CONT {_process.Id}");
+    }
+
     /// <summary>Lets Save finish reading the fields back: a touch queued meanwhile would be taken as the answer.</summary>
     public static void Settle() => Thread.Sleep(1000);
 
@@ -135,6 +143,17 @@ public class TouchPanelTests : IClassFixture<TouchPanelTests.Recover>
     }
 
     [Fact]
+    public void TouchesAreTakenAfterThePanelAnsweredLateOnce()
+    {
+        _panel.Pause(300);
+        Thread.Sleep(1000);
+        _panel.Touch("Info");
+        Assert.True(_panel.WaitFor("label \"Software version\""), _panel.Screen);
+        _panel.Touch("Back");
+        Assert.True(_panel.WaitFor("button \"Config\""), _panel.Screen);
+    }
+
+    [Fact]
     public void TempShowsThreeLocationsWithoutReadingsWhenNoControllerIsConfigured()
     {
         _panel.Touch("Temp");
@@ -177,6 +196,19 @@ public class TouchPanelTests : IClassFixture<TouchPanelTests.Recover>
         Assert.Equal(Dhcp, NetInfo(_device));
         Assert.False(RebootRequested(_device));
     }
+
+    [Fact]
+    public void AHostNameThatFillsAFrameOfTheMaximumSizeIsReadBack()
+    {
+        var name = new string('a', 2034); // the panel's answer: 8 bytes and the name, 2042 in all
+        _panel.Touch("Config");
+        _panel.Touch("sfc600-0042");
+        _panel.Type(name);
+        _panel.Touch("OK");
+        Assert.True(_panel.WaitFor($"button \"{name}\""), _panel.Screen);
+        _panel.Touch("Back");
+        Assert.True(_panel.WaitFor("button \"Config\""), _panel.Screen);
+    }
 }
 
 /// <summary>Job 8 where the panel or the device changes for good: each test has a device of its own.</summary>
@@ -214,6 +246,12 @@ public class TouchPanelAloneTests
         File.WriteAllText(device.Process.StubState + "/netinfo", "other-1|dhcp|10.1.1.1|255.255.0.0|10.1.1.254\n");
         device.Process.Signal("USR1");
         Assert.True(panel.WaitFor("button \"other-1\""), panel.Screen);
+        for (var i = 0; i < 13; i++) // more refreshes than the signal handler slots would hold if each wait took new ones
+        {
+            var refreshes = Regex.Matches(device.Process.Output, "getNetinfo").Count;
+            device.Process.Signal("USR1");
+            Assert.True(ProgramProcess.WaitUntil(() => Regex.Matches(device.Process.Output, "getNetinfo").Count > refreshes, 5000), device.Process.Output);
+        }
         File.WriteAllText("/tmp/updateOngoing", "");
         try
         {
