@@ -100,15 +100,23 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     if (IsRunningOnTarget)
                     {
                         var running = true;
+                        // Registered once for the whole loop: a signal that comes while the loop is
+                        // not waiting is counted and taken at the next turn without waiting.
+                        var signals = new[] {
+                            new UnixSignal(Signum.SIGUSR1),
+                            new UnixSignal(Signum.SIGINT),
+                            new UnixSignal(Signum.SIGTERM),
+                            new UnixSignal(Signum.SIGQUIT),
+                            new UnixSignal(Signum.SIGHUP),
+                        };
                         while (running)
                         {
-                            int signalIndex = UnixSignal.WaitAny(new[] {
-                                new UnixSignal(Signum.SIGUSR1),
-                                new UnixSignal(Signum.SIGINT),
-                                new UnixSignal(Signum.SIGTERM),
-                                new UnixSignal(Signum.SIGQUIT),
-                                new UnixSignal(Signum.SIGHUP),
-                            });
+                            int signalIndex = Array.FindIndex(signals, signal => signal.Reset());
+                            if (signalIndex < 0)
+                            {
+                                signalIndex = UnixSignal.WaitAny(signals);
+                                signals[signalIndex].Reset();
+                            }
 
                             switch (signalIndex)
                             {
