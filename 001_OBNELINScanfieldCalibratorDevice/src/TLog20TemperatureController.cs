@@ -71,25 +71,31 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             _protocolTask = Task.Run(() => 
             { 
                 // The flag is only checked between lines, so Close may wait up to a read timeout;
-                // a ReadTimeout exception ends the task.
+                // a read timeout or a short or malformed line only skips to the next line.
                 while (!_stopTask)
                 {
-                    string serialData = _serialPort.ReadLine();
-                    if (serialData.StartsWith("I"))
+                    try
                     {
-                        // An "I" line carries the serial number at offset 7, and a "V" line must
-                        // follow with the value for it.
-                        string serialNumber = serialData.Substring(7, 12);
-                        serialData = _serialPort.ReadLine();
-                        if (serialData.StartsWith("V"))
+                        string serialData = _serialPort.ReadLine();
+                        if (serialData.StartsWith("I"))
                         {
-                            // Four hex digits in hundredths of a degree; 0x0964 = 2404 gives
-                            // 24.04.
-                            double decValue = Int32.Parse(serialData.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
-                            // A serial number not in the configuration is still stored, but
-                            // nothing reads it back.
-                            _sNtemperatures[serialNumber] = decValue / 100.0;
+                            // An "I" line carries the serial number at offset 7, and a "V" line must
+                            // follow with the value for it.
+                            string serialNumber = serialData.Substring(7, 12);
+                            serialData = _serialPort.ReadLine();
+                            if (serialData.StartsWith("V"))
+                            {
+                                // Four hex digits in hundredths of a degree; 0x0964 = 2404 gives
+                                // 24.04.
+                                double decValue = Int32.Parse(serialData.Substring(3, 4), System.Globalization.NumberStyles.HexNumber);
+                                // A serial number not in the configuration is still stored, but
+                                // nothing reads it back.
+                                _sNtemperatures[serialNumber] = decValue / 100.0;
+                            }
                         }
+                    }
+                    catch (Exception ex) when (ex is TimeoutException or FormatException or ArgumentOutOfRangeException)
+                    {
                     }
                 }
             });
@@ -100,6 +106,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
 
         public void Close()
         {
+            _tempTimer.Stop();
             _stopTask = true;
             _protocolTask.Wait();
             _serialPort.Close();

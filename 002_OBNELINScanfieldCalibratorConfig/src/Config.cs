@@ -120,11 +120,7 @@ namespace OBNELIN.ScanfieldCalibrator.Configuration
     public class TemperatureControllerConfig
     {
         public string TemperatureController { get; set; } = "OBNELIN.ScanfieldCalibrator.Device.TLog20TemperatureController"; // unique and required
-        /// <summary>
-        /// Get-only with an initializer, so Newtonsoft.Json cannot assign it from the file and
-        /// every load yields this default port, even if the JSON says otherwise.
-        /// </summary>
-        public string TemperatureControllerPort { get; } = "/dev/ttyUSB0"; // required
+        public string TemperatureControllerPort { get; set; } = "/dev/ttyUSB0"; // required
         /// <summary>
         /// Get-only, so a loaded file never replaces these three names; SerialNumbers is settable
         /// and is expected to hold one entry per location, in the same order.

@@ -92,7 +92,8 @@ namespace AssignDS1820
                 // Stays -1 when the input is not a number, so the location branch is skipped for
                 // letters and blank lines.
                 int n = -1;
-                input = System.Console.ReadLine();
+                // End of input quits as q does.
+                input = System.Console.ReadLine() ?? "q";
                 try
                 {
                     n = int.Parse(input!);
@@ -100,7 +101,6 @@ namespace AssignDS1820
                 catch
                 {
                 }
-                // ReadLine returns null at end of input, which makes this comparison throw.
                 if (input!.Equals("c")) // c) clear all assignments
                 {
                     for (int i = 0; i < TemperatureSensorConfig.Locations.Length; i++)

@@ -62,79 +62,85 @@ namespace AssignDS1820
             _serialPort.Open();
 
             _forceClose = false;
-            // Reads block up to the one-second ReadTimeout; a timeout throws TimeoutException,
-            // which ends the task since nothing catches it.
+            // Reads block up to the one-second ReadTimeout; a timeout or a corrupted temperature
+            // field drops that telegram and the reader waits for the next marker byte.
             _readTask = Task.Run(() =>
             {
                 while (!_forceClose)
                 {
-                    int b = _serialPort.ReadByte();
-                    // Bytes are discarded until this marker byte appears, which resynchronises the
-                    // reader to the start of a telegram.
-                    if (b == 0x49)
+                    try
                     {
-                        // this is the start of a DS18201 telegram
-                        // CALL: 49 4E 46 4F 2D 42 41 52 4E 53 54 45 41 44 0D 0A 
-                        // response: INFO-B AST12345678 ....
-                        //           49 4E 46 4F 2D 42 20 41 53 54 31 32 33 34 35 36 37 38 0D 0A
-
-                        // the first 6 are not interesting
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-
-                        // The serial number is taken as exactly 12 ASCII bytes following the
-                        // skipped prefix.
-                        for (int i = 0; i < 12; i++)
+                        int b = _serialPort.ReadByte();
+                        // Bytes are discarded until this marker byte appears, which resynchronises the
+                        // reader to the start of a telegram.
+                        if (b == 0x49)
                         {
-#pragma warning disable CS8604 // Possible null reference argument.
-                            _ = _ds1820Ident[i] = (byte)_serialPort.ReadByte();
-#pragma warning restore CS8604 // Possible null reference argument.
+                            // this is the start of a DS18201 telegram
+                            // CALL: 49 4E 46 4F 2D 42 41 52 4E 53 54 45 41 44 0D 0A 
+                            // response: INFO-B AST12345678 ....
+                            //           49 4E 46 4F 2D 42 20 41 53 54 31 32 33 34 35 36 37 38 0D 0A
+
+                            // the first 6 are not interesting
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+
+                            // The serial number is taken as exactly 12 ASCII bytes following the
+                            // skipped prefix.
+                            for (int i = 0; i < 12; i++)
+                            {
+    #pragma warning disable CS8604 // Possible null reference argument.
+                                _ = _ds1820Ident[i] = (byte)_serialPort.ReadByte();
+    #pragma warning restore CS8604 // Possible null reference argument.
+                            }
+                            _tempSensor.SerialNumber = Encoding.ASCII.GetString(_ds1820Ident);
+
+                            // callback reads additional 2 bytes with CRLF
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+
+                            // next telegram: <020>30B<EA>||<EF>C<EA>0025^M^J
+                            //                3C 30 32 30 3E 33 30 42 84 D2 00 02 7C D7 00 02 43 84 D2 30 30 32 35 0D 0A
+                            // first 6 bytes are not of interest
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+                            _ = _serialPort.ReadByte();
+
+                            // The temperature field is four ASCII hex digits.
+                            for (int i = 0; i < 4; i++)
+                            {
+    #pragma warning disable CS8604 // Possible null reference argument.
+                                _ = _ds1820Temp[i] = (byte)_serialPort.ReadByte();
+    #pragma warning restore CS8604 // Possible null reference argument.
+                            }
+                            _tempSensor.Temperature = int.Parse(Encoding.ASCII.GetString(_ds1820Temp),
+                                System.Globalization.NumberStyles.HexNumber);
+                            // The hex value is in hundredths of a degree; for example "0960" is 2400,
+                            // giving 24.0.
+                            _tempSensor.Temperature = _tempSensor.Temperature / 100;
+
+                            // callback reads additional 3 bytes
+                            _ = _serialPort.ReadByte();
+
+                            _ = _serialPort.ReadByte();
+
+                            _ = _serialPort.ReadByte();
+
+                            #region OW-Sensor-Event
+                            // Throws NullReferenceException if no handler is subscribed, which ends
+                            // the read task.
+                            CallbackOwSensorHandler(this, _tempSensor);
+                            #endregion
                         }
-                        _tempSensor.SerialNumber = Encoding.ASCII.GetString(_ds1820Ident);
-
-                        // callback reads additional 2 bytes with CRLF
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-
-                        // next telegram: <020>30B<EA>||<EF>C<EA>0025^M^J
-                        //                3C 30 32 30 3E 33 30 42 84 D2 00 02 7C D7 00 02 43 84 D2 30 30 32 35 0D 0A
-                        // first 6 bytes are not of interest
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-                        _ = _serialPort.ReadByte();
-
-                        // The temperature field is four ASCII hex digits.
-                        for (int i = 0; i < 4; i++)
-                        {
-#pragma warning disable CS8604 // Possible null reference argument.
-                            _ = _ds1820Temp[i] = (byte)_serialPort.ReadByte();
-#pragma warning restore CS8604 // Possible null reference argument.
-                        }
-                        _tempSensor.Temperature = int.Parse(Encoding.ASCII.GetString(_ds1820Temp),
-                            System.Globalization.NumberStyles.HexNumber);
-                        // The hex value is in hundredths of a degree; for example "0960" is 2400,
-                        // giving 24.0.
-                        _tempSensor.Temperature = _tempSensor.Temperature / 100;
-
-                        // callback reads additional 3 bytes
-                        _ = _serialPort.ReadByte();
-
-                        _ = _serialPort.ReadByte();
-
-                        _ = _serialPort.ReadByte();
-
-                        #region OW-Sensor-Event
-                        // Throws NullReferenceException if no handler is subscribed, which ends
-                        // the read task.
-                        CallbackOwSensorHandler(this, _tempSensor);
-                        #endregion
+                    }
+                    catch (Exception ex) when (ex is TimeoutException or FormatException)
+                    {
                     }
                 }
             });

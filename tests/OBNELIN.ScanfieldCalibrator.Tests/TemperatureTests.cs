@@ -10,6 +10,7 @@ public class TemperatureTests
 {
     private const string Front = "28FF641E8A16", Rear = "28FF0A2B3C4D", Top = "28FF99887766", Other = "28FF55AA0001";
     private const string ConfigFile = DeviceService.ConfigFolder + "TemperatureSensorConfig.json";
+    private const string Port = "/tmp/sfc-tlog20";
 
     /// <summary>The TLog20 stand-in, sensors as SERIAL=TEMP; standard input changes them while it runs.</summary>
     private sealed class Tlog20 : IDisposable
@@ -36,8 +37,11 @@ public class TemperatureTests
     public async Task DeviceServiceReadsEachLocationsSensorIntoTheImageMetadataUnassignedAsZeroAndLogsEveryMinute()
     {
         using var logger = new Tlog20($"{Front}=21.5", $"{Top}=19", $"{Other}=30.25");
+        // The logger on a port of another name.
+        File.Delete(Port);
+        File.CreateSymbolicLink(Port, "/dev/ttyUSB0");
         // As AssignDS1820 writes it; Axis Rear is unassigned, the sensor Other is in no location.
-        var config = $"{{\"TemperatureController\":\"OBNELIN.ScanfieldCalibrator.Device.TLog20TemperatureController\",\"TemperatureControllerPort\":\"/dev/ttyUSB0\",\"Locations\":[\"Axis Front\",\"Axis Rear\",\"Box Top\"],\"SerialNumbers\":[\"{Front}\",\"\",\"{Top}\"]}}";
+        var config = $"{{\"TemperatureController\":\"OBNELIN.ScanfieldCalibrator.Device.TLog20TemperatureController\",\"TemperatureControllerPort\":\"{Port}\",\"Locations\":[\"Axis Front\",\"Axis Rear\",\"Box Top\"],\"SerialNumbers\":[\"{Front}\",\"\",\"{Top}\"]}}";
         File.Delete("/home/sfc/Logs/sfc.temperature.log");
         var device = new DeviceService(new()
         {
@@ -62,14 +66,22 @@ public class TemperatureTests
             Thread.Sleep(1000);
             Assert.Equal(new[] { 21.5, 0, 23.75 }, (await Acquire()).Temperatures);
 
-            ProgramProcess.WaitUntil(() => TemperatureLog().EndsWith(" 21.50 0.00 23.75"), 65000);
-            Assert.EndsWith(" 21.50 0.00 23.75", TemperatureLog());
+            // The logger is silent for more than the read timeout, then sends again.
+            Array.ForEach(new[] { Front, Top, Other }, logger.Set);
+            Thread.Sleep(1500);
+            logger.Set($"{Front}=22.25");
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { 22.25, 0, 23.75 }, (await Acquire()).Temperatures);
+
+            ProgramProcess.WaitUntil(() => TemperatureLog().EndsWith(" 22.25 0.00 23.75"), 65000);
+            Assert.EndsWith(" 22.25 0.00 23.75", TemperatureLog());
         }
         finally
         {
             device.Dispose();
+            File.Delete(Port);
         }
-        Assert.Contains("serial port [/dev/ttyUSB0] closed", device.Process.Output);
+        Assert.Contains($"serial port [{Port}] closed", device.Process.Output);
     }
 
     private static string TemperatureLog() => File.Exists("/home/sfc/Logs/sfc.temperature.log") ? File.ReadAllText("/home/sfc/Logs/sfc.temperature.log").TrimEnd() : "";
@@ -109,6 +121,18 @@ public class TemperatureTests
                 $"{{\"TemperatureController\":\"OBNELIN.ScanfieldCalibrator.Device.TLog20TemperatureController\",\"TemperatureControllerPort\":\"/dev/ttyUSB0\",\"Locations\":[\"Axis Front\",\"Axis Rear\",\"Box Top\"],\"SerialNumbers\":[\"{second}\",\"\",\"{first}\"]}}",
                 File.ReadAllText(ConfigFile));
         }
+    }
+
+    [Fact]
+    public void AssignDS1820HearsASensorAfterTheLoggerWasSilent()
+    {
+        using var logger = new Tlog20();
+        File.Delete(ConfigFile);
+        using var tool = new Tool();
+        Thread.Sleep(1500);
+        logger.Set($"{Front}=21.5");
+        Thread.Sleep(1000);
+        Assert.Contains($"{Front} *", tool.Send("x"));
     }
 
     /// <summary>AssignDS1820 as a process; Screen is the last listing it drew.</summary>
