@@ -229,6 +229,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             });
             if (!signal.WaitOne(500))
                 throw new TimeoutException("Failed to acquire an image: acquisition thread did not start");
+            signal.Dispose();
             MoveAtScanSpeed(AcquisitionConfig.StartX + AcquisitionConfig.SizeX, true);
             // The grab timeout counts from the end of the scan move, not from RequestImage.
             if (!task.Wait(timeout))

@@ -34,17 +34,22 @@ namespace OBNELIN.ScanfieldCalibrator.Device
 
             int detectModuleIdMask = 0;
 
-            // Try reading status of module 2
-            detectModuleIdMask |= ReadStatus(0x73) == 1 ? 1 : 0;
-            Thread.Sleep(10);
-
-            // Try reading status of module 3
-            detectModuleIdMask |= ReadStatus(0x83) == 1 ? 2 : 0;
-            Thread.Sleep(10);
-
-            if (!alreadyOpen)
+            try
             {
-                _clSerial.Close();
+                // Try reading status of module 2
+                detectModuleIdMask |= ReadStatus(0x73) == 1 ? 1 : 0;
+                Thread.Sleep(10);
+
+                // Try reading status of module 3
+                detectModuleIdMask |= ReadStatus(0x83) == 1 ? 2 : 0;
+                Thread.Sleep(10);
+            }
+            finally
+            {
+                if (!alreadyOpen)
+                {
+                    _clSerial.Close();
+                }
             }
 
             // Determine module ID based on bit mask
@@ -107,8 +112,11 @@ namespace OBNELIN.ScanfieldCalibrator.Device
 
         public void Reset()
         {
+            // The module is not detected again, so the detected model is kept across the shutdown.
+            int detectedModelID = _detectedModelID;
             Shutdown();
             Init();
+            _detectedModelID = detectedModelID;
         }
 
         private void Receive(int count, string info)

@@ -85,7 +85,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
         {
             _logger.Info("ExecuteShellCmd [" + cmd + "]");
 
-            var proc = new Process()
+            using var proc = new Process()
             {
                 StartInfo = new ProcessStartInfo
                 {

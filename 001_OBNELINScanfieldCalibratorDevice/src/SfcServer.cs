@@ -122,20 +122,27 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             return Task.Run(async () =>
             {
                 FileStream fs = null;
-                while (await requestStream.MoveNext())
+                try
                 {
-                    UploadFileRequest request = requestStream.Current;
-                    if (request.DataCase == UploadFileRequest.DataOneofCase.FileInfo)
+                    while (await requestStream.MoveNext())
                     {
-                        var filename = BuildFilename(request.FileInfo.Location, request.FileInfo.Filename);
-                        fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
-                    }
-                    else if (request.DataCase == UploadFileRequest.DataOneofCase.Payload)
-                    {
-                        request.Payload.Data.WriteTo(fs);
+                        UploadFileRequest request = requestStream.Current;
+                        if (request.DataCase == UploadFileRequest.DataOneofCase.FileInfo)
+                        {
+                            var filename = BuildFilename(request.FileInfo.Location, request.FileInfo.Filename);
+                            fs?.Dispose();
+                            fs = new FileStream(filename, FileMode.Create, FileAccess.Write);
+                        }
+                        else if (request.DataCase == UploadFileRequest.DataOneofCase.Payload)
+                        {
+                            request.Payload.Data.WriteTo(fs);
+                        }
                     }
                 }
-                fs?.Dispose();
+                finally
+                {
+                    fs?.Dispose();
+                }
 
                 return new UploadFileReply
                 {
@@ -191,7 +198,19 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                 config.ExposureTime = request.ExposureTime;
                 config.ColorImage = (request.BitsPerPixel != AcqRequest.Types.PixelType.Count8);
 
-                SFC.Instance.Imager.Acquire();
+                try
+                {
+                    SFC.Instance.Imager.Acquire();
+                }
+                catch
+                {
+                    // Release mutex: a failed acquisition leaves no image to fetch
+                    lock (this)
+                    {
+                        _isImagerInUse = false;
+                    }
+                    throw;
+                }
 
                 var metadata = SFC.Instance.Imager.LastMetadata;
                 int pixelFormat = (int)SFC.Instance.Imager.LastImage.PixelFormat;

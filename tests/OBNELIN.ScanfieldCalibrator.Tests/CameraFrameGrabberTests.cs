@@ -1,7 +1,11 @@
+extern alias device;
+using System.Runtime.InteropServices;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using OBNELIN.ScanfieldCalibrator.Rpc;
 using Xunit;
+using ZendeNia.CsInterface.CameraLink;
+using MitsubishiKD6Camera = device::OBNELIN.ScanfieldCalibrator.Device.MitsubishiKD6Camera;
 
 namespace OBNELIN.ScanfieldCalibrator.Tests;
 
@@ -79,7 +83,7 @@ public class CameraFrameGrabberTests : IClassFixture<CameraFrameGrabberTests.Ser
     }
 }
 
-/// <summary>Starts that end in an error, and a refused acquisition (which keeps the imager reserved): each starts its own service.</summary>
+/// <summary>Starts that end in an error, and a refused acquisition: each starts its own service.</summary>
 public class CameraFrameGrabberStartTests
 {
     [Fact]
@@ -113,5 +117,37 @@ public class CameraFrameGrabberStartTests
         var error = Assert.Throws<RpcException>(() => device.Client.AcquireImage(new AcqRequest { Dpi = 200, SizeX = 5080, SizeY = 25400 }));
         Assert.Equal(StatusCode.Internal, error.StatusCode);
         Assert.Contains("Cannot set resolution to 200dpi: only 150, 300 and 600 are supported", error.Status.Detail);
+    }
+}
+
+/// <summary>The camera and its Camera Link serial port in the test process, on the stand-in libclsersis of the device's build.</summary>
+public class CameraLinkTests
+{
+    static CameraLinkTests() => NativeLibrary.SetDllImportResolver(typeof(CLSerial).Assembly, (name, _, _) => NativeLibrary.Load(
+        Path.Combine(ProgramProcess.RepoRoot, "001_OBNELINScanfieldCalibratorDevice", "bin", ProgramProcess.Configuration, "net10.0", name + ".so")));
+
+    [Fact]
+    public void WriteRefusesMoreBytesThanTheBufferHolds()
+    {
+        using var serial = new CLSerial();
+        serial.Open(0);
+        Assert.Throws<ArgumentException>(() => serial.Write(new byte[6], 2, 6));
+    }
+
+    [Fact]
+    public void AnErrorCarriesTheLibrarysText()
+    {
+        using var serial = new CLSerial();
+        Assert.Contains("Error Message: 'invalid serial port index", Assert.Throws<CLSerialException>(() => serial.Open(1)).Message);
+    }
+
+    [Fact]
+    public void ResetKeepsTheDetectedTwoPortModule()
+    {
+        using var camera = new MitsubishiKD6Camera();
+        camera.CheckPresence(0, 617);
+        camera.Init();
+        camera.Reset();
+        Assert.Equal(2, camera.AvailableCamPorts);
     }
 }

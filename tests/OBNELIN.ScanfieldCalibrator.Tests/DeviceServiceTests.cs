@@ -136,7 +136,7 @@ public class DeviceServiceStartTests
     }
 }
 
-/// <summary>A refused acquisition keeps the imager reserved, so each case starts its own service.</summary>
+/// <summary>A refused acquisition: each case starts its own service.</summary>
 public class AcquisitionWindowTests
 {
     [Theory]

@@ -134,6 +134,8 @@ namespace ZendeNia.CsInterface.CameraLink
         public void Open(int serialIndex)
         {
             void* serialRef;
+            // A port opened before is closed first, so its handle is not lost.
+            Close();
             CheckAndThrowOnError(LibCLSersis.clSerialInit((uint)serialIndex, &serialRef));
             _serialRef = serialRef;
             // Baudrate and Parity are read here, so set them before calling Open; later changes
@@ -192,6 +194,10 @@ namespace ZendeNia.CsInterface.CameraLink
 
         public int Write(byte[] buffer, int index, int count)
         {
+            // Checks only the upper end, as Read does.
+            if (index + count > buffer.Length)
+                throw new ArgumentException($"Cannot write: buffer has length {buffer.Length}, which is not enough to write {count} bytes from index {index}");
+
             uint bytesToWrite = (uint)count;
 
             fixed (byte* byteRef = &buffer[index])

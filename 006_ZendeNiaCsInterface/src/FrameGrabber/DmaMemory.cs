@@ -9,12 +9,14 @@ namespace ZendeNia.CsInterface.FrameGrabber
     /// </summary>
     public unsafe class DmaMemory : IDisposable
     {
+        private readonly FrameGrabber _frameGrabber;
         private readonly Fg_Struct* _fgRef;
 
         internal dma_mem* DmaHandle;
 
-        internal DmaMemory(Fg_Struct* fg, dma_mem* dmaHandle)
+        internal DmaMemory(FrameGrabber frameGrabber, Fg_Struct* fg, dma_mem* dmaHandle)
         {
+            _frameGrabber = frameGrabber;
             _fgRef = fg;
             DmaHandle = dmaHandle;
         }
@@ -29,9 +31,10 @@ namespace ZendeNia.CsInterface.FrameGrabber
             // Free resources if not already done
             if (DmaHandle != null)
             {
-                // Frees through the stored grabber handle, so the grabber must not be released
-                // first.
-                libfg5lib.Fg_FreeMemEx(_fgRef, DmaHandle);
+                // Frees through the stored grabber handle only while the grabber still holds it;
+                // once the grabber was released (e.g. finalized first), the handle is gone.
+                if (_frameGrabber._fgRef == _fgRef)
+                    libfg5lib.Fg_FreeMemEx(_fgRef, DmaHandle);
                 DmaHandle = null;
             }
             // Ensure that the destructor is not called twice

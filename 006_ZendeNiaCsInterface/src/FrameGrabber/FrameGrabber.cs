@@ -9,12 +9,14 @@ namespace ZendeNia.CsInterface.FrameGrabber
         /// <summary>
         /// Handle for access to framegrabber, used by all subsequent functions
         /// </summary>
-        private Fg_Struct* _fgRef = null;
+        internal Fg_Struct* _fgRef = null;
+        private bool _librariesInitialized;
         public FrameGrabber()
         {
             // Library init happens in the constructor, so every instance pairs with one
             // Fg_FreeLibraries in Dispose.
             CheckAndThrowOnError(libfg5lib.Fg_InitLibraries(null));
+            _librariesInitialized = true;
         }
         ~FrameGrabber()
         {
@@ -36,8 +38,13 @@ namespace ZendeNia.CsInterface.FrameGrabber
                     libfg5lib.Fg_FreeGrabber(_fgRef);
                     _fgRef = null;
                 }
-                // Called on every Dispose, even when Init never ran.
-                libfg5lib.Fg_FreeLibraries();
+                // Called on the first Dispose after the constructor initialised the libraries,
+                // even when Init never ran.
+                if (_librariesInitialized)
+                {
+                    libfg5lib.Fg_FreeLibraries();
+                    _librariesInitialized = false;
+                }
                 // Ensure that the destructor is not called twice
                 GC.SuppressFinalize(this);
             }
@@ -112,7 +119,9 @@ namespace ZendeNia.CsInterface.FrameGrabber
         public void Init(string appletName, int boardIndex, int flags)
         {
             // A null return means the board could not be opened; the native error code is not read
-            // here, so the message lists only the inputs.
+            // here, so the message lists only the inputs. A grabber opened before is freed first.
+            if (_fgRef != null)
+                libfg5lib.Fg_FreeGrabber(_fgRef);
             _fgRef = libfg5lib.Fg_InitEx(appletName.ToCharArray(), (uint)boardIndex, flags);
             if (_fgRef == null)
             {
@@ -202,7 +211,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
                 throw new InsufficientMemoryException($"Frame grabber failed to allocate memory: buffer size={bufferSize}, buffer count={bufferCount}");
             }
             // The returned object holds the grabber handle and is tied to this grabber's lifetime.
-            return new DmaMemory(_fgRef, buff);
+            return new DmaMemory(this, _fgRef, buff);
         }
 
         /// <summary>

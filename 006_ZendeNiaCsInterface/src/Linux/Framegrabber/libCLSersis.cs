@@ -31,7 +31,7 @@ namespace ZendeNia.CsInterface.Linux.Framegrabber
 
         // General information about the serial interface
         [DllImport("libclsersis", SetLastError = true)]
-        public static extern int clGetManufacturerInfo(char[] manufacturerName, ref uint bufferSize, ref uint version);
+        public static extern int clGetManufacturerInfo([Out] char[] manufacturerName, ref uint bufferSize, ref uint version);
         /// <summary>
         /// The manufacturer name is marshalled as a managed char array, and bufferSize goes in as
         /// the array length and can come back changed.
@@ -43,7 +43,7 @@ namespace ZendeNia.CsInterface.Linux.Framegrabber
         /// length by ref.
         /// </summary>
         [DllImport("libclsersis", SetLastError = true)]
-        public static extern int clGetSerialPortIdentifier(uint serialIndex, char[] portID, ref uint bufferSize);
+        public static extern int clGetSerialPortIdentifier(uint serialIndex, [Out] char[] portID, ref uint bufferSize);
 
         // Serial port configuration functions
         [DllImport("libclsersis", SetLastError = true)]
