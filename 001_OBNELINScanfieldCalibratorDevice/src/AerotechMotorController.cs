@@ -925,7 +925,15 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
     public void Abort()
     {
         _logger.Debug("Abort");
-        SendCommand("ABORT");
+        // The motion thread holds the controller lock until its home or move is answered, so the
+        // ABORT goes over a connection of its own.
+        using (var client = new TcpClient(Config.Hostname, Config.Port))
+        {
+            var reply = new byte[_buffer.Length];
+            client.Client.Send(Encoding.ASCII.GetBytes("ABORT\n"));
+            if (client.Client.Receive(reply) <= 0 || reply[0] != '%')
+                throw new Exception($"Failed to send command 'ABORT': received '{(char) reply[0]}'");
+        }
         // The ABORT ends the running command, after which the motion thread clears busy; the wait
         // fails if that takes longer than 500 ms.
         WaitUntilDone(500);

@@ -2,7 +2,8 @@
 """Stand-in for the Aerotech motion controller (one linear axis) that AerotechMotorController
 talks to over TCP: newline-terminated ASCII commands, one reply line each: '%' + result on
 success, '!' for an unknown command, '#' when the axis is in fault. Keeps the axis state the
-commands imply; a move takes distance / speed. SIGUSR1 tells it to lag: from then on every move
+commands imply; a move takes distance / speed, and an ABORT on another connection stops it where
+it is and answers it with '!'. SIGUSR1 tells it to lag: from then on every move
 stops 0.05 mm short of its target.
 usage: aerotech.py [--port N (0 = any free port)] [--counts-per-unit N]; prints 'listening on PORT'."""
 import argparse, re, signal, socket, threading, time
@@ -13,6 +14,7 @@ ap.add_argument("--counts-per-unit", type=float, default=1000)  # encoder counts
 args = ap.parse_args()
 
 lock = threading.Lock()
+aborted = threading.Event()
 lag = [0.0]
 signal.signal(signal.SIGUSR1, lambda *_: lag.__setitem__(0, 0.05))
 
@@ -29,7 +31,11 @@ def move(target, speed):
     if not axis["enabled"] or axis["fault"]:
         axis["fault"] = True
         return "#"
-    time.sleep(abs(target - axis["position"]) / speed if speed > 0 else 0)
+    start, duration, began = axis["position"], abs(target - axis["position"]) / speed if speed > 0 else 0, time.time()
+    aborted.clear()
+    if aborted.wait(duration):
+        axis["position"] = round(start + (target - start) * (time.time() - began) / duration, 6)
+        return "!"
     axis["position"] = round(target - lag[0], 6)
     return "%"
 
@@ -43,8 +49,6 @@ def execute(command):
         axis["fault"] = False
     elif c == "RESET":
         axis = fresh()
-    elif c == "ABORT":
-        pass  # moves run to their end before the next command is read
     elif c == "HOME":
         return move(0.0, axis["params"].get(76, 20.0))
     elif c == "PFBKPROG":
@@ -70,9 +74,13 @@ def serve(conn):
     with conn, conn.makefile("rb") as lines:
         for line in lines:
             command = line.decode("ascii").strip()
-            with lock:
-                reply = execute(command)
-            print(f"{command} -> {reply}", flush=True)
+            if command == "ABORT":  # taken at once, while a move on another connection holds the lock
+                aborted.set()
+                reply = "%"
+            else:
+                with lock:
+                    reply = execute(command)
+            print(f"{command} -> {reply}\n", end="", flush=True)  # one write, as two connections print
             conn.sendall(reply.encode("ascii") + b"\n")
 
 

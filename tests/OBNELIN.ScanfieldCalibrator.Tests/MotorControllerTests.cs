@@ -171,6 +171,27 @@ public class MotorControllerTests
     }
 
     [Fact]
+    public void AerotechAbortStopsARunningMoveAtOnce()
+    {
+        using var stage = MotorStandIn.Aerotech();
+        var controller = Aerotech(stage);
+        controller.Init();
+        try
+        {
+            // 100 mm at 10 mm/s takes 10 s; the aborted move is reported as failed.
+            controller.Move(100000, 0.01, 1e-7);
+            Thread.Sleep(500);
+            var watch = Stopwatch.StartNew();
+            Assert.Contains("'MOVEABS D 100 F 10: received NAK", Assert.Throws<Exception>(() => controller.Abort()).Message);
+            Assert.True(watch.ElapsedMilliseconds < 2000, $"Abort took {watch.ElapsedMilliseconds} ms");
+        }
+        finally
+        {
+            controller.Shutdown();
+        }
+    }
+
+    [Fact]
     public async Task TechnosoftHomesScansAndTurnsTheAxisOffOnShutdown()
     {
         using var controller = MotorStandIn.Technosoft();
