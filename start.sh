@@ -13,7 +13,7 @@ export PATH="$top/stubs/bin:$PATH"
 what="$1"; shift || true
 case "$what" in
     device)
-        dotnet build "$top/001_OBNELINScanfieldCalibratorDevice" -c $cfg -v q -nologo >&2
+        dotnet build "$top/OBNELIN.ScanfieldCalibrator.Device" -c $cfg -v q -nologo >&2
         # The stand-ins of the temperature logger and the touch panel, unless their ports exist;
         # they end with the service (this shell's PID once exec has made it the service).
         if [ ! -e /dev/ttyUSB0 ]; then
@@ -24,17 +24,17 @@ case "$what" in
             python3 "$top/stubs/panel/panel.py" --port /dev/ttyACM0 --dir /tmp/sfc-panel &
         fi
         while [ ! -e /dev/ttyUSB0 ] || [ ! -e /dev/ttyACM0 ]; do sleep 0.1; done
-        cd "$top/001_OBNELINScanfieldCalibratorDevice/bin/$cfg/net10.0"
+        cd "$top/OBNELIN.ScanfieldCalibrator.Device/bin/$cfg/net10.0"
         exec with-cmdline dotnet OBNELIN.ScanfieldCalibrator.Device.dll "$@" ;;
     discovery)
-        dotnet build "$top/004_OBNELINScanfieldCalibratorDevice" -c $cfg -v q -nologo >&2
-        exec dotnet "$top/004_OBNELINScanfieldCalibratorDevice/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer.dll" "$@" ;;
+        dotnet build "$top/OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer" -c $cfg -v q -nologo >&2
+        exec dotnet "$top/OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer.dll" "$@" ;;
     assign)
-        dotnet build "$top/007_AssignDS1820" -c $cfg -v q -nologo >&2
-        exec dotnet "$top/007_AssignDS1820/bin/$cfg/net10.0/AssignDS1820.dll" "$@" ;;
+        dotnet build "$top/AssignDS1820" -c $cfg -v q -nologo >&2
+        exec dotnet "$top/AssignDS1820/bin/$cfg/net10.0/AssignDS1820.dll" "$@" ;;
     web)
-        dotnet build "$top/003_OBNELIN" -c $cfg -v q -nologo >&2
-        exec with-cmdline dotnet "$top/003_OBNELIN/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.WebInterface.dll" "$@" ;;
+        dotnet build "$top/OBNELIN.ScanfieldCalibrator.WebInterface" -c $cfg -v q -nologo >&2
+        exec with-cmdline dotnet "$top/OBNELIN.ScanfieldCalibrator.WebInterface/bin/$cfg/net10.0/OBNELIN.ScanfieldCalibrator.WebInterface.dll" "$@" ;;
     tlog20)
         exec python3 "$top/stubs/tlog20/tlog20.py" "$@" ;;
     *) echo "usage: $0 device|discovery|assign|web|tlog20 [ARGS]" >&2; exit 2 ;;

@@ -5,6 +5,6 @@ set -e
 here="$(cd "$(dirname "$0")" && pwd)"
 mkdir -p /home/sfc/Configs /home/sfc/Calibration /home/sfc/Logs /opt/OBNELIN/scripts /opt/OBNELIN/Webinterface /home/webuser
 cp "$here"/os/*.sh /opt/OBNELIN/scripts/
-cp "$here/../003_OBNELIN/user.config" /opt/OBNELIN/Webinterface/
-cp -r "$here"/../001_OBNELINScanfieldCalibratorDevice/touchdisplay /opt/OBNELIN/
+cp "$here/../OBNELIN.ScanfieldCalibrator.WebInterface/user.config" /opt/OBNELIN/Webinterface/
+cp -r "$here"/../OBNELIN.ScanfieldCalibrator.Device/touchdisplay /opt/OBNELIN/
 chmod +x /opt/OBNELIN/scripts/*.sh "$here"/bin/*

@@ -124,7 +124,7 @@ public class CameraFrameGrabberStartTests
 public class CameraLinkTests
 {
     static CameraLinkTests() => NativeLibrary.SetDllImportResolver(typeof(CLSerial).Assembly, (name, _, _) => NativeLibrary.Load(
-        Path.Combine(ProgramProcess.RepoRoot, "001_OBNELINScanfieldCalibratorDevice", "bin", ProgramProcess.Configuration, "net10.0", name + ".so")));
+        Path.Combine(ProgramProcess.RepoRoot, "OBNELIN.ScanfieldCalibrator.Device", "bin", ProgramProcess.Configuration, "net10.0", name + ".so")));
 
     [Fact]
     public void WriteRefusesMoreBytesThanTheBufferHolds()

@@ -30,7 +30,7 @@ public sealed class DeviceService : IDisposable
         environment ??= new();
         environment["SFC_ROOT_PARTITION"] = rootPartition.ToString();
         environment.TryAdd("SFC_STUB_STATE", ProgramProcess.NewStubState($"{hostname}|static|127.0.0.1|255.0.0.0|127.0.0.1"));
-        Process = new ProgramProcess("001_OBNELINScanfieldCalibratorDevice", "OBNELIN.ScanfieldCalibrator.Device", "", environment, Path.Combine(ProgramProcess.RepoRoot, "stubs", "bin", "with-cmdline"));
+        Process = new ProgramProcess("OBNELIN.ScanfieldCalibrator.Device", "OBNELIN.ScanfieldCalibrator.Device", "", environment, Path.Combine(ProgramProcess.RepoRoot, "stubs", "bin", "with-cmdline"));
         if (!Process.WaitForOutput("Homed Imager", 60000))
             throw new Exception("Device service did not come up:\n" + Process.Output);
         Channel = new Channel("127.0.0.1", 49184, ChannelCredentials.Insecure);

@@ -42,7 +42,7 @@ public class DiscoveryServerTests
                 }
                 foreach (var ip in new[] { "link set lo up", "link add sfc0 type veth peer name sfc1", $"addr add {Address}/24 dev sfc0", "link set sfc0 multicast on up", "link set sfc1 up" })
                     ProgramProcess.Run("ip", ip);
-                Process = new ProgramProcess("004_OBNELINScanfieldCalibratorDevice", "OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer", arguments);
+                Process = new ProgramProcess("OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer", "OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer", arguments);
                 Client = new UdpClient(new IPEndPoint(IPAddress.Parse(Address), 0));
             });
             thread.Start();

@@ -139,7 +139,7 @@ public class TemperatureTests
     private sealed class Tool : IDisposable
     {
         private const string Prompt = "assign serial number to location by id:";
-        private readonly ProgramProcess _process = new("007_AssignDS1820", "AssignDS1820");
+        private readonly ProgramProcess _process = new("AssignDS1820", "AssignDS1820");
         private int _screens;
 
         public Tool() => Wait();

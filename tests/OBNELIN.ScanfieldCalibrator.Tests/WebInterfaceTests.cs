@@ -24,7 +24,7 @@ public sealed class WebInterfaceTests : IDisposable
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _web = new ProgramProcess("003_OBNELIN", "OBNELIN.ScanfieldCalibrator.WebInterface", $"-p {port}", launcher: Path.Combine(ProgramProcess.RepoRoot, "stubs", "bin", "with-cmdline"));
+        _web = new ProgramProcess("OBNELIN.ScanfieldCalibrator.WebInterface", "OBNELIN.ScanfieldCalibrator.WebInterface", $"-p {port}", launcher: Path.Combine(ProgramProcess.RepoRoot, "stubs", "bin", "with-cmdline"));
         Assert.True(_web.WaitForOutput("Listening on port"), _web.Output);
         for (int i = 0; i < 50; i++, Thread.Sleep(100))
             try { using var client = new TcpClient("127.0.0.1", port); break; }
@@ -144,7 +144,7 @@ public sealed class WebInterfaceTests : IDisposable
         var package = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sfc-update");
         File.WriteAllText(package, "new firmware");
         ProgramProcess.Run("bzip2", package);
-        File.Delete(Path.Combine(ProgramProcess.RepoRoot, "003_OBNELIN", "bin", ProgramProcess.Configuration, "net10.0", "Content", "update.txt"));
+        File.Delete(Path.Combine(ProgramProcess.RepoRoot, "OBNELIN.ScanfieldCalibrator.WebInterface", "bin", ProgramProcess.Configuration, "net10.0", "Content", "update.txt"));
         var active = await Text(await Send(HttpMethod.Post, "/secure/update", Upload("sfc-update.bz2", File.ReadAllBytes(package + ".bz2"))));
         Assert.Contains("Update is now being processed", active);
         Assert.Contains("onload=\"progress()\"", active);
