@@ -30,9 +30,9 @@ namespace OBNELIN.ScanfieldCalibrator.Configuration
     public class SFCConfig
     {
         private const string _pathName = "/home/sfc/Configs/";
-        private const string _imagerConfig = "/home/sfc/Configs/ImagerConfig.json";
-        private const string _touchDisplayConfig = "/home/sfc/Configs/TouchDisplayConfig.json";
-        private const string _temperatureSensorConfig = "/home/sfc/Configs/TemperatureSensorConfig.json";
+        private const string _imagerConfigFile = "/home/sfc/Configs/ImagerConfig.json";
+        private const string _touchDisplayConfigFile = "/home/sfc/Configs/TouchDisplayConfig.json";
+        private const string _temperatureSensorConfigFile = "/home/sfc/Configs/TemperatureSensorConfig.json";
 
         private static readonly Logger _logger = LogManager.GetCurrentClassLogger();
 
@@ -53,12 +53,12 @@ namespace OBNELIN.ScanfieldCalibrator.Configuration
                 Directory.CreateDirectory(_pathName);
             }
 
-            if (File.Exists(_imagerConfig))
+            if (File.Exists(_imagerConfigFile))
             {
-                _logger.Info($"DeserializeObject() {_imagerConfig}");
+                _logger.Info($"DeserializeObject() {_imagerConfigFile}");
                 // A file that holds only "null" deserializes to null, leaving ImagerConfig null;
                 // properties absent from the JSON keep their defaults from ImagerConfig.
-                ImagerConfig = JsonConvert.DeserializeObject<ImagerConfig>(File.ReadAllText(_imagerConfig));
+                ImagerConfig = JsonConvert.DeserializeObject<ImagerConfig>(File.ReadAllText(_imagerConfigFile));
             }
             else
             {
@@ -68,26 +68,26 @@ namespace OBNELIN.ScanfieldCalibrator.Configuration
                 WriteImageConfig();
             }
 
-            if (File.Exists(_touchDisplayConfig))
+            if (File.Exists(_touchDisplayConfigFile))
             {
-                _logger.Info($"DeserializeObject() {_touchDisplayConfig}");
-                TouchDisplayConfig = JsonConvert.DeserializeObject<TouchDisplayConfig>(File.ReadAllText(_touchDisplayConfig));
+                _logger.Info($"DeserializeObject() {_touchDisplayConfigFile}");
+                TouchDisplayConfig = JsonConvert.DeserializeObject<TouchDisplayConfig>(File.ReadAllText(_touchDisplayConfigFile));
             }
             else
             {
                 TouchDisplayConfig = new TouchDisplayConfig();
-                File.WriteAllText(_touchDisplayConfig, JsonConvert.SerializeObject(TouchDisplayConfig));
+                File.WriteAllText(_touchDisplayConfigFile, JsonConvert.SerializeObject(TouchDisplayConfig));
             }
 
-            if (File.Exists(_temperatureSensorConfig))
+            if (File.Exists(_temperatureSensorConfigFile))
             {
-                _logger.Info($"DeserializeObject() {_temperatureSensorConfig}");
-                TemperatureSensorConfig = JsonConvert.DeserializeObject<TemperatureControllerConfig>(File.ReadAllText(_temperatureSensorConfig));
+                _logger.Info($"DeserializeObject() {_temperatureSensorConfigFile}");
+                TemperatureSensorConfig = JsonConvert.DeserializeObject<TemperatureControllerConfig>(File.ReadAllText(_temperatureSensorConfigFile));
             }
             else
             {
                 TemperatureSensorConfig = new TemperatureControllerConfig();
-                File.WriteAllText(_temperatureSensorConfig, JsonConvert.SerializeObject(TemperatureSensorConfig));
+                File.WriteAllText(_temperatureSensorConfigFile, JsonConvert.SerializeObject(TemperatureSensorConfig));
             }
         }
 
@@ -97,7 +97,7 @@ namespace OBNELIN.ScanfieldCalibrator.Configuration
         /// </summary>
         public void WriteImageConfig()
         {
-            File.WriteAllText(_imagerConfig, JsonConvert.SerializeObject(ImagerConfig));
+            File.WriteAllText(_imagerConfigFile, JsonConvert.SerializeObject(ImagerConfig));
         }
 
         /// <summary>

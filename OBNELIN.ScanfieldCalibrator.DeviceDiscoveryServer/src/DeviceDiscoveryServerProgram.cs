@@ -53,7 +53,7 @@ namespace OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer
             {
                 // The constructor reads host name and serial number, which Start then uses;
                 // disposal at the end calls Stop.
-                using (var mr = new Responder())
+                using (var responder = new Responder())
                 {
                     Responder.Start (CmdLineOptions.Interface);
 
