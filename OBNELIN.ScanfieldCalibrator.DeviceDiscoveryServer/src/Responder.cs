@@ -142,7 +142,7 @@ namespace OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer
                 if (nicAddr != null)
                 {
                     uc = new UdpClient(af);
-                    uc.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+                    uc.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     // Every interface binds the same wildcard address and port 1900, so several
                     // sockets per family must be allowed to share it.
                     uc.ExclusiveAddressUse = false;
