@@ -219,8 +219,7 @@ namespace OBNELIN.ScanfieldCalibrator.DeviceDiscoveryServer
             _taskList = new List<Task>();
             
             // Look at each network interface ...
-            NetworkInterface[] arrayOfNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
-            foreach (NetworkInterface nic in arrayOfNetworkInterfaces)
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
             {
                 // Disqualify down or loopback interfaces, and receive-only interfaces ...
                 if (
