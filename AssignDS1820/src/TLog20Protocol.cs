@@ -93,7 +93,7 @@ namespace AssignDS1820
                             for (int i = 0; i < 12; i++)
                             {
     #pragma warning disable CS8604 // Possible null reference argument.
-                                _ = _ds1820Ident[i] = (byte)_serialPort.ReadByte();
+                                _ds1820Ident[i] = (byte)_serialPort.ReadByte();
     #pragma warning restore CS8604 // Possible null reference argument.
                             }
                             _tempSensor.SerialNumber = Encoding.ASCII.GetString(_ds1820Ident);
@@ -116,7 +116,7 @@ namespace AssignDS1820
                             for (int i = 0; i < 4; i++)
                             {
     #pragma warning disable CS8604 // Possible null reference argument.
-                                _ = _ds1820Temp[i] = (byte)_serialPort.ReadByte();
+                                _ds1820Temp[i] = (byte)_serialPort.ReadByte();
     #pragma warning restore CS8604 // Possible null reference argument.
                             }
                             _tempSensor.Temperature = int.Parse(Encoding.ASCII.GetString(_ds1820Temp),
