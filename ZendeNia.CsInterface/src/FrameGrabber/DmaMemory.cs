@@ -34,7 +34,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
                 // Frees through the stored grabber handle only while the grabber still holds it;
                 // once the grabber was released (e.g. finalized first), the handle is gone.
                 if (_frameGrabber._fgRef == _fgRef)
-                    libfg5lib.Fg_FreeMemEx(_fgRef, DmaHandle);
+                    libfglib5.Fg_FreeMemEx(_fgRef, DmaHandle);
                 DmaHandle = null;
             }
             // Ensure that the destructor is not called twice

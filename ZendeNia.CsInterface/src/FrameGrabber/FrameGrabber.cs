@@ -15,7 +15,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         {
             // Library init happens in the constructor, so every instance pairs with one
             // Fg_FreeLibraries in Dispose.
-            CheckAndThrowOnError(libfg5lib.Fg_InitLibraries(null));
+            CheckAndThrowOnError(libfglib5.Fg_InitLibraries(null));
             _librariesInitialized = true;
         }
         ~FrameGrabber()
@@ -35,14 +35,14 @@ namespace ZendeNia.CsInterface.FrameGrabber
                 // Free resources if not already done
                 if (_fgRef != null)
                 {
-                    libfg5lib.Fg_FreeGrabber(_fgRef);
+                    libfglib5.Fg_FreeGrabber(_fgRef);
                     _fgRef = null;
                 }
                 // Called on the first Dispose after the constructor initialised the libraries,
                 // even when Init never ran.
                 if (_librariesInitialized)
                 {
-                    libfg5lib.Fg_FreeLibraries();
+                    libfglib5.Fg_FreeLibraries();
                     _librariesInitialized = false;
                 }
                 // Ensure that the destructor is not called twice
@@ -52,7 +52,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
 
         public static string GetErrorDescription(FgError errorCode)
         {
-            var text = libfg5lib.getErrorDescription((int)errorCode);
+            var text = libfglib5.getErrorDescription((int)errorCode);
             // The native text is an ANSI C string; it is copied into a managed string, not freed
             // here.
             return Marshal.PtrToStringAnsi(new IntPtr(text));
@@ -64,7 +64,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         /// <returns>Error code</returns>
         public FgError GetLastErrorCode()
         {
-            return (FgError)libfg5lib.Fg_getLastErrorNumber(_fgRef);
+            return (FgError)libfglib5.Fg_getLastErrorNumber(_fgRef);
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         /// <returns>Error description</returns>
         public string GetLastErrorDescription()
         {
-            var text = libfg5lib.Fg_getLastErrorDescription(_fgRef);
+            var text = libfglib5.Fg_getLastErrorDescription(_fgRef);
             return Marshal.PtrToStringAnsi(new IntPtr(text));
         }
 
@@ -110,7 +110,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         /// <returns></returns>
         public static int GetBoardType(int boardIndex)
         {
-            return libfg5lib.Fg_getBoardType(boardIndex); // PN_MicroEnable5MarathonACL not directly defined in here
+            return libfglib5.Fg_getBoardType(boardIndex); // PN_MicroEnable5MarathonACL not directly defined in here
         }
 
         /// <summary>
@@ -121,8 +121,8 @@ namespace ZendeNia.CsInterface.FrameGrabber
             // A null return means the board could not be opened; the native error code is not read
             // here, so the message lists only the inputs. A grabber opened before is freed first.
             if (_fgRef != null)
-                libfg5lib.Fg_FreeGrabber(_fgRef);
-            _fgRef = libfg5lib.Fg_InitEx(appletName.ToCharArray(), (uint)boardIndex, flags);
+                libfglib5.Fg_FreeGrabber(_fgRef);
+            _fgRef = libfglib5.Fg_InitEx(appletName.ToCharArray(), (uint)boardIndex, flags);
             if (_fgRef == null)
             {
                 throw new Exception($"Unable to initialize framegrabber with applet='{appletName}', board index={boardIndex}, flags={flags}");
@@ -135,7 +135,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         /// <returns></returns>
         public int GetSerialNumber()
         {
-            return (int)libfg5lib.Fg_getSerialNumber(_fgRef);
+            return (int)libfglib5.Fg_getSerialNumber(_fgRef);
         }
 
         /// <summary>
@@ -151,7 +151,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
                 uint value;
                 // The value is read through a pointer, so the parameter must be one the driver
                 // returns as 32 bits.
-                CheckAndThrowOnError(libfg5lib.Fg_getParameter(_fgRef, (int)parameter, &value, (uint)camPort));
+                CheckAndThrowOnError(libfglib5.Fg_getParameter(_fgRef, (int)parameter, &value, (uint)camPort));
                 return value;
             }
         }
@@ -178,7 +178,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         {
             unsafe
             {
-                CheckAndThrowOnError(libfg5lib.Fg_setParameter(_fgRef, (int)parameter, &value, (uint)camPort));
+                CheckAndThrowOnError(libfglib5.Fg_setParameter(_fgRef, (int)parameter, &value, (uint)camPort));
             }
         }
 
@@ -205,7 +205,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         {
             // The cast through uint turns a negative size into a very large one, for example -1
             // becomes 4294967295 bytes.
-            dma_mem* buff = libfg5lib.Fg_AllocMemEx(_fgRef, (size_t)(uint)bufferSize, (frameindex_t)(long)bufferCount);
+            dma_mem* buff = libfglib5.Fg_AllocMemEx(_fgRef, (size_t)(uint)bufferSize, (frameindex_t)(long)bufferCount);
             if (buff == null)
             {
                 throw new InsufficientMemoryException($"Frame grabber failed to allocate memory: buffer size={bufferSize}, buffer count={bufferCount}");
@@ -225,17 +225,17 @@ namespace ZendeNia.CsInterface.FrameGrabber
 
         public void Acquire(CamPort camPort, DmaMemory dmaMemory, AcquisitionMode mode, int pictureCount)
         {
-            CheckAndThrowOnError(libfg5lib.Fg_AcquireEx(_fgRef, (uint)camPort, (frameindex_t)(long)pictureCount, (int)mode, dmaMemory.DmaHandle));
+            CheckAndThrowOnError(libfglib5.Fg_AcquireEx(_fgRef, (uint)camPort, (frameindex_t)(long)pictureCount, (int)mode, dmaMemory.DmaHandle));
         }
 
         public long GetImage(CamPort camPort, DmaMemory dmaMemory, ImageSelector parameter, long pictureNumber, int timeout)
         {
             // convert timeout to seconds for MicroEnable IV
-            // libfg5 function also expects the timeout in seconds
+            // libfglib5 function also expects the timeout in seconds
             if (timeout != 0)
                 timeout = (timeout / 1000) + 1;
 
-            long buffNumber = (long)libfg5lib.Fg_getImageEx(_fgRef, (int)parameter, (frameindex_t)pictureNumber, (uint)camPort, (uint)timeout, dmaMemory.DmaHandle);
+            long buffNumber = (long)libfglib5.Fg_getImageEx(_fgRef, (int)parameter, (frameindex_t)pictureNumber, (uint)camPort, (uint)timeout, dmaMemory.DmaHandle);
             // A non-negative result is the buffer number; a negative one is an error code cast
             // down to int.
             if (buffNumber < 0)
@@ -248,7 +248,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
 
         public System.IntPtr GetImagePointer(CamPort camPort, DmaMemory dmaMemory, long pictureNumber)
         {
-            var ptr = libfg5lib.Fg_getImagePtrEx(_fgRef, (frameindex_t)pictureNumber, (uint)camPort, dmaMemory.DmaHandle);
+            var ptr = libfglib5.Fg_getImagePtrEx(_fgRef, (frameindex_t)pictureNumber, (uint)camPort, dmaMemory.DmaHandle);
             // A null pointer means no image is available for that number and port.
             if (ptr == null)
             {
@@ -260,7 +260,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
 
         public void StopAcquisition(CamPort camPort, DmaMemory dmaMemory, AppletCommand command)
         {
-            CheckAndThrowOnError(libfg5lib.Fg_stopAcquireEx(_fgRef, (uint)camPort, dmaMemory.DmaHandle, (int)command));
+            CheckAndThrowOnError(libfglib5.Fg_stopAcquireEx(_fgRef, (uint)camPort, dmaMemory.DmaHandle, (int)command));
         }
     }
 }

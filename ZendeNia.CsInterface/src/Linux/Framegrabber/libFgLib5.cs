@@ -8,7 +8,7 @@ namespace ZendeNia.CsInterface.Linux.Framegrabber
     /// P/Invoke declarations for the frame-grabber library. Every call sets SetLastError; the
     /// unsafe pointer overloads require callers to pin or allocate native memory themselves.
     /// </summary>
-    internal class libfg5lib
+    internal class libfglib5
     {
         // Initialization functions
         [DllImport("libfglib5", SetLastError = true)]
