@@ -205,7 +205,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
         {
             // The cast through uint turns a negative size into a very large one, for example -1
             // becomes 4294967295 bytes.
-            dma_mem* buff = libfglib5.Fg_AllocMemEx(_fgRef, (size_t)(uint)bufferSize, (frameindex_t)(long)bufferCount);
+            dma_mem* buff = libfglib5.Fg_AllocMemEx(_fgRef, (size_t)(uint)bufferSize, (frameindex_t)bufferCount);
             if (buff == null)
             {
                 throw new InsufficientMemoryException($"Frame grabber failed to allocate memory: buffer size={bufferSize}, buffer count={bufferCount}");
@@ -225,7 +225,7 @@ namespace ZendeNia.CsInterface.FrameGrabber
 
         public void Acquire(CamPort camPort, DmaMemory dmaMemory, AcquisitionMode mode, int pictureCount)
         {
-            CheckAndThrowOnError(libfglib5.Fg_AcquireEx(_fgRef, (uint)camPort, (frameindex_t)(long)pictureCount, (int)mode, dmaMemory.DmaHandle));
+            CheckAndThrowOnError(libfglib5.Fg_AcquireEx(_fgRef, (uint)camPort, (frameindex_t)pictureCount, (int)mode, dmaMemory.DmaHandle));
         }
 
         public long GetImage(CamPort camPort, DmaMemory dmaMemory, ImageSelector parameter, long pictureNumber, int timeout)
