@@ -22,9 +22,9 @@ internal class AlphaNumericKeyboardWindow : WindowsBase
         _btnCancel = CreateTouchButton("Cancel", 80, 40, _windowID, 10, 220);
         _btnOk = CreateTouchButton("OK", 80, 40, _windowID, 390, 220);
 
-        var vkWindow = CreateAlphanumericKeyboard(_windowID, 0, 0);
+        var keyboardID = CreateAlphanumericKeyboard(_windowID, 0, 0);
 
-        _editText = CreateEditText("", 220, 40, vkWindow, true, _windowID, 130, 220);
+        _editText = CreateEditText("", 220, 40, keyboardID, true, _windowID, 130, 220);
     }
 
     public override void OnPanelTouched(object sender, ReceivedMsg rcvMsg)

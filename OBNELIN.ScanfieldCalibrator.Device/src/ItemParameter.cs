@@ -15,7 +15,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
         /// Used as the key by which messages and calls address the element.
         /// </summary>
         public int Id; // unique id
-        public int BackgroudColor;
+        public int BackgroundColor;
         public string Picture; // picture or widget file (epw, ewd, ewf extensions)
         public int DrawStyleNr;
         public int BackgroundStyleNr;

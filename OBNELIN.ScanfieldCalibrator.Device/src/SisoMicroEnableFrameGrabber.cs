@@ -58,8 +58,8 @@ public sealed class SisoMicroEnableFrameGrabber : IFrameGrabber
         var boardType  = ZendeNia.CsInterface.FrameGrabber.FrameGrabber.GetBoardType( boardIndex );
         _logger.Info( $"Detected frame grabber (@ board={boardIndex}): board type={boardType} (0x{boardType:X08})" );
 
-        const int MIN_MINOR = 617;
-        Camera.CheckPresence( boardIndex, MIN_MINOR );
+        const int modelID = 617;
+        Camera.CheckPresence( boardIndex, modelID );
 
         string applet;
         // The applet is chosen by port count: one or two ports are accepted, any other count

@@ -163,21 +163,21 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     _sendBuffer.WriteByte(0x13);    // DC3, Device control
                     // Up to 2000 data bytes per packet, so with prefix, CR LF and framing it fits
                     // in 2042 bytes.
-                    var l = Math.Min(2000, length);
+                    var chunkLength = Math.Min(2000, length);
 
-                    string cmd = $"#FWD {l},";
+                    string cmd = $"#FWD {chunkLength},";
 
-                    var l1 = System.Text.Encoding.UTF8.GetBytes(cmd);
+                    var prefixBytes = System.Text.Encoding.UTF8.GetBytes(cmd);
                     // Payload length counts the "#FWD n," prefix, the data and CR LF, e.g. 7 +
                     // 2000 + 2 = 2009.
-                    var l2 = l1.Length + l + 2;
+                    var payloadLength = prefixBytes.Length + chunkLength + 2;
 
-                    _sendBuffer.WriteByte((byte)(l2 & 0xFF));     // length low
-                    _sendBuffer.WriteByte((byte)((l2 >> 8) & 0xFF));     // length high
+                    _sendBuffer.WriteByte((byte)(payloadLength & 0xFF));     // length low
+                    _sendBuffer.WriteByte((byte)((payloadLength >> 8) & 0xFF));     // length high
 
-                    _sendBuffer.Write(l1, 0, l1.Length);
+                    _sendBuffer.Write(prefixBytes, 0, prefixBytes.Length);
                     var startCopy = data.Length - length;
-                    for (int i = startCopy; i < startCopy + l; ++i)
+                    for (int i = startCopy; i < startCopy + chunkLength; ++i)
                     {
                         _sendBuffer.WriteByte(data[i]);
                     }
@@ -195,7 +195,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     // ACK (6) or NAK(21, 0x15)
                     if (ack == 06)
                     {
-                        length -= l;
+                        length -= chunkLength;
                         packet++;
                     }
                     else if (ack == 0x15)

@@ -110,7 +110,7 @@ public class WindowsBase
     /// </summary>
     protected static int CreateWindow(int backgroundColor, string picture = "", int posX = 0, int posY = 0)
     {
-        _itemList.Add(new ItemParameter { Type = ItemType.Window, BackgroudColor = backgroundColor, Picture = picture, PosX = posX, PosY = posY });
+        _itemList.Add(new ItemParameter { Type = ItemType.Window, BackgroundColor = backgroundColor, Picture = picture, PosX = posX, PosY = posY });
         // The returned value equals the new item's 1-based position, e.g. the third created item
         // returns 3.
         return _itemList.Count;
@@ -233,7 +233,7 @@ public class WindowsBase
 
         _activeWindowID = windowId;
         _usbProtocol.SendAndAck("#YCB 0\n", true);
-        _usbProtocol.SendAndAck($"#OBG ${param.BackgroudColor:X6}\n", true);
+        _usbProtocol.SendAndAck($"#OBG ${param.BackgroundColor:X6}\n", true);
         if (param.Picture.Length > 0)
         {
             _usbProtocol.SendAndAck($"#PPP {param.Id},<P:picture/{param.Picture}.epg>,{param.PosX},{param.PosY},7\n", true);
