@@ -36,8 +36,8 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             _labelInfo[1] = CreateLabel(SFCConfig.Instance.ImagerConfig.Model + "-" + SFCConfig.Instance.ImagerConfig.SerialNumber, _windowID, 200, 125);
             
             // Config sizes are scaled by 0.001 and truncated to whole mm, e.g. 150999 becomes 150.
-            int sizeX = (int)(SFCConfig.Instance.ImagerConfig.SizeX * (double)0.001);
-            int sizeY = (int)(SFCConfig.Instance.ImagerConfig.SizeY * (double)0.001);
+            int sizeX = (int)(SFCConfig.Instance.ImagerConfig.SizeX * 0.001);
+            int sizeY = (int)(SFCConfig.Instance.ImagerConfig.SizeY * 0.001);
             _labelInfo[2] = CreateLabel($"{sizeX}mm x {sizeY}mm", _windowID, 200, 85);
 
             // An empty label is shown when no partition label is known.
