@@ -142,7 +142,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             }
             catch (CLSerialException ex)
             {
-                if ((int)ex.ErrorCode == -10004)
+                if (ex.ErrorCode == CLError.ERR_TIMEOUT)
                 {
                     throw new TimeoutException($"Failed to {info}: Expected to read {count} bytes from camera link, but only {received} were received within the timeout limit of {TimeoutMs}ms");
                 }
