@@ -35,9 +35,8 @@ internal class AlphaNumericKeyboardWindow : WindowsBase
         }
         else if (rcvMsg.ID == _btnOk)
         {
-            string text = GetText(_editText);
             // OK copies the entered text into the control whose ID the caller placed in ButtonID.
-            SetText(ButtonID, text);
+            SetText(ButtonID, GetText(_editText));
 
             ActivateParentWindow();
         }

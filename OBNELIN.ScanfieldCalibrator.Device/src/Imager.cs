@@ -111,8 +111,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
 
         private static string GetHostname()
         {
-            string[] result = SFC.ExecuteShellCmd("/opt/OBNELIN/scripts/getNetinfo.sh").Split('|');
-            return result[0];
+            return SFC.ExecuteShellCmd("/opt/OBNELIN/scripts/getNetinfo.sh").Split('|')[0];
         }
 
         public void CheckSerialNumber()

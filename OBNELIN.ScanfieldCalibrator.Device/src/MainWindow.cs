@@ -92,8 +92,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
         /// </summary>
         private static bool IsUpdateOngoing()
         {
-            var updateOngoing = File.Exists("/tmp/updateOngoing");
-            return updateOngoing;
+            return File.Exists("/tmp/updateOngoing");
         }
 
         public new void Shutdown()

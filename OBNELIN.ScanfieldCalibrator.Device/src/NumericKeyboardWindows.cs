@@ -44,9 +44,8 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             }
             else if (rcvMsg.ID == _btnOk)
             {
-                var txt = GetText(_editText);
                 // Text is copied unchecked; ConfigWindow validates it on Save.
-                SetText(ButtonID, txt);
+                SetText(ButtonID, GetText(_editText));
                 ActivateParentWindow();
             }
         }

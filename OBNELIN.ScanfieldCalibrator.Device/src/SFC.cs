@@ -32,8 +32,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             PartitionLabel = ExecuteShellCmd("cat /proc/cmdline | awk '{print $1}' | cut -d- -f2");
             // Determin active Image ID from mounted rootfs
             string cmd = "mount | grep ' / ' | cut -d' ' -f1 | sed -e 's/\\/...\\/...//'";
-            string tmp = ExecuteShellCmd(cmd);
-            BootedImageID = int.Parse(tmp) - _recoverDeviceID;
+            BootedImageID = int.Parse(ExecuteShellCmd(cmd)) - _recoverDeviceID;
         }
 
         public void Dispose()

@@ -229,8 +229,7 @@ public sealed class SisoMicroEnableFrameGrabber : IFrameGrabber
 
                 _logger.Debug( $"Trying to allocate mem: Cam={camIndex}, buffer size={bufferSize}, buffer count={dmaBufferCount}" );
                 var dmaMemory = _fg.AllocateMemory( bufferSize, dmaBufferCount );
-                var item = new AcqItem { DmaMemory = dmaMemory, Width = camWidths[ camIndex ] };
-                _acqItems.Add( item );
+                _acqItems.Add( new AcqItem { DmaMemory = dmaMemory, Width = camWidths[ camIndex ] } );
             }
 
             // Acquisition starts only after every buffer is allocated, so a failed allocation

@@ -506,9 +506,7 @@ public class WindowsBase
         {
             if (item.Type == ItemType.Label || item.Type == ItemType.TouchButton || item.Type == ItemType.EditText)
             {
-                var rcvMsg = _usbProtocol.SendAndReceiveSync($"#VSO {item.Id},{item.Id}\n#VSA {item.Id}\n");
-                var txt = rcvMsg.Value2;
-                return txt;
+                return _usbProtocol.SendAndReceiveSync($"#VSO {item.Id},{item.Id}\n#VSA {item.Id}\n").Value2;
             }
         }
         return "";
