@@ -361,16 +361,16 @@ public class WindowsBase
                 (widget.Type == ItemType.KeyboardNumeric || widget.Type == ItemType.KeyboardAlphaNumeric))
             {
                 // assign the keyboard to its edit texts
-                var canvasID = new StringBuilder();
+                var editTextIDs = new StringBuilder();
                 foreach (var item in _itemList)
                 {
                     if (item.Type == ItemType.EditText && widget.Id == item.KeyboardID)
                     {
-                        canvasID.Append($",{item.Id}");
+                        editTextIDs.Append($",{item.Id}");
                     }
                 }
-                _usbProtocol.SendAndAck($"#SEK {widget.Id}{canvasID}\n", true);
-                _usbProtocol.SendAndAck($"#TID 1{canvasID}\n", true);
+                _usbProtocol.SendAndAck($"#SEK {widget.Id}{editTextIDs}\n", true);
+                _usbProtocol.SendAndAck($"#TID 1{editTextIDs}\n", true);
             }
         }
 
