@@ -22,9 +22,9 @@ internal class AlphaNumericKeyboardWindow : WindowsBase
         _btnCancel = CreateTouchButton("Cancel", 80, 40, _windowID, 10, 220);
         _btnOk = CreateTouchButton("OK", 80, 40, _windowID, 390, 220);
 
-        var vkWindow = CreateAlphanumericKeyboard(_windowID, 0, 0);
+        var keyboardID = CreateAlphanumericKeyboard(_windowID, 0, 0);
 
-        _editText = CreateEditText("", 220, 40, vkWindow, true, _windowID, 130, 220);
+        _editText = CreateEditText("", 220, 40, keyboardID, true, _windowID, 130, 220);
     }
 
     public override void OnPanelTouched(object sender, ReceivedMsg rcvMsg)
@@ -35,9 +35,8 @@ internal class AlphaNumericKeyboardWindow : WindowsBase
         }
         else if (rcvMsg.ID == _btnOk)
         {
-            string text = GetText(_editText);
             // OK copies the entered text into the control whose ID the caller placed in ButtonID.
-            SetText(ButtonID, text);
+            SetText(ButtonID, GetText(_editText));
 
             ActivateParentWindow();
         }

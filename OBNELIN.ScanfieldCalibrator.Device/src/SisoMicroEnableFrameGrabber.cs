@@ -58,8 +58,8 @@ public sealed class SisoMicroEnableFrameGrabber : IFrameGrabber
         var boardType  = ZendeNia.CsInterface.FrameGrabber.FrameGrabber.GetBoardType( boardIndex );
         _logger.Info( $"Detected frame grabber (@ board={boardIndex}): board type={boardType} (0x{boardType:X08})" );
 
-        const int MIN_MINOR = 617;
-        Camera.CheckPresence( boardIndex, MIN_MINOR );
+        const int modelID = 617;
+        Camera.CheckPresence( boardIndex, modelID );
 
         string applet;
         // The applet is chosen by port count: one or two ports are accepted, any other count
@@ -229,8 +229,7 @@ public sealed class SisoMicroEnableFrameGrabber : IFrameGrabber
 
                 _logger.Debug( $"Trying to allocate mem: Cam={camIndex}, buffer size={bufferSize}, buffer count={dmaBufferCount}" );
                 var dmaMemory = _fg.AllocateMemory( bufferSize, dmaBufferCount );
-                var item = new AcqItem { DmaMemory = dmaMemory, Width = camWidths[ camIndex ] };
-                _acqItems.Add( item );
+                _acqItems.Add( new AcqItem { DmaMemory = dmaMemory, Width = camWidths[ camIndex ] } );
             }
 
             // Acquisition starts only after every buffer is allocated, so a failed allocation

@@ -110,7 +110,7 @@ public class WindowsBase
     /// </summary>
     protected static int CreateWindow(int backgroundColor, string picture = "", int posX = 0, int posY = 0)
     {
-        _itemList.Add(new ItemParameter { Type = ItemType.Window, BackgroudColor = backgroundColor, Picture = picture, PosX = posX, PosY = posY });
+        _itemList.Add(new ItemParameter { Type = ItemType.Window, BackgroundColor = backgroundColor, Picture = picture, PosX = posX, PosY = posY });
         // The returned value equals the new item's 1-based position, e.g. the third created item
         // returns 3.
         return _itemList.Count;
@@ -233,7 +233,7 @@ public class WindowsBase
 
         _activeWindowID = windowId;
         _usbProtocol.SendAndAck("#YCB 0\n", true);
-        _usbProtocol.SendAndAck($"#OBG ${param.BackgroudColor:X6}\n", true);
+        _usbProtocol.SendAndAck($"#OBG ${param.BackgroundColor:X6}\n", true);
         if (param.Picture.Length > 0)
         {
             _usbProtocol.SendAndAck($"#PPP {param.Id},<P:picture/{param.Picture}.epg>,{param.PosX},{param.PosY},7\n", true);
@@ -361,16 +361,16 @@ public class WindowsBase
                 (widget.Type == ItemType.KeyboardNumeric || widget.Type == ItemType.KeyboardAlphaNumeric))
             {
                 // assign the keyboard to its edit texts
-                var canvasID = new StringBuilder();
+                var editTextIDs = new StringBuilder();
                 foreach (var item in _itemList)
                 {
                     if (item.Type == ItemType.EditText && widget.Id == item.KeyboardID)
                     {
-                        canvasID.Append($",{item.Id}");
+                        editTextIDs.Append($",{item.Id}");
                     }
                 }
-                _usbProtocol.SendAndAck($"#SEK {widget.Id}{canvasID}\n", true);
-                _usbProtocol.SendAndAck($"#TID 1{canvasID}\n", true);
+                _usbProtocol.SendAndAck($"#SEK {widget.Id}{editTextIDs}\n", true);
+                _usbProtocol.SendAndAck($"#TID 1{editTextIDs}\n", true);
             }
         }
 
@@ -506,9 +506,7 @@ public class WindowsBase
         {
             if (item.Type == ItemType.Label || item.Type == ItemType.TouchButton || item.Type == ItemType.EditText)
             {
-                var rcvMsg = _usbProtocol.SendAndReceiveSync($"#VSO {item.Id},{item.Id}\n#VSA {item.Id}\n");
-                var txt = rcvMsg.Value2;
-                return txt;
+                return _usbProtocol.SendAndReceiveSync($"#VSO {item.Id},{item.Id}\n#VSA {item.Id}\n").Value2;
             }
         }
         return "";
