@@ -652,42 +652,42 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             if (unitType == TechnosoftConfig.UnitType.Speed && value > 0.22)
                 throw new ArgumentOutOfRangeException($"Velocity {value} m/s is too high!");
 
-            double conversionFactor;
+            double internalValue;
             switch (unitType)
             {
                 case TechnosoftConfig.UnitType.None: // No conversion needed here
-                    conversionFactor = value;
+                    internalValue = value;
                     break;
                 case TechnosoftConfig.UnitType.Position:
                     // Get the position in microns and  transform it into encoder units
                     value *= 1.0e-6;
-                    conversionFactor = value * Config.EncoderInterpolationLevel / Config.EncoderResolution;
+                    internalValue = value * Config.EncoderInterpolationLevel / Config.EncoderResolution;
                     break;
                 case TechnosoftConfig.UnitType.Speed:
                     // Transform the speed into encoder units
-                    conversionFactor = value * Config.SlowLoopSamplingPeriod * Config.EncoderInterpolationLevel /
+                    internalValue = value * Config.SlowLoopSamplingPeriod * Config.EncoderInterpolationLevel /
                                        Config.EncoderResolution;
                     break;
                 case TechnosoftConfig.UnitType.Acceleration:
                     // Get the acceleration, given in um/us2 (as the Aerotech ramp takes it), in m/sec2 and transform it into encoder units
                     value *= 1.0e+6;
-                    conversionFactor = value * Math.Pow(Config.SlowLoopSamplingPeriod, 2) *
+                    internalValue = value * Math.Pow(Config.SlowLoopSamplingPeriod, 2) *
                                        Config.EncoderInterpolationLevel / Config.EncoderResolution;
                     break;
                 case TechnosoftConfig.UnitType.Current:
                     // 65520 spans twice the peak current, so a value equal to Ipeak maps to 32760.
-                    conversionFactor = value * 65520 / (2 * Config.Ipeak);
+                    internalValue = value * 65520 / (2 * Config.Ipeak);
                     break;
                 case TechnosoftConfig.UnitType.Time:
                     // Get the time in microseconds, and transform it into slow loop cycles
                     value *= 1.0e-6;
-                    conversionFactor = value / Config.SlowLoopSamplingPeriod;
+                    internalValue = value / Config.SlowLoopSamplingPeriod;
                     break;
                 default:
                     throw new ArgumentException($"Unknown unit type {unitType}!");
             }
 
-            return conversionFactor;
+            return internalValue;
         }
     
 
@@ -951,44 +951,44 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             int statusStart = 7;
             // This is an XOR of the cached and received low byte, leaving only the bits that
             // changed.
-            byte changedRegisters = (byte) (_statusRegisterLow[0] &
+            byte changedBits = (byte) (_statusRegisterLow[0] &
                                             (~_messageReceived[statusStart]) |
                                             (~_statusRegisterLow[0] &
                                              _messageReceived[statusStart]));
 
             // Events follow transitions only; a repeated report with the same bit leaves them
             // untouched.
-            if (IsBitSet(changedRegisters, (int) LowRegisterBits.AxisON)
+            if (IsBitSet(changedBits, (int) LowRegisterBits.AxisON)
                 && IsBitSet(_messageReceived[statusStart], (int) LowRegisterBits.AxisON))
             {
                 _axisTurnedOn.Set();
                 _axisTurnedOff.Reset();
             }
-            else if (IsBitSet(changedRegisters, (int) LowRegisterBits.AxisON)
+            else if (IsBitSet(changedBits, (int) LowRegisterBits.AxisON)
                      && !IsBitSet(_messageReceived[statusStart], (int) LowRegisterBits.AxisON))
             {
                 _axisTurnedOff.Set();
                 _axisTurnedOn.Reset();
             }
 
-            if (IsBitSet(changedRegisters, (int) LowRegisterBits.MotionIsComplete)
+            if (IsBitSet(changedBits, (int) LowRegisterBits.MotionIsComplete)
                 && IsBitSet(_messageReceived[statusStart],
                     (int) LowRegisterBits.MotionIsComplete))
                 _moveDone.Set(); // Set the event when the axis finished movement
 
-            else if (IsBitSet(changedRegisters, (int) LowRegisterBits.MotionIsComplete)
+            else if (IsBitSet(changedBits, (int) LowRegisterBits.MotionIsComplete)
                      && !IsBitSet(_messageReceived[statusStart],
                          (int) LowRegisterBits.MotionIsComplete))
                 _moveDone.Reset(); // Reset the event when the axis started moving
 
 
             // Homing active resets _homeDone; its falling edge marks homing as done.
-            if (IsBitSet(changedRegisters, (int) LowRegisterBits.HomeIsActive)
+            if (IsBitSet(changedBits, (int) LowRegisterBits.HomeIsActive)
                 && IsBitSet(_messageReceived[statusStart],
                     (int) LowRegisterBits.HomeIsActive))
                 _homeDone.Reset();
 
-            else if (IsBitSet(changedRegisters, (int) LowRegisterBits.HomeIsActive)
+            else if (IsBitSet(changedBits, (int) LowRegisterBits.HomeIsActive)
                      && !IsBitSet(_messageReceived[statusStart],
                          (int) LowRegisterBits.HomeIsActive))
                 _homeDone.Set();
@@ -1121,12 +1121,12 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                 return;
             }
             _messageReceived[_lengthIndex] = messageLength;
-            int messageEnd = _messageReceived[_lengthIndex] +
+            int remainingBytes = _messageReceived[_lengthIndex] +
                                  _sizeOfChecksum; // The remaining bytes including the checksum
             
             // Each DataReceived signal triggers a recount; no new data within the timeout
             // desynchronizes the link.
-            while (_serialPort.BytesToRead < messageEnd) // Make sure we read all required bytes
+            while (_serialPort.BytesToRead < remainingBytes) // Make sure we read all required bytes
                 if (!_receivedData.WaitOne(Config.CommunicationTimeout))
                 {
                     _log.Error("Didn't receive full message in time");
@@ -1135,7 +1135,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                 }
 
             // Reads from index 1 on, leaving the length byte already stored at index 0.
-            _serialPort.Read(_messageReceived, 1, messageEnd);
+            _serialPort.Read(_messageReceived, 1, remainingBytes);
             if (!CheckSumIsCorrect())
             {
                 _log.Error(
