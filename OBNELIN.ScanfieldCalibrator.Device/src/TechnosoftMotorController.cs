@@ -1043,10 +1043,10 @@ namespace OBNELIN.ScanfieldCalibrator.Device
             int opCode = _messageReceived[_opCodeIndex + 0]<< 8 | _messageReceived[_opCodeIndex + 1] ;
             switch (opCode)
             {
-                case 46084: // Status register response
+                case 0xB404: // Status register response
                     ReceiveStatus();
                     break;
-                case 46085: // APOS
+                case 0xB405: // APOS
                     // The controller sends the low word first, so the words are reordered here:
                     // bytes 11..12 become the high half.
                     int position = _messageReceived[11] << 24 | _messageReceived[12] << 16 |
@@ -1055,7 +1055,7 @@ namespace OBNELIN.ScanfieldCalibrator.Device
                     _currentPosition = position * Config.EncoderResolution / Config.EncoderInterpolationLevel * 1.0e6;
                     _receivedPosition.Set();
                     break;
-                case 54783: // Unsolicited status update
+                case 0xD5FF: // Unsolicited status update
                     UpdateStatus();
                     break;
                 default:
