@@ -577,7 +577,7 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
         _cancellation = new();
         _motionThread = new Thread(ExecuteMotion)
         {
-            Name = $"Aerotech Motion Thread"
+            Name = "Aerotech Motion Thread"
         };
         _motionThread.Start();
     }
@@ -723,8 +723,8 @@ public sealed class AerotechMotorController : IMotorController, IDisposable
                 {
                     if (_motionParameter == null) continue;
 
-                    shouldHome = (_motionParameter!.ShouldHome);
-                    position = _motionParameter!.Position;
+                    shouldHome = _motionParameter.ShouldHome;
+                    position = _motionParameter.Position;
                     velocity = _motionParameter.Velocity;
                     acceleration = _motionParameter.Acceleration;
 
