@@ -34,7 +34,7 @@ public class TechnosoftConfig
     } = 0xFF;
 
     /// <summary>
-    /// Default stage parameters; the shown code gives no units beyond their names.
+    /// Default stage parameters; their units are given only by their names.
     /// </summary>
     public double EncoderResolution { get; set; } = 5E-6;
     public int EncoderInterpolationLevel { get; set; } = 32;
