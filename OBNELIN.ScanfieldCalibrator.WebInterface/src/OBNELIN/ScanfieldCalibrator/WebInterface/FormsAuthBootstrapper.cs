@@ -19,8 +19,8 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
 {
     public class FormsAuthBootstrapper : DefaultNancyBootstrapper
     { 
-        private readonly string _pass1, _pass2;
-        private readonly byte[] _salt1, _salt2;
+        private readonly string _encryptionPassphrase, _hmacPassphrase;
+        private readonly byte[] _encryptionSalt, _hmacSalt;
         private readonly CryptographyConfiguration _cryptographyConfiguration;
 
         protected override byte[] FavIcon
@@ -50,25 +50,25 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
             StaticConfiguration.AllowFileStreamUploadAsync = false;
 
             var rngCSP = new RNGCryptoServiceProvider();
-            var d1 = new byte[40];
-            rngCSP.GetBytes(d1);
-            _pass1 = Convert.ToBase64String(d1);
-            var d2 = new byte[40];
-            rngCSP.GetBytes(d2);
-            _pass2 = Convert.ToBase64String(d2);
+            var encryptionPassBytes = new byte[40];
+            rngCSP.GetBytes(encryptionPassBytes);
+            _encryptionPassphrase = Convert.ToBase64String(encryptionPassBytes);
+            var hmacPassBytes = new byte[40];
+            rngCSP.GetBytes(hmacPassBytes);
+            _hmacPassphrase = Convert.ToBase64String(hmacPassBytes);
 
-            _salt1 = new byte[10];
-            rngCSP.GetBytes(_salt1);
-            _salt2 = new byte[10];
-            rngCSP.GetBytes(_salt2);
+            _encryptionSalt = new byte[10];
+            rngCSP.GetBytes(_encryptionSalt);
+            _hmacSalt = new byte[10];
+            rngCSP.GetBytes(_hmacSalt);
 
             // Encryption and HMAC get separate passphrases and salts, so the two keys are derived
             // independently, each with 10000 iterations.
             _cryptographyConfiguration = new CryptographyConfiguration(
                 new AesEncryptionProvider(
-                    new PassphraseKeyGenerator(_pass1, _salt1, 10000)),
+                    new PassphraseKeyGenerator(_encryptionPassphrase, _encryptionSalt, 10000)),
                 new DefaultHmacProvider(
-                    new PassphraseKeyGenerator(_pass2, _salt2, 10000)));
+                    new PassphraseKeyGenerator(_hmacPassphrase, _hmacSalt, 10000)));
 
             Console.WriteLine("Init webserver complete");
         }

@@ -49,8 +49,8 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
                     int nAttempts = 0;
                     while (true)
                     {
-                        var config = appConfig.AppSettings.Settings;
-                        foreach (KeyValueConfigurationElement el in config)
+                        var settings = appConfig.AppSettings.Settings;
+                        foreach (KeyValueConfigurationElement el in settings)
                         {
                             if (el.Key == "salt")
                             {
@@ -60,7 +60,7 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
                             }
                         }
 
-                        foreach (KeyValueConfigurationElement el in config)
+                        foreach (KeyValueConfigurationElement el in settings)
                         {
                             if (el.Key != "salt")
                             {
@@ -192,12 +192,12 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
 
         public ClaimsPrincipal GetUserFromIdentifier(Guid identifier, NancyContext context)
         {
-            Tuple<string, string, Guid> n;
-            lock (_users) n = _users.FirstOrDefault((Tuple<string, string, Guid> u) => u.Item3 == identifier);
+            Tuple<string, string, Guid> user;
+            lock (_users) user = _users.FirstOrDefault((Tuple<string, string, Guid> u) => u.Item3 == identifier);
 
-            if (n != null)
+            if (user != null)
             {
-                return new ClaimsPrincipal(new System.Security.Principal.GenericIdentity(n.Item1));
+                return new ClaimsPrincipal(new System.Security.Principal.GenericIdentity(user.Item1));
             }
 
             return null;
@@ -226,15 +226,15 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
                 hash = sha512.ComputeHash(mixedbytes);
             }
 
-            Tuple<string, string, Guid> us = null;
+            Tuple<string, string, Guid> user = null;
             // An older single SHA-512 hash compares against the hash decoded as UTF-8 text, the same
             // form ReadUsers keeps, so the two sides must be built the same way.
-            lock (_users) us = _users.Where((Tuple<string, string, Guid> u) => u.Item1 == username && (u.Item2 == Encoding.UTF8.GetString(hash) || MatchesPbkdf2(u.Item2, password))).FirstOrDefault();
-            if (us == null) return null;
+            lock (_users) user = _users.Where((Tuple<string, string, Guid> u) => u.Item1 == username && (u.Item2 == Encoding.UTF8.GetString(hash) || MatchesPbkdf2(u.Item2, password))).FirstOrDefault();
+            if (user == null) return null;
             // An older hash is rewritten as PBKDF2; that reloads the users, so look the user up again.
-            if (!us.Item2.StartsWith("PBKDF2$") && ChangePassword(username, password)) return ValidateUser(username, password);
-            Console.WriteLine($"ValidateUser: {username} -> {us.Item3}");
-            return us.Item3;
+            if (!user.Item2.StartsWith("PBKDF2$") && ChangePassword(username, password)) return ValidateUser(username, password);
+            Console.WriteLine($"ValidateUser: {username} -> {user.Item3}");
+            return user.Item3;
         }
 
         public static bool ChangePassword(string username, string password)
@@ -244,9 +244,9 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
             try
             {
                 var appConfig = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap() { ExeConfigFilename = UserDatabaseName }, ConfigurationUserLevel.None);
-                var config = appConfig.AppSettings.Settings;
+                var settings = appConfig.AppSettings.Settings;
                 // Throws for a user name not in the file, and the catch then returns false.
-                config[username].Value = HashPassword(password);
+                settings[username].Value = HashPassword(password);
 
                 appConfig.Save(ConfigurationSaveMode.Minimal);
                 ConfigurationManager.RefreshSection("appSettings");

@@ -48,11 +48,11 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 					process.Start();
 					// Output must be read to the end before WaitForExit, otherwise a full pipe
 					// buffer could block the child and the wait would never return.
-					string temp = process.StandardOutput.ReadToEnd();
+					string output = process.StandardOutput.ReadToEnd();
 					process.WaitForExit();
 					// Trim removes the trailing newline of the file so the name can sit inside
 					// quotes in page titles.
-					_hostname = temp.Trim();
+					_hostname = output.Trim();
 				}
 				catch ( System.Exception )
 				{
@@ -142,8 +142,8 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 
 			// An empty username leaves out the logout and change-password links; a null username
 			// would throw here.
-			string user = username.Length == 0 ? "" : PageBuilder.HtmlPageAppendText( string.Format( "You are logged in as {0} : <a href=\"{1}\" >Logout</a> | <a href=\"{2}\" >Change Password</a>", username, "/logout", "/secure/changepwd" ) );
-			PageModel model = new( username, _pageTitle, nav.ToString(), content, _copyrightLine, user, error );
+			string login = username.Length == 0 ? "" : PageBuilder.HtmlPageAppendText( string.Format( "You are logged in as {0} : <a href=\"{1}\" >Logout</a> | <a href=\"{2}\" >Change Password</a>", username, "/logout", "/secure/changepwd" ) );
+			PageModel model = new( username, _pageTitle, nav.ToString(), content, _copyrightLine, login, error );
 
 			// Only the update-in-progress page asks the template to load the "progress" script,
 			// which starts the progress() function defined in its content.
@@ -165,31 +165,31 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 			// Overview
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( string.Format( "Status of Scanfield Calibrator \"{0}\"", GetHostname() ), TitleSize.h2 ) );
 
-			List<string> headers0 = new() { "Name:", "Version:" };
+			List<string> versionHeaders = new() { "Name:", "Version:" };
 
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( "SFC version overview:", TitleSize.h3 ) );
-			builder.AppendLine( PageBuilder.HtmlPageAppendTable( headers0, page.GenerateSpiceInfoList() ) );
+			builder.AppendLine( PageBuilder.HtmlPageAppendTable( versionHeaders, page.GenerateSpiceInfoList() ) );
 
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( "OS overview:", TitleSize.h3 ) );
-			builder.AppendLine( PageBuilder.HtmlPageAppendTable( headers0, page.GenerateStatusList() ) );
+			builder.AppendLine( PageBuilder.HtmlPageAppendTable( versionHeaders, page.GenerateStatusList() ) );
 
 			// Ethernet
-			List<string> headers1 = new() { "Interface name:", "Address type:", "Address:" };
+			List<string> ethernetHeaders = new() { "Interface name:", "Address type:", "Address:" };
 
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( "Ethernet Interfaces:", TitleSize.h3 ) );
-			builder.AppendLine( PageBuilder.HtmlPageAppendTable( headers1, page.GenerateEthernetInfo() ) );
+			builder.AppendLine( PageBuilder.HtmlPageAppendTable( ethernetHeaders, page.GenerateEthernetInfo() ) );
 
 			// Drivespace
-			List<string> headers2 = new() { "Name:", "Format:", "Partition:", "Available free space:", "Total free space:", "Size:" };
+			List<string> driveHeaders = new() { "Name:", "Format:", "Partition:", "Available free space:", "Total free space:", "Size:" };
 
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( "Drive info:", TitleSize.h3 ) );
-			builder.AppendLine( PageBuilder.HtmlPageAppendTable( headers2, page.GenerateDriveSpace() ) );
+			builder.AppendLine( PageBuilder.HtmlPageAppendTable( driveHeaders, page.GenerateDriveSpace() ) );
 
 			// Boot Info
-			List<string> headers3 = new() { "Message:" };
+			List<string> bootHeaders = new() { "Message:" };
 
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( "Boot info:", TitleSize.h3 ) );
-			builder.AppendLine( PageBuilder.HtmlPageAppendTable( headers3, StatusPage.GenerateBootInfo() ) );
+			builder.AppendLine( PageBuilder.HtmlPageAppendTable( bootHeaders, StatusPage.GenerateBootInfo() ) );
 
 			// Log info
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( "Log:", TitleSize.h3 ) );
@@ -212,11 +212,11 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 			// General
 			builder.AppendLine( PageBuilder.HtmlPageAppendTitle( "General:", TitleSize.h3 ) );
 
-			List<string> headers0 = new() { "Setting:", "Description:" };
+			List<string> settingsHeaders = new() { "Setting:", "Description:" };
 			// loader() is defined further down in the same fragment; submitting shows the
 			// "Updating settings..." overlay while the POST runs.
 			builder.AppendLine( "<form action=\"settings\" method=\"POST\" onsubmit=\"loader()\">" );
-			builder.AppendLine( PageBuilder.HtmlPageAppendTable( headers0, page.GenerateSfcGeneralSettingsList() ) );
+			builder.AppendLine( PageBuilder.HtmlPageAppendTable( settingsHeaders, page.GenerateSfcGeneralSettingsList() ) );
 			builder.AppendLine( "<hr />" );
 			builder.AppendLine( "  <button type=\"submit\">Save</button>  <table><tbody><tr>    <td><img src=\"/Content/AlertNote.png\"></td>    <td><ul>      <li>You must <a href=\"/secure/reboot\">rebooted</a> the SFC for the changes to take effect.</li>    </ul></td>  </tr></tbody></table></form>" );
 			

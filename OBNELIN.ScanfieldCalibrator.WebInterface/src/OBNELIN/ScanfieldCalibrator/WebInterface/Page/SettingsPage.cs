@@ -19,27 +19,27 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 			List<List<List<string>>> model = new();
 
 			// DHCP
-			string[] ip = _settings.GetIp();
+			string[] netInfo = _settings.GetIp();
 
 			// The second entry from GetIp holds "dhcp" when DHCP is active; the comparison is
 			// case-sensitive. Entries 2 to 4 give address, netmask and gateway, so the array must
 			// have at least five items.
-			bool isDhcp = ip[1].Equals( "dhcp" );
+			bool isDhcp = netInfo[1].Equals( "dhcp" );
 
 			model.Add( new List<List<string>> { new List<string> { string.Format( "<input type=\"checkbox\" name=\"dhcp\" value=\"on\" {0}>", isDhcp ? "checked" : "" ), "Enable DHCP" }, new List<string> { "Enables/Disables the DHCP functionality of the SFC.<br />When enabled, the system requires an IP-Address from a DHCP server. When disabled the system must be configured manually.<br /><b>You should only disable DHCP if you know what you are doing.</b><br /><br /><b>Default: Enabled</b>" } } );
 
 			//IP
-			string address = ip[2];
+			string address = netInfo[2];
 
 			model.Add( new List<List<string>> { new List<string> { string.Format( "<input type=\"text\" name=\"ip\" value=\"{0}\" size=\"15\" >", address ), "Address" }, new List<string> { "Sets the IP-Address of the interface used for connecting to the SFC via an Ethernet cable.<br />If the field is empty or contains an invalid IPv4-Address, then DHCP will be used instead.<br /><b>Note: changing the IPv4-Address could make it impossible to re-connect to the card if you forget the address! Only change this setting if you are sure you know what you are doing.</b><br /><br /><b>Default: DHCP</b>" } } );
 
 			// Netmask
-			string netMask = ip[3];
+			string netMask = netInfo[3];
 
 			model.Add( new List<List<string>> { new List<string> { string.Format( "<input type=\"text\" name=\"nm\" value=\"{0}\" size=\"15\" >", netMask ), "Netmask" }, new List<string> { "Sets the IPv4-Netmask of the interface used for connecting to the SFC via an Ethernet cable.<br />If the field is empty or contains an invalid IPv4-Netmask, then 255.255.0.0 will be used instead.<br /><b>Note: changing the IPv4-Netmask could make it impossible to re-connect to the card if you forget the mask value! Only change this setting if you are sure you know what you are doing.</b><br /><br /><b>Default: 255.255.0.0</b>" } } );
 
 			// Gateway
-			string gateway = ip[4];
+			string gateway = netInfo[4];
 
 			// The gateway row is left out when the address text contains "DHCP" in any case, so no
 			// gateway is posted in that state.

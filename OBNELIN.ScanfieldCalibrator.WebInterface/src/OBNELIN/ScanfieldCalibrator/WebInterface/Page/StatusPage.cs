@@ -42,7 +42,7 @@ internal class StatusPage
         };
 
         // Row order here is the order in which the rows are added to the list.
-        statusList.Add(item: GetBootedImageName(name: _sysBootVersion.Item1, args: _sysBootVersion.Item2));
+        statusList.Add(item: GetBootedImageName(name: _sysBootVersion.Item1, filePath: _sysBootVersion.Item2));
 
         List<string> uptime = ParseUptime();
         statusList.Add(item: uptime);
@@ -91,12 +91,12 @@ internal class StatusPage
                     }
                 }
 
-                string argument = nicLine.TrimStart();
-                if (argument.StartsWith(value: "inet"))
+                string trimmed = nicLine.TrimStart();
+                if (trimmed.StartsWith(value: "inet"))
                 {
                     // Split() with no arguments splits on whitespace. elements[0] is "inet" or
                     // "inet6", and elements[1] is the token that follows it.
-                    string[] elements = argument.Split();
+                    string[] elements = trimmed.Split();
                     ethList[index: currentIndex].Add(item: elements[0]);
                     ethList[index: currentIndex].Add(item: elements[1]);
                 }
@@ -138,13 +138,13 @@ internal class StatusPage
         return statusList;
     }
 
-    public static List<string> GetBootedImageName(string name, string args)
+    public static List<string> GetBootedImageName(string name, string filePath)
     {
         List<string> statusInfo = new List<string> { name };
         // Takes the first token of the kernel command line and returns the second dash-separated
         // part. For example, "x-img1-y" yields "img1". This method does not catch exceptions, so a
         // missing file or a token without a dash throws to the caller.
-        string[] kernelArgs = File.ReadAllLines(path: args)[0].Split();
+        string[] kernelArgs = File.ReadAllLines(path: filePath)[0].Split();
         string[] imageName = kernelArgs[0].Split(separator: '-');
         statusInfo.Add(item: imageName[1]);
 
@@ -253,8 +253,8 @@ internal class StatusPage
         {
             // The double Reverse keeps the last 100 lines in their original order. Shorter files
             // are returned whole.
-            string[] errorMsg = File.ReadAllLines(path: "/home/sfc/Logs/sfc.error.log").Reverse().Take(count: 100).Reverse().ToArray();
-            return string.Join(separator: "\n", value: errorMsg);
+            string[] lastLines = File.ReadAllLines(path: "/home/sfc/Logs/sfc.error.log").Reverse().Take(count: 100).Reverse().ToArray();
+            return string.Join(separator: "\n", value: lastLines);
         }
         catch (Exception e)
         {
