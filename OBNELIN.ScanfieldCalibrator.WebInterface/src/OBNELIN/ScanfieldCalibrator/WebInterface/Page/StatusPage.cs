@@ -44,8 +44,7 @@ internal class StatusPage
         // Row order here is the order in which the rows are added to the list.
         statusList.Add(item: GetBootedImageName(name: _sysBootVersion.Item1, filePath: _sysBootVersion.Item2));
 
-        List<string> uptime = ParseUptime();
-        statusList.Add(item: uptime);
+        statusList.Add(item: ParseUptime());
 
         ParseMemoryInfo(statusList: statusList);
 
@@ -63,8 +62,7 @@ internal class StatusPage
         {
             // Each ethList entry starts as ["HW addr", mac]. Address pairs from ifconfig are
             // appended after these, which the output loop below relies on.
-            List<string> nicInfo = new List<string> { "HW addr", ReadWholeStatusFromFile(filePath: adapter + Path.DirectorySeparatorChar + "address") };
-            ethList.Add(item: nicInfo);
+            ethList.Add(item: new List<string> { "HW addr", ReadWholeStatusFromFile(filePath: adapter + Path.DirectorySeparatorChar + "address") });
             ifName.Add(item: Path.GetFileName(path: adapter));
         }
 
@@ -214,8 +212,7 @@ internal class StatusPage
         {
             string[] logLines = File.ReadAllLines(path: "/home/sfc/Logs/sfc.update.log");
             // An empty log throws on index -1. The catch turns this into the error row.
-            List<string> oneStatus = new List<string> { logLines[logLines.Length - 1] };
-            statusList.Add(item: oneStatus);
+            statusList.Add(item: new List<string> { logLines[logLines.Length - 1] });
         }
         catch (Exception e)
         {
@@ -232,11 +229,10 @@ internal class StatusPage
     {
         try
         {
-            var buttons = new List<string>
+            return new List<string>
                 {
                     "<form action=\"/secure/logdownload\" method=\"GET\"><button type=\"submit\">Download...</button></form>",
                 };
-            return buttons;
         }
         catch (Exception e)
         {
