@@ -15,7 +15,7 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface.Page
 
         public bool HandlesStatusCode(HttpStatusCode statusCode, NancyContext context)
         {
-            return (int)statusCode == 404;
+            return statusCode == HttpStatusCode.NotFound;
         }
 
         public void Handle(HttpStatusCode statusCode, NancyContext context)
