@@ -196,7 +196,6 @@ internal class StatusPage
         catch (Exception e)
         {
             List<string> errorMsg = new List<string>();
-            errorMsg.Clear();
             errorMsg.Add(item: "Error");
             errorMsg.Add(item: "Could not parse drive information" + e.Message);
             statusList.Add(item: errorMsg);
@@ -217,7 +216,6 @@ internal class StatusPage
         catch (Exception e)
         {
             List<string> errorMsg = new List<string>();
-            errorMsg.Clear();
             errorMsg.Add(item: "Could not get boot information" + e.Message);
             statusList.Add(item: errorMsg);
         }
@@ -237,7 +235,6 @@ internal class StatusPage
         catch (Exception e)
         {
             List<string> errorMsg = new List<string>();
-            errorMsg.Clear();
             errorMsg.Add(item: "Could not get all logs information" + e.Message);
             return errorMsg;
         }
@@ -321,10 +318,9 @@ internal class StatusPage
                         // Splitting on null with RemoveEmptyEntries collapses runs of whitespace,
                         // so [1] is the number in "MemTotal:   2048000 kB".
                         double memValue = Convert.ToDouble(value: line.Split(separator: (char[])null, options: StringSplitOptions.RemoveEmptyEntries)[1]);
-                        int memUnitIndex = 0;
                         // /proc/meminfo reports values in kB, so scaling starts at index 1. For
                         // example, 2048000 kB becomes 1.95 GB.
-                        memUnitIndex = 1;
+                        int memUnitIndex = 1;
                         for (;
                             memUnitIndex < _units.Length && memValue > 1024;
                             memValue /= 1024, memUnitIndex++)
