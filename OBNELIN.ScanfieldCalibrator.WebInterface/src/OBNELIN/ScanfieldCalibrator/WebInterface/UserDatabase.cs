@@ -193,7 +193,7 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
         public ClaimsPrincipal GetUserFromIdentifier(Guid identifier, NancyContext context)
         {
             Tuple<string, string, Guid> user;
-            lock (_users) user = _users.FirstOrDefault((Tuple<string, string, Guid> u) => u.Item3 == identifier);
+            lock (_users) user = _users.FirstOrDefault(u => u.Item3 == identifier);
 
             if (user != null)
             {
@@ -229,7 +229,7 @@ namespace OBNELIN.ScanfieldCalibrator.WebInterface
             Tuple<string, string, Guid> user = null;
             // An older single SHA-512 hash compares against the hash decoded as UTF-8 text, the same
             // form ReadUsers keeps, so the two sides must be built the same way.
-            lock (_users) user = _users.Where((Tuple<string, string, Guid> u) => u.Item1 == username && (u.Item2 == Encoding.UTF8.GetString(hash) || MatchesPbkdf2(u.Item2, password))).FirstOrDefault();
+            lock (_users) user = _users.Where(u => u.Item1 == username && (u.Item2 == Encoding.UTF8.GetString(hash) || MatchesPbkdf2(u.Item2, password))).FirstOrDefault();
             if (user == null) return null;
             // An older hash is rewritten as PBKDF2; that reloads the users, so look the user up again.
             if (!user.Item2.StartsWith("PBKDF2$") && ChangePassword(username, password)) return ValidateUser(username, password);
