@@ -42,10 +42,9 @@ internal class StatusPage
         };
 
         // Row order here is the order in which the rows are added to the list.
-        statusList.Add(item: GetBootedImageName(name: _sysBootVersion.Item1, args: _sysBootVersion.Item2));
+        statusList.Add(item: GetBootedImageName(name: _sysBootVersion.Item1, filePath: _sysBootVersion.Item2));
 
-        List<string> uptime = ParseUptime();
-        statusList.Add(item: uptime);
+        statusList.Add(item: ParseUptime());
 
         ParseMemoryInfo(statusList: statusList);
 
@@ -63,8 +62,7 @@ internal class StatusPage
         {
             // Each ethList entry starts as ["HW addr", mac]. Address pairs from ifconfig are
             // appended after these, which the output loop below relies on.
-            List<string> nicInfo = new List<string> { "HW addr", ReadWholeStatusFromFile(filePath: adapter + Path.DirectorySeparatorChar + "address") };
-            ethList.Add(item: nicInfo);
+            ethList.Add(item: new List<string> { "HW addr", ReadWholeStatusFromFile(filePath: adapter + Path.DirectorySeparatorChar + "address") });
             ifName.Add(item: Path.GetFileName(path: adapter));
         }
 
@@ -91,12 +89,12 @@ internal class StatusPage
                     }
                 }
 
-                string argument = nicLine.TrimStart();
-                if (argument.StartsWith(value: "inet"))
+                string trimmed = nicLine.TrimStart();
+                if (trimmed.StartsWith(value: "inet"))
                 {
                     // Split() with no arguments splits on whitespace. elements[0] is "inet" or
                     // "inet6", and elements[1] is the token that follows it.
-                    string[] elements = argument.Split();
+                    string[] elements = trimmed.Split();
                     ethList[index: currentIndex].Add(item: elements[0]);
                     ethList[index: currentIndex].Add(item: elements[1]);
                 }
@@ -138,13 +136,13 @@ internal class StatusPage
         return statusList;
     }
 
-    public static List<string> GetBootedImageName(string name, string args)
+    public static List<string> GetBootedImageName(string name, string filePath)
     {
         List<string> statusInfo = new List<string> { name };
         // Takes the first token of the kernel command line and returns the second dash-separated
         // part. For example, "x-img1-y" yields "img1". This method does not catch exceptions, so a
         // missing file or a token without a dash throws to the caller.
-        string[] kernelArgs = File.ReadAllLines(path: args)[0].Split();
+        string[] kernelArgs = File.ReadAllLines(path: filePath)[0].Split();
         string[] imageName = kernelArgs[0].Split(separator: '-');
         statusInfo.Add(item: imageName[1]);
 
@@ -198,7 +196,6 @@ internal class StatusPage
         catch (Exception e)
         {
             List<string> errorMsg = new List<string>();
-            errorMsg.Clear();
             errorMsg.Add(item: "Error");
             errorMsg.Add(item: "Could not parse drive information" + e.Message);
             statusList.Add(item: errorMsg);
@@ -214,13 +211,11 @@ internal class StatusPage
         {
             string[] logLines = File.ReadAllLines(path: "/home/sfc/Logs/sfc.update.log");
             // An empty log throws on index -1. The catch turns this into the error row.
-            List<string> oneStatus = new List<string> { logLines[logLines.Length - 1] };
-            statusList.Add(item: oneStatus);
+            statusList.Add(item: new List<string> { logLines[logLines.Length - 1] });
         }
         catch (Exception e)
         {
             List<string> errorMsg = new List<string>();
-            errorMsg.Clear();
             errorMsg.Add(item: "Could not get boot information" + e.Message);
             statusList.Add(item: errorMsg);
         }
@@ -232,16 +227,14 @@ internal class StatusPage
     {
         try
         {
-            var buttons = new List<string>
+            return new List<string>
                 {
                     "<form action=\"/secure/logdownload\" method=\"GET\"><button type=\"submit\">Download...</button></form>",
                 };
-            return buttons;
         }
         catch (Exception e)
         {
             List<string> errorMsg = new List<string>();
-            errorMsg.Clear();
             errorMsg.Add(item: "Could not get all logs information" + e.Message);
             return errorMsg;
         }
@@ -253,8 +246,8 @@ internal class StatusPage
         {
             // The double Reverse keeps the last 100 lines in their original order. Shorter files
             // are returned whole.
-            string[] errorMsg = File.ReadAllLines(path: "/home/sfc/Logs/sfc.error.log").Reverse().Take(count: 100).Reverse().ToArray();
-            return string.Join(separator: "\n", value: errorMsg);
+            string[] lastLines = File.ReadAllLines(path: "/home/sfc/Logs/sfc.error.log").Reverse().Take(count: 100).Reverse().ToArray();
+            return string.Join(separator: "\n", value: lastLines);
         }
         catch (Exception e)
         {
@@ -325,10 +318,9 @@ internal class StatusPage
                         // Splitting on null with RemoveEmptyEntries collapses runs of whitespace,
                         // so [1] is the number in "MemTotal:   2048000 kB".
                         double memValue = Convert.ToDouble(value: line.Split(separator: (char[])null, options: StringSplitOptions.RemoveEmptyEntries)[1]);
-                        int memUnitIndex = 0;
                         // /proc/meminfo reports values in kB, so scaling starts at index 1. For
                         // example, 2048000 kB becomes 1.95 GB.
-                        memUnitIndex = 1;
+                        int memUnitIndex = 1;
                         for (;
                             memUnitIndex < _units.Length && memValue > 1024;
                             memValue /= 1024, memUnitIndex++)
