@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the serial touch panel of the device service (TouchDisplayConfig.json, port
 /dev/ttyACM0): a pseudo terminal linked at the port that speaks the framing of UsbProtocol
-(src/UsbProtocol.cs), keeps the files, windows and items it is told to draw, and sends the
+(the device service's src/UsbProtocol.cs), keeps the files, windows and items it is told to draw, and sends the
 touches and typed texts it is given through the control pipe DIR/control. DIR/screen shows what the
 panel shows. Control lines: touch ID | type ID TEXT | unplug | plug | garble N (the next N
 frames of file data arrive damaged)."""
